@@ -4,14 +4,12 @@ public enum AppCacheKind { Browser, App, Log, CrashDump }
 public enum BootPostLoadSource { AutoService, DelayedService, ScheduledTask, StartupFolder, RunOnce }
 public enum CleanTier { Simple, Medium, Deep }
 public enum CleanupJobKind { Scan, Clean }
-public enum CleanupJobState { Queued, Running, Done, Canceled, Failed }
+public enum CleanupJobState { Pending, Running, Done, Canceled, Failed }
 public enum DeleteMode { RecycleBin, Backup, Permanent }
-public enum MoveClass { Core, App }
-public enum OneCleanJobKind { Run, Rollback }
-public enum OneCleanJobState { Queued, Running, Done, Canceled, Failed }
+public enum OneCleanJobKind { Clean, Rollback }
 public enum PackageCategory { UserDownload, InstallerCache }
 public enum SpaceCategory { SafeClean, Confirm, DoNotTouch }
-public enum SpaceJobState { Queued, Running, Done, Canceled, Failed }
+public enum SpaceJobState { Pending, Running, Done, Canceled, Failed }
 /// <summary>
 /// Queued and Running count as active in ActiveCount; Done, Canceled and Failed are treated as
 /// final by the queue's guards.
@@ -24,9 +22,9 @@ public enum TransferJobState { Queued, Running, Done, Canceled, Failed }
 public enum TransferKind
 {
     Backup,
-    Move,
+    MoveApp,
     Pagefile,
     Preview,
     Purge,
-    Clean,
+    AppCacheClean,
 }

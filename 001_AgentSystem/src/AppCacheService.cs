@@ -87,9 +87,9 @@ public sealed class AppCacheService
             StaleDays: days,
             TotalBytes: items.Sum(i => i.SizeBytes),
             StaleBytes: items.Sum(i => i.StaleBytes),
-            RootCount: items.Count,
+            ItemCount: items.Count,
             Items: items,
-            RootPaths: roots.Select(r => r.Path).ToList(),
+            Roots: roots.Select(r => r.Path).ToList(),
             ProtectedApps: protectedFound.ToList());
     }
 

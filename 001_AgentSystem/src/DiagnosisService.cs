@@ -158,8 +158,8 @@ public sealed class DiagnosisService
                     {
                         list.Add(new DiagnosticEvent(
                             Source: e.Source,
-                            Log: logName,
-                            EntryType: e.EntryType.ToString(),
+                            LogName: logName,
+                            Level: e.EntryType.ToString(),
                             Time: e.TimeGenerated,
                             Message: Truncate(e.Message, 200),
                             IsNoise: IsKnownNoise(e.Source, e.Message)));
@@ -258,16 +258,16 @@ public sealed class DiagnosisService
                         Time: time,
                         Code: code,
                         Meaning: DescribeBugCheck(code),
-                        Raw: Truncate(StripXmlTags(xml), 200),
+                        Detail: Truncate(StripXmlTags(xml), 200),
                         DumpPath: dump,
                         DumpPresent: hasDump,
                         Parameters: md?.Parameters is { Count: > 0 } ? md.Parameters.Select(p => "0x" + p.ToString("X")).ToList() : null,
                         FaultModule: md?.FaultModule,
                         FaultOffset: md != null && md.FaultModule != null ? md.FaultModuleOffset : (ulong?)null,
                         ModuleCount: md?.ModuleCount,
-                        Hint: md?.Hint,
-                        StorageModules: md?.StorageModules is { Count: > 0 } ? string.Join("、", md.StorageModules.Select(s => s.Name).Distinct().Take(6)) : null,
-                        Summary: md?.Summary));
+                        DumpHint: md?.Hint,
+                        StorageDrivers: md?.StorageModules is { Count: > 0 } ? string.Join("、", md.StorageModules.Select(s => s.Name).Distinct().Take(6)) : null,
+                        DumpSummary: md?.Summary));
                 }
             }
         }

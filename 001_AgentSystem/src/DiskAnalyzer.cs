@@ -13,6 +13,7 @@ public sealed record SpaceItem(
     string Label,
     SpaceCategory Category,
     double SizeGb,
-    string Action,
-    string Guide,
-    string Reason);
+    string? Action = null,
+    string? Guide = null,
+    string? Reason = null,
+    string? Detail = null);

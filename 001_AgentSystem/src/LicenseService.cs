@@ -41,9 +41,9 @@ public sealed class LicenseService
             EditionLabel: editionLabel,
             Version: version,
             Build: build,
-            IsActivated: activated,
+            Activated: activated,
             StatusText: statusText,
-            GraceDaysLeft: graceDays,
+            GraceDays: graceDays,
             Channel: channel,
             ChannelText: ChannelTextOf(channel),
             KeyTail: MaskKeyTail(wmi?.PartialProductKey),
@@ -79,15 +79,15 @@ public sealed class LicenseService
 
         notes.Add("重装前建议把当前版本与授权通道截图留档；装完先联网再检查激活状态。");
 
-        // AutoActivationExpected is true for every classified channel, including KMS and MAK.
+        // Only the OEM, retail and digital channels come back by themselves, and only on the same edition.
         return new ReinstallLicenseAdvice(
-            CurrentEditionId: info.EditionId,
-            CurrentEditionLabel: info.EditionLabel,
-            CurrentChannel: info.Channel,
-            CurrentChannelText: info.ChannelText,
-            AutoActivationExpected: info.Channel != "unknown",
-            DesiredImageLabel: label,
-            Advice: notes);
+            EditionId: info.EditionId,
+            EditionLabel: info.EditionLabel,
+            Channel: info.Channel,
+            ChannelText: info.ChannelText,
+            MustMatchEdition: info.Channel is OemChannel or RetailChannel or DigitalChannel,
+            TargetEditionHint: label,
+            Tips: notes);
     }
 
     // —— 读取 ——

@@ -10,7 +10,9 @@ public enum MoveClass
     Clean,
     StopServiceFirst,
     SafeAuto,
-    UserConfirm
+    UserConfirm,
+    Core,
+    App
 }
 
 /// <summary>搬家建议项。</summary>

@@ -26,7 +26,7 @@ public sealed class OneCleanJobQueue
         OneCleanJobKind kind, CleanTier tier, Guid? sessionId, CancellationToken ct, IProgress<(int, string)> progress)
     {
         var svc = new OneCleanService(new BackupStore());
-        return kind == OneCleanJobKind.Run
+        return kind == OneCleanJobKind.Clean
             ? svc.Run(tier, progress, ct)
             : svc.Rollback(sessionId ?? throw new ArgumentException("回退任务缺少 sessionId"), progress, ct);
     }

@@ -144,10 +144,9 @@ public sealed class OneCleanService
         {
             progress?.Report((88, tier == CleanTier.Simple ? "清理过期软件缓存…" : "清理软件缓存…"));
             // Cancellation is not forwarded here, so once started this step runs to completion.
-            // Only the Simple tier restricts it to quarantine items; the 30-day age and
-            // keep-latest settings apply at every tier.
-            appResult = _appCache.Clean(categories: null, onlyQuarantine: tier == CleanTier.Simple, minAgeDays: 30, keepLatest: true,
-                session: session, folder: null, ct: default);
+            // Only the Simple tier restricts it to stale files; the 30-day age applies at every tier.
+            appResult = _appCache.Clean(paths: Array.Empty<string>(), onlyStale: tier == CleanTier.Simple, staleDays: 30,
+                backup: session, ct: default);
             freed += appResult.FreedBytes;
             skipped += appResult.Skipped;
             preserved += appResult.PreservedFiles;
@@ -258,9 +257,10 @@ public static class OperationLogService
     /// <summary>日志文件的绝对路径（测试可改到临时目录）。</summary>
     public static string FilePath { get; set; } = Path.Combine(Dir, "operations.json");
 
-    /// <summary>记一次动作（吞异常：记录失败绝不影响主流程）。sizeBytes：动作涉及的字节量，不适用则 null。</summary>
-    public static void Log(string kind, string detail, long? sizeBytes = null, bool reversible = true)
+    /// <summary>记一次动作（吞异常：记录失败绝不影响主流程）。sizeBytes：动作涉及的字节量，不适用则 null。recordHistory=false：只写程序日志，不进操作记录。</summary>
+    public static void Log(string kind, string detail, long? sizeBytes = null, bool reversible = true, bool recordHistory = true)
     {
+        if (!recordHistory) { AppLog.Info($"{kind}：{detail}"); return; }
         try
         {
             var dir = Path.GetDirectoryName(FilePath);

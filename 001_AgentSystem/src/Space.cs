@@ -26,4 +26,4 @@ public sealed record SpaceRunResult(
     string Message,
     double FreedGb,
     string Warning,
-    bool RequiresReboot);
+    bool NeedsRestart = false);

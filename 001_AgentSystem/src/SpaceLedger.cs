@@ -19,33 +19,3 @@ public sealed record SpaceSnapshot(
     DateTime At,
     IReadOnlyList<DriveSnapshot> Drives,
     long CleanableBytes);
-
-/// <summary>
-/// How one folder changed between two snapshots, in gigabytes. A negative
-/// <see cref="DeltaGb"/> is space that came back.
-/// </summary>
-public sealed record FolderDelta(
-    string Name,
-    string Path,
-    double BeforeGb,
-    double AfterGb,
-    double DeltaGb);
-
-/// <summary>
-/// Two snapshots compared: how much space moved about either way, which folders did the
-/// moving, and a plain-English read of the change.
-/// </summary>
-public sealed record SpaceComparison(
-    string Drive,
-    DateTime BaseAt,
-    DateTime NowAt,
-    double DaysBetween,
-    double FreeBeforeGb,
-    double FreeAfterGb,
-    double FreeDeltaGb,
-    double TotalGb,
-    double CleanableNowGb,
-    string Verdict,
-    string Headline,
-    IReadOnlyList<FolderDelta> FolderDeltas,
-    IReadOnlyList<string> Advice);

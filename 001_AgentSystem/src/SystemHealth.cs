@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace Agent.System;
 
 public sealed record PendingStartupInfo(string Name, string Command, string Reason);
@@ -14,3 +17,14 @@ public sealed record BootRestoreResult(
     bool NeedReboot,
     string Message,
     string OriginalStartType);
+
+public sealed record HealthMetric(string Key, string Label, string Value, string Status, string Note);
+
+/// <summary>
+/// BootMs is nullable, so a snapshot may lack a boot reading; every other reading is required.
+/// </summary>
+public sealed record HealthSnapshotRecord(DateTime At, int Score, double CFreePercent, double MemFreePercent,
+    int? BootMs, double DiskMs, int Queue, double VssGb, int SsdLife);
+
+public sealed record HealthResult(int Score, string Grade, IReadOnlyList<HealthMetric> Metrics,
+    IReadOnlyList<HealthSnapshotRecord> History);

@@ -38,7 +38,7 @@ public sealed class OneClickOptimizer
             {
                 // Preview never calls Clean, so freed stays null, reclaimed is 0, and success
                 // comes from dryRun alone.
-                var freed = dryRun ? null : _cleanup.Clean(includeRecycleBin: false, onlySafeItems: true);
+                var freed = dryRun ? null : _cleanup.Clean(includeRecycleBin: false);
                 long reclaimed = freed?.FreedBytes ?? 0;
                 actions.Add(new OneClickAction("清理系统盘可再生缓存", reclaimed > 0 || dryRun,
                     dryRun ? $"预演：可清理约 {MB(scan.TotalBytes)}（回收站不清）" : $"已清理，释放约 {MB(reclaimed)}（回收站未动）"));

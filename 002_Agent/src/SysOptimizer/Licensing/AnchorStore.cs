@@ -8,7 +8,7 @@ namespace SysOptimizer.Licensing;
 /// </summary>
 internal static class AnchorStore
 {
-    public static (bool ok, long ticks) Read(string name, string machineId)
+    public static (bool present, long value) Read(string name, string machineId)
         => ReadFrom(MirrorStore.ReadAll(name), machineId);
 
     /// <summary>纯字符串版本，供直接验证传入的存储值。</summary>

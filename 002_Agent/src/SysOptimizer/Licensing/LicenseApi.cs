@@ -1,9 +1,5 @@
 using Agent.Security;
-using Agent.Core;
 namespace SysOptimizer.Licensing;
-
-/// <summary>导入结果：只给人看一句话，不含权限逻辑。</summary>
-public sealed record LicenseImportResult(bool Ok, string Code, string Message, string State, int QuotaLeft);
 
 public static class LicenseApi
 {

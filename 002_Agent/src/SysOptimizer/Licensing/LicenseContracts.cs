@@ -10,5 +10,5 @@ public enum PolicyMode { Degraded, HardLock }
 public enum LicenseState
 {
     Trial, Licensed, Expired, Invalid, ClockRolledBack, QuotaExhausted,
-    EditionMismatch, ResetDetected
+    EditionMismatch, ResetDetected, TrialExpired
 }

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Agent.Core;
 using Microsoft.AspNetCore.Http;
 
 namespace SysOptimizer.Licensing;

@@ -1,6 +1,5 @@
 using System.Text;
 using Agent.Security;
-using Agent.Core;
 
 namespace SysOptimizer.Licensing;
 

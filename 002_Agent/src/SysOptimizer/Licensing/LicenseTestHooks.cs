@@ -1,5 +1,4 @@
 using Agent.Security;
-using Agent.Core;
 
 namespace SysOptimizer.Licensing;
 

@@ -14,6 +14,6 @@ public record SpacePagefileMoveRequest(string Drive);
 /// </summary>
 public record ServiceToggleRequest(string Name, bool Enabled, bool Guard = false);
 public record RevivalDisableRequest(string Name);
-public record SpaceAnalyzeRequest(bool All, string Drive);
+public record SpaceAnalyzeRequest(bool All, string? Drive);
 public record ReinstallDownloadRequest(string OptionId);
 public record ReinstallLaunchRequest(string Mode, bool DryRun);

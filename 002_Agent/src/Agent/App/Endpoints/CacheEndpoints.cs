@@ -62,7 +62,7 @@ public static class CacheEndpoints
                     OperationLogService.Log("安装包",
                         $"安装包清理：删除 {result.ItemCount} 个、释放 {Math.Round(result.FreedBytes / 1048576.0, 1)} MB" +
                         (req.RecycleToBin ? "（移入回收站，可恢复）" : "（彻底删除）"),
-                        result.FreedBytes, recycled: req.RecycleToBin);
+                        result.FreedBytes, reversible: req.RecycleToBin);
                     FeedbackService.Metric("freed.bytes", result.FreedBytes, "B");
                 }
                 return new TransferOutcome(

@@ -22,7 +22,7 @@ public static class CleanupEndpoints {
                 // A missing body defaults to leaving the recycle bin alone and moving files into
                 // it rather than deleting them, so an empty POST stays recoverable.
                 var r = req ?? new CleanupRequest(false, true);
-                var id = s.CleanupJobs.Enqueue(CleanupJobKind.Run, r.IncludeRecycleBin, r.RecycleToBin);
+                var id = s.CleanupJobs.Enqueue(CleanupJobKind.Clean, r.IncludeRecycleBin, r.RecycleToBin);
                 return Results.Accepted($"/api/cleanup/job/{id}", new { jobId = id });
             });
 

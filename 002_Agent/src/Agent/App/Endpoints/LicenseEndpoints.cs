@@ -12,7 +12,7 @@ public static class LicenseEndpoints {
             app.MapGet("/api/license/status", () => s.License.Get());
             app.MapGet("/api/license/reinstall-advice", () => s.License.GetReinstallAdvice());
             app.MapGet("/api/license/state", () => Results.Ok(LicenseRuntime.Snapshot()));
-            app.MapPost("/api/license/import", (LicenseImportRequest req) => {
+            app.MapPost("/api/license/import", (LicenseImportRequest? req) => {
                 // A null body passes null text to Import.
                 var r = LicenseApi.Import(req?.Text);
                 AppLog.Info($"导入软件授权：code={r.Code} state={r.State} {r.Message}");

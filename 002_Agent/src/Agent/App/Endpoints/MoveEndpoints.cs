@@ -19,7 +19,7 @@ public static class MoveEndpoints {
                 var r = s.Mover.MoveApp(req.Source, req.TargetParent, confirmed: true, knownInstallLocations: known);
                 // Moved bytes feed the same freed.bytes metric as cleanup. Only successful moves
                 // are logged.
-                if (r.Success) { OperationLogService.Log("搬家", "软件搬家：" + r.Source + " → " + r.Target, r.MovedBytes, recoverable: true); if (r.MovedBytes>0) FeedbackService.Metric("freed.bytes", r.MovedBytes, "B"); }
+                if (r.Success) { OperationLogService.Log("搬家", "软件搬家：" + r.Source + " → " + r.Target, r.MovedBytes, reversible: true); if (r.MovedBytes>0) FeedbackService.Metric("freed.bytes", r.MovedBytes, "B"); }
                 else FeedbackService.Error("/api/move/run", string.IsNullOrWhiteSpace(r.Message)?"搬家失败（无错误信息）":r.Message);
                 return Results.Ok(r);
             });
@@ -44,13 +44,13 @@ public static class MoveEndpoints {
                 // apps change before it runs.
                 Guid jobId = s.TransferJobs.Enqueue(TransferKind.MoveApp, (ct, progress) => {
                     var r = s.Mover.MoveApp(req.Source, req.TargetParent, confirmed: true, knownInstallLocations: known, progress: progress);
-                    if (r.Success) { OperationLogService.Log("搬家", "软件搬家：" + r.Source + " → " + r.Target, r.MovedBytes, recoverable: true); if (r.MovedBytes>0) FeedbackService.Metric("freed.bytes", r.MovedBytes, "B");
+                    if (r.Success) { OperationLogService.Log("搬家", "软件搬家：" + r.Source + " → " + r.Target, r.MovedBytes, reversible: true); if (r.MovedBytes>0) FeedbackService.Metric("freed.bytes", r.MovedBytes, "B");
                         return new TransferOutcome(r.Message, r); }
                     // A failure after cancellation is reported as a cancellation and skips the
                     // failure log and error record.
                     if (!r.Success && ct.IsCancellationRequested) throw new OperationCanceledException("已取消");
                     string reason = string.IsNullOrWhiteSpace(r.Message) ? "搬家失败（无错误信息）" : r.Message;
-                    OperationLogService.Log("搬家", "搬家失败：" + reason, null, recoverable: true);
+                    OperationLogService.Log("搬家", "搬家失败：" + reason, null, reversible: true);
                     FeedbackService.Error("/api/move/run", reason);
                     // Throwing marks the job failed with reason as its message. Success returns
                     // the message together with the full result.

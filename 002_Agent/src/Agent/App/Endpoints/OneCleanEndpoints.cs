@@ -13,7 +13,7 @@ public static class OneCleanEndpoints
     public static void MapOneCleanEndpoints(this WebApplication app, AppServices s)
     {
         // A missing body falls back to the simple tier instead of failing binding.
-        app.MapPost("/api/oneclean/start", (OneCleanRequest req) =>
+        app.MapPost("/api/oneclean/start", (OneCleanRequest? req) =>
         {
             var request = req ?? new OneCleanRequest("simple");
             // English and Chinese tier labels are accepted; a null or unknown tier maps to Simple,
@@ -29,7 +29,7 @@ public static class OneCleanEndpoints
             return Results.Accepted($"/api/oneclean/job/{id}", new { jobId = id, tier });
         });
 
-        app.MapPost("/api/oneclean/rollback/start", (RollbackRequest req) =>
+        app.MapPost("/api/oneclean/rollback/start", (RollbackRequest? req) =>
         {
             // Guid.Empty is treated as absent, since it can never name a backup session.
             if (req is null || req.SessionId == Guid.Empty)

@@ -14,7 +14,7 @@ public static class SpaceEndpoints
     public static void MapSpaceEndpoints(this WebApplication app, AppServices s)
     {
         // 磁盘空间（告别 C 盘 3.0）：分析可能要扫很多目录 → 后台执行 + 轮询进度
-        app.MapPost("/api/space/analyze/start", (SpaceAnalyzeRequest req) =>
+        app.MapPost("/api/space/analyze/start", (SpaceAnalyzeRequest? req) =>
         {
             // A missing body or an absent All flag falls back to analyzing a single drive, with
             // Drive possibly null.

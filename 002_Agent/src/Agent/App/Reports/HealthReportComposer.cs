@@ -70,15 +70,15 @@ public sealed class HealthReportComposer
         return new ReportData(
             Machine: machine,
             GeneratedAt: DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-            OptimizerVersion: Bootstrap.AppInfo.Version,
-            InstallIdShort: FeedbackService.InstallIdShort(),
+            Version: Bootstrap.AppInfo.Version,
+            InstallId: FeedbackService.InstallIdShort(),
             Score: health.Score,
             Grade: health.Grade,
             Checks: health.Checks.Select(c => new CheckRow(c.Name, c.Status)).ToList(),
             Drives: drives,
             Os: Str(info, "os", "OS", "osName").Split('|')[0].Trim(),
             Cpu: Str(info, "cpu", "CPU", "cpuName"),
-            Memory: ram is > 0 ? ram.Value.ToString("0") + " GB" : "-",
+            Ram: ram is > 0 ? ram.Value.ToString("0") + " GB" : "-",
             BootSeconds: bootMs is > 0 ? bootMs.Value / 1000.0 : null);
     }
 
