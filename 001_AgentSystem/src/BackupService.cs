@@ -94,7 +94,7 @@ public sealed class BackupService
         foreach (string d in Directory.EnumerateDirectories(src, "*", options))
         {
             ct.ThrowIfCancellationRequested();
-            Directory.CreateDirectory(d.Replace(src, dst));
+            Directory.CreateDirectory(Path.Combine(dst, Path.GetRelativePath(src, d)));
         }
 
         // 2. 先扫一遍统计总字节数 & 文件列表(让用户看到有进度 / 估算剩余时间)
@@ -120,7 +120,7 @@ public sealed class BackupService
             ct.ThrowIfCancellationRequested();
             try
             {
-                string target = f.Replace(src, dst);
+                string target = Path.Combine(dst, Path.GetRelativePath(src, f));
                 // This makes sure the parent folder exists even if step 1 didn't create it.
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 File.Copy(f, target, overwrite: true);

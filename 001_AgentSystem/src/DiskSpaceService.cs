@@ -291,7 +291,7 @@ public sealed class DiskSpaceService
         // 虚拟内存建议目标盘（非系统盘中可用空间最大者）
         var suggest = SuggestPagefileTarget(DriveInfo.GetDrives()
             .Where(d => d.IsReady && d.DriveType == DriveType.Fixed)
-            .Select(d => (d.Name.TrimEnd('\\'), RoundGb(d.AvailableFreeSpace))).ToList(), drive0);
+            .Select(d => (d.Name.TrimEnd('\\'), RoundGb(d.AvailableFreeSpace))).ToList(), GetSystemDrive());
 
         ReportProgress(100, "完成");
         return new SpaceAnalyzeResult(drive0, totalGb, usedGb, freeGb, folders, items, scan.TotalBytes, pagefileDrive, pagefileGb, suggest, AdminService.IsAdministrator());

@@ -129,7 +129,7 @@ public static class FleetReportBuilder
         // 机器可读数据块（供管理员脚本汇总）
         var payload = new
         {
-            machine = d.Machine, time = d.GeneratedAt, version = d.Version,
+            machine = d.Machine, generatedAt = d.GeneratedAt, version = d.Version,
             installId = d.InstallId, score = d.Score, grade = d.Grade,
             checks = d.Checks.Select(c => new { name = c.Name, status = c.Status }).ToArray(),
             drives = d.Drives.Select(x => new { name = x.Name, freeGb = x.FreeGb, totalGb = x.TotalGb }).ToArray(),

@@ -191,7 +191,7 @@ public sealed class HealthService
     {
         try
         {
-            using var s = new ManagementObjectSearcher(@"root\Microsoft\Windows\Storage", "SELECT * FROM MSStorageDriver_FailurePredictStatus");
+            using var s = new ManagementObjectSearcher(@"root\WMI", "SELECT * FROM MSStorageDriver_FailurePredictStatus");
             foreach (ManagementBaseObject o in s.Get())
             {
                 // A missing or non-bool PredictFailure counts as no prediction.

@@ -162,9 +162,10 @@ public static class LicenseRuntime
                     return;
                 }
                 State = L2TrialDaysLeft > 0 ? LicenseState.Trial : LicenseState.TrialExpired;
-                UseBuiltinBucket(State == LicenseState.Trial
-                    ? $"企业款免费体验中：全功能剩余 {TrialTotal} 次 / L2 体验 {L2TrialDaysLeft} 天，基础清理永久免费。"
-                    : "免费体验期已结束：基础清理永久免费；高级功能需导入厂商授权文件。");
+                UseBuiltinBucket("免费体验期已结束：基础清理永久免费；高级功能需导入厂商授权文件。");
+                // The remaining count is only known once the bucket has read the usage.
+                if (State == LicenseState.Trial)
+                    Message = $"企业款免费体验中：全功能剩余 {QuotaLeft} 次 / L2 体验 {L2TrialDaysLeft} 天，基础清理永久免费。";
                 return;
             }
 
