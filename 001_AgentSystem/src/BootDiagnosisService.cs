@@ -223,9 +223,13 @@ public sealed class BootDiagnosisService
         string? serviceError = null;
         if (start != 2)
         {
-            var (ok, err) = ServiceControl.SetStartType(TracingService, true);
-            if (ok) { changed = true; ServiceControl.Start(TracingService); }
-            else serviceError = err;
+            try
+            {
+                var (ok, err) = ServiceControl.SetStartType(TracingService, true);
+                if (ok) { changed = true; ServiceControl.Start(TracingService); }
+                else serviceError = err;
+            }
+            catch (Exception ex) { serviceError = ex.Message; }
         }
         bool logOn = _boot.EnsureLogEnabled();
         bool success = serviceError == null && logOn;

@@ -70,14 +70,15 @@ public sealed class RevivalGuardService
             if (old == 4) actions.Add($"服务 {name} 已是禁用状态");
             else
             {
-                var (ok, err) = ServiceControl.SetStartType(name, false);
-                if (ok)
+                try
                 {
+                    var (ok, err) = ServiceControl.SetStartType(name, false);
+                    if (!ok) throw new InvalidOperationException(err);
                     ServiceControl.Stop(name);
                     steps.Add(Step(name, "self", name, "服务", old?.ToString(), null));
                     actions.Add($"禁用服务 {name}（原启动类型 {old?.ToString() ?? "未知"}）");
                 }
-                else failures.Add($"禁用服务 {name} 失败：{err}");
+                catch (Exception ex) { failures.Add($"禁用服务 {name} 失败：{ex.Message}"); }
             }
         }
 
