@@ -1,6 +1,8 @@
 // Stands in for Windows on this machine (net10.0 build only): the folder that every stand-in in
 // stubs/ keeps its state in, and the helpers they share. See ../shared/standins.md.
 using System.Globalization;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 
@@ -19,6 +21,37 @@ internal static class Standin
             return !string.IsNullOrEmpty(env) ? env : Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysOptimizer-standin");
         }
+    }
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate int RootWriter(IntPtr buffer, int length);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate void SetRootProvider(IntPtr writer);
+
+    private static readonly RootWriter Writer = WriteRoot;
+
+    /// <summary>.NET does not pass its environment changes on to native code, so the native
+    /// stand-ins (stubs/native) ask this class for the root on every call.</summary>
+    [ModuleInitializer]
+    internal static void HandRootToNative()
+    {
+        foreach (var lib in new[] { "advapi32.dll", "shell32.dll" })
+            if (NativeLibrary.TryLoad(lib, typeof(Standin).Assembly, null, out var h)
+                && NativeLibrary.TryGetExport(h, "StandinSetRootProvider", out var set))
+                Marshal.GetDelegateForFunctionPointer<SetRootProvider>(set)(Marshal.GetFunctionPointerForDelegate(Writer));
+    }
+
+    private static int WriteRoot(IntPtr buffer, int length)
+    {
+        try
+        {
+            var bytes = Encoding.UTF8.GetBytes(Root + "\0");
+            if (bytes.Length > length) return 0;
+            Marshal.Copy(bytes, 0, buffer, bytes.Length);
+            return 1;
+        }
+        catch { return 0; }
     }
 
     /// <summary>A Windows name as a file name: '/' is written as %4 (as Windows names its log
