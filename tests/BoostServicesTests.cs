@@ -170,6 +170,8 @@ public class BoostServicesTests
         // Reset period 86400 s, two actions: restart after 60 s, then none.
         const string failure = "80510100000000000000000002000000000000000100000060EA00000000000000000000";
         Set(LM, Services + "FooSvc", "FailureActions", failure, "binary");
+        Set(LM, Services + "FooUpdate", "ImagePath", @"C:\Program Files\Foo\FooUpdate.exe /run");
+        Set(LM, Services + "FooUpdate", "Start", "2", "dword");
         Set(CU, Run, "FooHelper", @"C:\Program Files\Foo\FooHelper.exe /tray");
         Set(CU, Run, "Other", @"C:\Other\other.exe");
         var tasks = root.Dir("tasks/Foo");
@@ -178,13 +180,14 @@ public class BoostServicesTests
         var guard = new RevivalGuardService();
 
         var scan = guard.Scan("FooSvc", image);
-        Assert.Equal(new[] { "task", "run", "recovery" }, scan.Sources.Select(s => s.Kind));
+        Assert.Equal(new[] { "task", "run", "service", "recovery" }, scan.Sources.Select(s => s.Kind));
         Assert.Equal(@"C:\Program Files\Foo\FooSvc.exe", scan.Program);
 
         var g = guard.DisableWithGuard("FooSvc", image);
-        Assert.Equal(3, g.Actions.Count);
+        Assert.Equal(4, g.Actions.Count);
         Assert.Null(g.Warning);
         Assert.Null(Get(CU, Run, "FooHelper"));
+        Assert.Equal("4", Get(LM, Services + "FooUpdate", "Start"));
         Assert.NotNull(Get(CU, Run, "Other"));
         Assert.Contains("<Enabled>false</Enabled></Settings>", File.ReadAllText(Path.Combine(tasks, "Revive")));
         Assert.Contains("<Enabled>true</Enabled></Settings>", File.ReadAllText(Path.Combine(root.Path, "tasks", "Other")));
@@ -196,6 +199,7 @@ public class BoostServicesTests
         Assert.Equal(@"C:\Program Files\Foo\FooHelper.exe /tray", Get(CU, Run, "FooHelper"));
         Assert.Contains("<Enabled>true</Enabled></Settings>", File.ReadAllText(Path.Combine(tasks, "Revive")));
         Assert.Equal(failure, Get(LM, Services + "FooSvc", "FailureActions"));
-        Assert.Equal(3, guard.Scan("FooSvc", image).Sources.Count);
+        Assert.Equal("2", Get(LM, Services + "FooUpdate", "Start"));
+        Assert.Equal(4, guard.Scan("FooSvc", image).Sources.Count);
     }
 }
