@@ -43,7 +43,7 @@ public static class MoveEndpoints {
                 // known is captured at request time, and the job uses that list even if installed
                 // apps change before it runs.
                 Guid jobId = s.TransferJobs.Enqueue(TransferKind.MoveApp, (ct, progress) => {
-                    var r = s.Mover.MoveApp(req.Source, req.TargetParent, confirmed: true, knownInstallLocations: known, progress: progress);
+                    var r = s.Mover.MoveApp(req.Source, req.TargetParent, confirmed: true, knownInstallLocations: known, progress: progress, ct: ct);
                     if (r.Success) { OperationLogService.Log("搬家", "软件搬家：" + r.Source + " → " + r.Target, r.MovedBytes, reversible: true); if (r.MovedBytes>0) FeedbackService.Metric("freed.bytes", r.MovedBytes, "B");
                         return new TransferOutcome(r.Message, r); }
                     // A failure after cancellation is reported as a cancellation and skips the
