@@ -124,6 +124,31 @@ public class SoftwareMoverTests
     }
 
     [Fact]
+    public void Record_that_cannot_be_written_puts_the_original_back()
+    {
+        using var root = new StandinRoot();
+        var name = "SysOptMoverTest-" + Guid.NewGuid().ToString("N")[..8];
+        var src = MakeApp(root, name);
+        var target = Path.Combine(DriveRoot(root), name);
+        // A folder where the ledger file goes makes the record write fail after the switch.
+        Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysOptimizer", "moved-apps.json"));
+        try
+        {
+            var r = new SoftwareMover().MoveApp(src, DriveRoot(root), true, new[] { src });
+            Assert.False(r.Success);
+            Assert.Contains("源目录未改动", r.Message);
+            Assert.False(SoftwareMover.IsJunction(src));
+            Assert.Equal("main program", File.ReadAllText(Path.Combine(src, "app.exe")));
+            Assert.False(Directory.Exists(src + ".sysopt-moving"));
+            Assert.False(Directory.Exists(target));
+        }
+        finally
+        {
+            if (Directory.Exists(target)) Directory.Delete(target, true);
+        }
+    }
+
+    [Fact]
     public void Advice_follows_services_and_drivers_and_a_driver_folder_is_not_moved()
     {
         using var root = new StandinRoot();

@@ -89,7 +89,8 @@ public sealed class SoftwareMover
     /// <summary>已搬走的目录（搬家记录）。</summary>
     public IReadOnlyList<JunctionRecord> ListJunctions()
     {
-        lock (LedgerSync) return LoadLedger();
+        try { lock (LedgerSync) return LoadLedger(); }
+        catch (Exception ex) { AppLog.Error("搬家：读取搬家记录失败", ex); return Array.Empty<JunctionRecord>(); }
     }
 
     // ——— 静态校验（run/start 入队前调用，MoveApp 内部也会再校验）———
@@ -160,11 +161,12 @@ public sealed class SoftwareMover
         if (parent.Length == 2 && parent[1] == ':') parent += "\\";
         target = Path.Combine(Path.GetFullPath(parent), Path.GetFileName(src));
         if (Directory.Exists(target) || File.Exists(target)) return Fail("目标位置已存在同名目录：" + target);
+        string old = src + ".sysopt-moving";
+        if (Directory.Exists(old)) return Fail("上次搬家的残留目录仍在，请先处理：" + old);
 
         var sysRoot = SystemRoot();
         long? before = FreeSpace(sysRoot);
         Tree tree;
-        string old = src + ".sysopt-moving";
         try
         {
             progress?.Report(new TransferProgress(0, 0, 0, 0, 0, "正在统计文件…", 0));
@@ -180,7 +182,6 @@ public sealed class SoftwareMover
             // from a folder that is in use.
             ct.ThrowIfCancellationRequested();
             progress?.Report(new TransferProgress(tree.Total, tree.Total, tree.Files.Count, tree.Files.Count, 0, "切换为目录联接…", 95));
-            if (Directory.Exists(old)) throw new IOException("上次搬家的残留目录仍在：" + old);
             try { Directory.Move(src, old); }
             catch (Exception ex) { throw new IOException("目录中有文件正在使用（请先关闭程序或停止相关服务）：" + ex.Message, ex); }
             try
@@ -193,11 +194,11 @@ public sealed class SoftwareMover
                     SaveLedger(ledger);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                if (IsJunction(src)) DeleteLink(src);
-                Directory.Move(old, src);
-                throw;
+                try { if (IsJunction(src)) DeleteLink(src); Directory.Move(old, src); }
+                catch (Exception rx) { AppLog.Error("搬家：原目录改名后未能改回：" + old, rx); }
+                throw new IOException("建立目录联接或写入搬家记录失败：" + ex.Message, ex);
             }
         }
         catch (Exception ex)
@@ -205,7 +206,9 @@ public sealed class SoftwareMover
             // The copy is ours (the target did not exist before), so it is removed whole.
             try { if (Directory.Exists(target)) Directory.Delete(target, true); }
             catch (Exception dx) { AppLog.Warn("搬家：清除未完成的副本失败：" + target + "：" + dx.Message); }
-            return Fail(ex is OperationCanceledException ? "已取消" : "搬家失败，源目录未改动：" + ex.Message, before);
+            bool intact = Directory.Exists(src) && !IsJunction(src) && !Directory.Exists(old);
+            return Fail(ex is OperationCanceledException ? "已取消"
+                : (intact ? "搬家失败，源目录未改动：" : $"搬家失败，原目录在 {old}，请手动改回：") + ex.Message, before);
         }
 
         string residue = "";
