@@ -68,4 +68,37 @@ public class StubsTests
         var recycled = Directory.GetFiles(Path.Combine(root.Path, "$Recycle.Bin"), "$R*.log");
         Assert.Equal(4096, new FileInfo(Assert.Single(recycled)).Length);
     }
+
+    [Fact]
+    public void Service_manager_lists_an_auto_service_of_the_store_and_disabling_sets_Start_to_4()
+    {
+        using var root = new StandinRoot();
+        const string key = "registry/HKEY_LOCAL_MACHINE/SYSTEM/CurrentControlSet/Services/";
+        Put(root, key + "AcmeUpdater/Start.dword", "2");
+        Put(root, key + "AcmeUpdater/ImagePath.expand_sz", "\"C:\\Program Files\\Acme\\updater.exe\"");
+        Put(root, key + "AcmeUpdater/DisplayName.sz", "Acme Updater");
+        Put(root, key + "Legacy/Start.sz", "2");    // not a DWORD: skipped, as on Windows
+        Put(root, "scm/AcmeUpdater", "running");
+        var svc = new ServiceManagerService();
+        var item = Assert.Single(svc.ListAutoServices());
+        Assert.Equal(("AcmeUpdater", "Acme Updater", "auto", true), (item.Name, item.DisplayName, item.StartType, item.IsThirdParty));
+        var r = svc.SetServiceEnabled("AcmeUpdater", enable: false);
+        Assert.True(r.Success, r.Message);
+        Assert.Equal("4", File.ReadAllText(Path.Combine(root.Path, key + "AcmeUpdater/Start.dword")));
+        Assert.Equal("stopped", File.ReadAllText(Path.Combine(root.Path, "scm/AcmeUpdater")).Trim());
+    }
+
+    [Fact]
+    public void Recent_errors_come_from_the_system_log_within_the_window()
+    {
+        using var root = new StandinRoot();
+        Put(root, "eventlog/System.jsonl", $$"""
+            {"provider": "disk", "id": 7, "level": 2, "time": "{{Ago(TimeSpan.FromDays(3))}}", "message": "old bad block"}
+            {"provider": "Service Control Manager", "id": 7000, "level": 2, "time": "{{Ago(TimeSpan.FromHours(2))}}", "message": "The Acme service failed to start."}
+            {"provider": "Tcpip", "id": 4199, "level": 3, "time": "{{Ago(TimeSpan.FromHours(1))}}", "message": "address conflict"}
+            """);
+        var e = Assert.Single(new DiagnosisService(new SystemInfoService()).GetRecentErrors());
+        Assert.Equal(("Service Control Manager", "System", "Error"), (e.Source, e.LogName, e.Level));
+        Assert.Equal("The Acme service failed to start.", e.Message);
+    }
 }
