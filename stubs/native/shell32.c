@@ -14,6 +14,7 @@
 #define FOF_ALLOWUNDO 0x0040
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_ACCESS_DENIED 5
+#define ERROR_SHARING_VIOLATION 32
 #define ERROR_CALL_NOT_IMPLEMENTED 120
 
 typedef struct {
@@ -137,6 +138,8 @@ int SHFileOperationW(SHFILEOPSTRUCTW *op)
         struct stat st;
         int rc;
         if (lstat(path, &st) != 0) rc = ERROR_FILE_NOT_FOUND;
+        /* A socket or pipe belongs to a running program: left alone, as a file in use on Windows. */
+        else if (S_ISSOCK(st.st_mode) || S_ISFIFO(st.st_mode)) rc = ERROR_SHARING_VIOLATION;
         else if (op->fFlags & FOF_ALLOWUNDO) rc = recycle(path, p, units);
         else rc = remove_tree(path) == 0 ? 0 : ERROR_ACCESS_DENIED;
         if (rc && !first) first = rc;
