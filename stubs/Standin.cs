@@ -33,7 +33,9 @@ internal static class Standin
 
     /// <summary>.NET does not pass its environment changes on to native code, so the native
     /// stand-ins (stubs/native) ask this class for the root on every call.</summary>
+#pragma warning disable CA2255 // the agent is an application; it builds as a library only until its start compiles
     [ModuleInitializer]
+#pragma warning restore CA2255
     internal static void HandRootToNative()
     {
         foreach (var lib in new[] { "advapi32.dll", "shell32.dll" })
