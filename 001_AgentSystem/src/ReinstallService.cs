@@ -519,23 +519,17 @@ public sealed class ReinstallService
         if (iso.Length == 0)
             return (false, new { ok = false, message = "工作目录里没有系统镜像（ISO），请先下载镜像或生成 ISO。" });
 
-        var commands = new[]
-        {
-            $"Mount-DiskImage -ImagePath '{iso}'",
-            $"<镜像盘符>:\\setup.exe {m.Args}",
-        };
-        if (dryRun)
-            return (true, new { ok = true, dryRun, mode, iso, commands,
-                message = $"预演（未执行）：将挂载 {iso}，再以「{m.Text}」方式运行 setup.exe {m.Args}" });
-
-        // 已挂载就直接用，否则挂载；然后从镜像盘启动安装程序（它会自行请求管理员权限）。
-        var q = iso.Replace("'", "''");
+        // 挂载镜像（已挂载则沿用原盘符），从镜像盘启动安装程序（它会自行请求管理员权限）。
         var script = "$ErrorActionPreference = 'Stop'\n"
-                     + $"$img = Get-DiskImage -ImagePath '{q}'\n"
-                     + $"if (-not $img.Attached) {{ $img = Mount-DiskImage -ImagePath '{q}' -PassThru }}\n"
-                     + "$letter = ($img | Get-Volume).DriveLetter\n"
+                     + $"$p = '{iso.Replace("'", "''")}'\n"
+                     + "$letter = (Mount-DiskImage -ImagePath $p -PassThru | Get-Volume).DriveLetter\n"
                      + $"Start-Process -FilePath ($letter + ':\\setup.exe') -ArgumentList '{m.Args}'\n"
                      + "$letter\n";
+        var commands = script.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        if (dryRun)
+            return (true, new { ok = true, dryRun, mode, iso, commands,
+                message = $"预演（未执行）：将挂载 {iso}，再以「{m.Text}」方式运行镜像盘上的 setup.exe {m.Args}" });
+
         var (code, output, error) = RunPowerShell(script);
         var drive = output.Trim();
         if (code != 0 || drive.Length == 0)
@@ -548,8 +542,8 @@ public sealed class ReinstallService
     public (bool ok, string message) EjectIso(string isoPath)
     {
         if (string.IsNullOrWhiteSpace(isoPath)) return (false, "未指定要弹出的镜像");
-        var q = isoPath.Replace("'", "''");
-        var (code, _, error) = RunPowerShell($"$ErrorActionPreference = 'Stop'\nDismount-DiskImage -ImagePath '{q}' | Out-Null\n");
+        var (code, _, error) = RunPowerShell("$ErrorActionPreference = 'Stop'\n"
+            + $"$p = '{isoPath.Replace("'", "''")}'\nDismount-DiskImage -ImagePath $p\n");
         return code == 0 ? (true, "已弹出镜像：" + isoPath) : (false, "弹出失败：" + FirstLine(error, code));
     }
 
