@@ -154,6 +154,7 @@ public class ReinstallServiceTests
         Assert.True(job.State == SpaceJobState.Done, job.Error);
         Assert.Equal(Path.Combine(WorkDir, "Win11_x64_setup.iso"), job.ArtifactPath);
         Assert.True(new FileInfo(job.ArtifactPath).Length > 0);
+        Assert.False(Directory.Exists(Path.Combine(WorkDir, "media")));
     }
 
     [Fact]

@@ -402,6 +402,8 @@ public sealed class ReinstallService
                 throw new InvalidOperationException($"oscdimg 退出码 {p.ExitCode}：{lastLine}");
             }
         }
+        // 解压出的安装文件已打进 ISO，删掉以腾出空间。
+        try { Directory.Delete(media, true); } catch (Exception ex) { AppLog.Warn("删除临时安装文件失败：" + ex.Message); }
         return iso;
     }
 
