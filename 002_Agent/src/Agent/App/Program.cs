@@ -30,7 +30,7 @@ public sealed class Program
         LicenseRuntime.Initialize();
         var app = BuildHost(opts, services, composer);
         // 任务记录只在这里过期：每 10 分钟清掉完成超过 30 分钟的任务。
-        using var expiry = new Timer(_ =>
+        using var expiry = new global::System.Threading.Timer(_ =>
         {
             services.CleanupJobs.Cleanup(); services.TransferJobs.Cleanup();
             services.OneCleanJobs.Cleanup(); services.SpaceJobs.Cleanup();
