@@ -57,7 +57,9 @@ public sealed class Program
     }
 
     /// <summary>宿主：内容根为程序目录；中间件顺序：CSP → 遥测与错误兜底 → 本地守卫 → 只读守卫 → 静态文件 → 授权门闩 → 接口。</summary>
-    public static WebApplication BuildHost(CommandLineOptions opts, AppServices services, HealthReportComposer composer)
+    /// <param name="configureWebHost">换掉监听方式（测试用内存服务器）；其余与正式启动相同。</param>
+    public static WebApplication BuildHost(CommandLineOptions opts, AppServices services, HealthReportComposer composer,
+        Action<IWebHostBuilder>? configureWebHost = null)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
@@ -65,6 +67,7 @@ public sealed class Program
             WebRootPath = Path.Combine(AppContext.BaseDirectory, "wwwroot"),
         });
         builder.WebHost.UseUrls(Url);
+        configureWebHost?.Invoke(builder.WebHost);
         var app = builder.Build();
         app.UseContentSecurityPolicy();
         app.UseRequestTelemetryAndErrors();
