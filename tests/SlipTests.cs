@@ -37,4 +37,14 @@ public class SlipTests
         Assert.Equal(26, LicenseRuntime.QuotaLeft);
         Assert.Contains("全功能剩余 26 次", LicenseRuntime.Message);
     }
+
+    [Fact]
+    public void Health_reads_ssd_failure_prediction_from_the_wmi_namespace_that_holds_it()
+    {
+        using var root = new StandinRoot();
+        File.WriteAllText(Path.Combine(root.Dir("wmi/root/WMI"), "MSStorageDriver_FailurePredictStatus.json"),
+            "[{\"InstanceName\": \"SCSI\\\\Disk\\\\0\", \"PredictFailure\": false}]");
+        var ssd = new HealthService(new SystemInfoService(), new BootDurationService()).Get().Metrics.Single(m => m.Key == "ssd");
+        Assert.Equal("ok", ssd.Status);
+    }
 }
