@@ -262,7 +262,7 @@ public sealed class BackupStore
     {
         foreach (var root in m.AllowedRoots)
             if (originalPath.Equals(root, StringComparison.OrdinalIgnoreCase) ||
-                originalPath.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) return true;
+                originalPath.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true;
         return false;
     }
 
