@@ -32,7 +32,7 @@ public class ReinstallServiceTests
 
     /// <summary>A plain HTTP server on 127.0.0.1 that serves <paramref name="body"/> under any path;
     /// when <paramref name="hold"/> is given it sends the first half, then waits for it.</summary>
-    private static (TcpListener server, string url) Serve(byte[] body, ManualResetEventSlim? hold = null)
+    internal static (TcpListener server, string url) Serve(byte[] body, ManualResetEventSlim? hold = null)
     {
         var server = new TcpListener(IPAddress.Loopback, 0);
         server.Start();
