@@ -216,7 +216,7 @@ public sealed class AppCacheService
         // The trailing backslash stops a sibling folder from matching. For example,
         // AppData\LocalLow does not count as inside AppData\Local.
         var inside = rs.Any(r => full.Equals(r.Path, StringComparison.OrdinalIgnoreCase) ||
-                                 full.StartsWith(r.Path + "\\", StringComparison.OrdinalIgnoreCase));
+                                 full.StartsWith(r.Path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
         if (!inside) return false;
 
         return Agent.Security.PathGuard.IsCleanableTarget(full);
@@ -241,11 +241,11 @@ public sealed class AppCacheService
 
         foreach (var (rootPath, _) in roots ?? AllowedRoots())
         {
-            var pre = rootPath + "\\";
+            var pre = rootPath + Path.DirectorySeparatorChar;
             // The root itself has no first component and never counts as protected.
             if (!full.StartsWith(pre, StringComparison.OrdinalIgnoreCase)) continue;
             var rest = full[pre.Length..];
-            int idx = rest.IndexOf('\\');
+            int idx = rest.IndexOf(Path.DirectorySeparatorChar);
             var firstComp = idx < 0 ? rest : rest[..idx];
             // 根目录下的第一级目录名即应用名；它属于受保护应用时，其下整棵目录树都视为受保护。
             if (IsProtectedAppName(firstComp)) return firstComp;

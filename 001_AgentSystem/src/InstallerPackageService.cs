@@ -83,7 +83,7 @@ public sealed class InstallerPackageService
                 return false; // 根目录本身不允许清理
             // The added separator keeps sibling folders out: root "C:\Users\a\Downloads" does not
             // match "C:\Users\a\Downloads2\x.exe".
-            if (norm.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+            if (norm.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return true;
         }
         return false;
