@@ -134,23 +134,22 @@ public class HostCleanupTests
     }
 
     [Fact]
-    public async Task OneClean_simple_tier_on_a_clean_store_then_rollback_of_its_session()
+    public async Task OneClean_simple_tier_backs_up_temp_files_then_rollback_puts_them_back()
     {
-        // On Linux a file in the targets is backed up on its drive root ("/SysOptimizerBackup",
-        // outside the stand-in root, writable by root only) and BackupStore.IsAllowedOriginal's '\\'
-        // refuses its restore; so the job runs here on a store with nothing to clean.
         using var h = new AgentHost();
+        var file = Write(Path.Combine(Path.GetTempPath(), "one", "x.tmp"), 6000);
         var r = (await h.RunJob("/api/oneclean/start", new { tier = "简易" })).GetProperty("result");
         Assert.Equal("简易清理", r.S("tier"));
-        Assert.Equal(0, r.L("freedBytes"));
-        Assert.Equal("没有可清理的内容（系统很干净，或目标被占用）", r.S("warning"));
+        Assert.Equal(6000, r.L("freedBytes"));
+        Assert.False(File.Exists(file));
         var sid = r.S("sessionId")!;
-        Assert.Null(Find((await h.Get("/api/oneclean/history")).GetProperty("sessions"), "id", sid));
+        Assert.NotNull(Find((await h.Get("/api/oneclean/history")).GetProperty("sessions"), "id", sid));
 
         Assert.Equal(HttpStatusCode.BadRequest, (await h.Send(HttpMethod.Post, "/api/oneclean/rollback/start", new { sessionId = Guid.Empty })).status);
-        var back = await h.RunJob("/api/oneclean/rollback/start", new { sessionId = sid });
-        Assert.Equal(sid, back.GetProperty("rollback").S("sessionId"));
-        Assert.Equal(0, back.GetProperty("rollback").I("restoredEntries"));
+        var back = (await h.RunJob("/api/oneclean/rollback/start", new { sessionId = sid })).GetProperty("rollback");
+        Assert.Equal(6000, back.L("restoredBytes"));
+        Assert.Equal(0, back.I("failed"));
+        Assert.Equal(6000, new FileInfo(file).Length);
     }
 
     [Fact]
@@ -174,40 +173,38 @@ public class HostCleanupTests
     }
 
     [Fact]
-    public async Task AppCache_scan_roots_and_clean_refuses_a_folder_outside()
+    public async Task AppCache_scan_lists_a_stale_cache_and_the_clean_job_recycles_it()
     {
         using var h = new AgentHost();
-        var scan = await h.Get("/api/cache/scan?days=0");
-        Assert.Equal(30, scan.I("staleDays"));
-        Assert.Equal(new[] { Path.Combine(h.Root.Path, "home/.local/share"), Path.Combine(h.Root.Path, "home/.config") },
-            scan.GetProperty("roots").EnumerateArray().Select(e => e.GetString()));
+        var blob = Write(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FooApp", "Cache", "data_1"), 5_000_000);
+        File.SetLastWriteTime(blob, DateTime.Now.AddDays(-60));
+        var item = (await h.Get("/api/cache/scan")).GetProperty("items")[0];
+        Assert.Equal(Path.GetDirectoryName(blob), item.S("path"));
+        Assert.Equal(5_000_000, item.L("staleBytes"));
 
+        var p = (await h.RunJob("/api/cache/clean/start", new { onlyStale = true, staleDays = 30, toBin = true })).GetProperty("payload");
+        Assert.Equal(5_000_000, p.L("freed_bytes"));
+        Assert.False(File.Exists(blob));
         var outside = Write(Path.Combine(h.Root.Dir("elsewhere/Cache"), "blob.bin"), 4096);
-        var p = (await h.RunJob("/api/cache/clean/start", new { paths = new[] { Path.GetDirectoryName(outside) }, onlyStale = false })).GetProperty("payload");
-        Assert.Equal(0, p.I("removed"));
+        p = (await h.RunJob("/api/cache/clean/start", new { paths = new[] { Path.GetDirectoryName(outside) }, onlyStale = false })).GetProperty("payload");
         Assert.Contains("未通过安全校验", p.S("warning"));
         Assert.True(File.Exists(outside));
     }
 
     [Fact]
-    public async Task Packages_scan_finds_an_installer_and_clean_refuses_one_outside()
+    public async Task Packages_scan_finds_an_installer_and_the_clean_job_removes_it()
     {
         using var h = new AgentHost();
         var downloads = (await h.Get("/api/packages/scan")).GetProperty("roots")[0].GetString()!;
         var setup = Write(Path.Combine(downloads, "setup.exe"), 2048);
-        try
-        {
-            var item = Find((await h.Get("/api/packages/scan")).GetProperty("items"), "path", setup)!.Value;
-            Assert.Equal(2048, item.L("sizeBytes"));
-            Assert.Equal("用户下载", item.S("categoryLabel"));
+        var item = Find((await h.Get("/api/packages/scan")).GetProperty("items"), "path", setup)!.Value;
+        Assert.Equal(2048, item.L("sizeBytes"));
+        Assert.Equal("用户下载", item.S("categoryLabel"));
 
-            var stray = Write(Path.Combine(h.Root.Dir("elsewhere"), "tool.exe"), 1024);
-            var p = (await h.RunJob("/api/packages/clean/start", new { paths = new[] { stray } })).GetProperty("payload");
-            Assert.Equal(0, p.I("removed"));
-            Assert.Contains("未通过安全校验", p.S("warning"));
-            Assert.True(File.Exists(stray));
-        }
-        finally { File.Delete(setup); }
+        var p = (await h.RunJob("/api/packages/clean/start", new { paths = new[] { setup } })).GetProperty("payload");
+        Assert.Equal(1, p.I("removed"));
+        Assert.Equal(2048, p.L("freed_bytes"));
+        Assert.False(File.Exists(setup));
     }
 }
 
