@@ -107,7 +107,10 @@ async function run() {
   show($('result'), data);
   if (res.status === 403 && data && data.error) $('denied').textContent = `授权拒绝（${data.error}）：${data.riskHint}`;
   else if (res.status === 403 || res.status === 401) $('denied').textContent = (data && data.message) || `HTTP ${res.status}`;
-  if (res.status === 202) { const u = jobUrl(res, data); if (u) await poll(u); }
+  let u = res.status === 202 ? jobUrl(res, data) : null;
+  // 重装系统的下载与生成 ISO 以 200 返回 jobId，轮询 /api/reinstall/job/{id}。
+  if (!u && data && data.jobId && url.startsWith('/api/reinstall/')) u = '/api/reinstall/job/' + data.jobId;
+  if (u) await poll(u);
   refreshLicense();
 }
 
