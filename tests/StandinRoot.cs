@@ -24,6 +24,12 @@ public sealed class StandinRoot : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Dir("home/.config"));
         Environment.SetEnvironmentVariable("TMPDIR", Dir("tmp"));
         Environment.SetEnvironmentVariable("PATH", System.IO.Path.Combine(RepoRoot, "stubs", "bin") + ":" + _saved["PATH"]);
+        // The state files that the services fix once per process, pointed into this root.
+        var state = Dir("home/.local/share/SysOptimizer");
+        Agent.System.OperationLogService.FilePath = System.IO.Path.Combine(state, "operations.json");
+        Agent.System.FeedbackService.FilePath = System.IO.Path.Combine(state, "feedback.jsonl");
+        Agent.System.FeedbackService.IdPath = System.IO.Path.Combine(state, "install-id");
+        Agent.System.FeedbackService.ConfigPath = System.IO.Path.Combine(state, "feedback.json");
         LicenseTestHooks.Begin(Dir("licence"));
         LicenseRuntime.Initialize();
     }
