@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Xml.Linq;
 using Microsoft.Win32;
 using Agent.Security;
@@ -14,7 +13,6 @@ public sealed class BootPostLoadService
 {
     private const string ServicesKey = @"SYSTEM\CurrentControlSet\Services";
     private const string RunOnceKey = @"Software\Microsoft\Windows\CurrentVersion\RunOnce";
-    private const string ShellFoldersKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders";
 
     private readonly BootDurationService _boot;
 
@@ -119,41 +117,21 @@ public sealed class BootPostLoadService
     private static IEnumerable<BootPostLoadItem> ReadTasks()
     {
         var list = new List<BootPostLoadItem>();
-        try
+        foreach (var (path, task) in SystemToolRunner.EnabledTasks())
         {
-            var psi = new ProcessStartInfo("schtasks.exe", "/query /xml ONE")
-            {
-                UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                StandardOutputEncoding = global::System.Text.Encoding.UTF8,
-            };
-            using var p = Process.Start(psi)!;
-            p.ErrorDataReceived += (_, _) => { };
-            p.BeginErrorReadLine();
-            var output = p.StandardOutput.ReadToEndAsync();
-            if (!p.WaitForExit(30_000)) { try { p.Kill(true); } catch { } return list; }
-            var doc = XDocument.Parse(output.GetAwaiter().GetResult());
-            // Each <Task> follows a comment holding its path, e.g. <!-- \Vendor\Updater -->.
-            string path = "";
-            foreach (var node in doc.Root?.Nodes() ?? Enumerable.Empty<XNode>())
-            {
-                if (node is XComment c) { path = c.Value.Trim(); continue; }
-                if (node is not XElement task || task.Name.LocalName != "Task") continue;
-                if (Child(Child(task, "Settings"), "Enabled")?.Value.Trim() == "false") continue;
-                var triggers = Child(task, "Triggers")?.Elements()
-                    .Where(t => t.Name.LocalName is "LogonTrigger" or "BootTrigger" && Child(t, "Enabled")?.Value.Trim() != "false")
-                    .Select(t => t.Name.LocalName == "LogonTrigger" ? "登录时" : "开机时").Distinct().ToList();
-                if (triggers is null || triggers.Count == 0) continue;
-                var exec = Child(Child(task, "Actions"), "Exec");
-                var command = exec is null ? "" : ((Child(exec, "Command")?.Value.Trim() ?? "") + " " + (Child(exec, "Arguments")?.Value.Trim() ?? "")).Trim();
-                bool windows = path.StartsWith(@"\Microsoft\Windows\", StringComparison.OrdinalIgnoreCase) || (command.Length > 0 && IsWindowsPath(command));
-                list.Add(Item(BootPostLoadSource.ScheduledTask, path,
-                    $"{string.Join("/", triggers)}触发：{(command.Length > 0 ? command : "COM 处理程序")}", !windows));
-            }
+            var triggers = Child(task, "Triggers")?.Elements()
+                .Where(t => t.Name.LocalName is "LogonTrigger" or "BootTrigger" && Child(t, "Enabled")?.Value.Trim() != "false")
+                .Select(t => t.Name.LocalName == "LogonTrigger" ? "登录时" : "开机时").Distinct().ToList();
+            if (triggers is null || triggers.Count == 0) continue;
+            var exec = Child(Child(task, "Actions"), "Exec");
+            var command = exec is null ? "" : ((Child(exec, "Command")?.Value.Trim() ?? "") + " " + (Child(exec, "Arguments")?.Value.Trim() ?? "")).Trim();
+            bool windows = path.StartsWith(@"\Microsoft\Windows\", StringComparison.OrdinalIgnoreCase) || (command.Length > 0 && IsWindowsPath(command));
+            list.Add(Item(BootPostLoadSource.ScheduledTask, path,
+                $"{string.Join("/", triggers)}触发：{(command.Length > 0 ? command : "COM 处理程序")}", !windows));
         }
-        catch (Exception ex) { AppLog.Warn("读取计划任务失败：" + ex.Message); }
         return list;
 
-        static XElement? Child(XElement? e, string name) => e?.Elements().FirstOrDefault(x => x.Name.LocalName == name);
+        static XElement? Child(XElement? e, string name) => SystemToolRunner.Child(e, name);
     }
 
     /// <summary>当前用户与所有用户的启动文件夹（位置取自 User Shell Folders）。</summary>
@@ -164,11 +142,8 @@ public sealed class BootPostLoadService
         {
             try
             {
-                using var key = hive.OpenSubKey(ShellFoldersKey);
-                var dir = key?.GetValue(value)?.ToString();
-                if (string.IsNullOrWhiteSpace(dir)) continue;
-                dir = Environment.ExpandEnvironmentVariables(dir);
-                if (!Directory.Exists(dir)) continue;
+                var dir = BoostService.StartupFolder(hive, value);
+                if (dir is null || !Directory.Exists(dir)) continue;
                 foreach (var f in Directory.EnumerateFiles(dir))
                 {
                     if (Path.GetFileName(f).Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;

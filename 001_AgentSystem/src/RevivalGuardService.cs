@@ -255,34 +255,17 @@ public sealed class RevivalGuardService
     private static IEnumerable<RevivalSource> FindTasks(Func<string, bool> match)
     {
         var list = new List<RevivalSource>();
-        if (SystemToolRunner.Run("schtasks.exe", new[] { "/query", "/xml", "ONE" }, out var output) != 0)
+        foreach (var (path, task) in SystemToolRunner.EnabledTasks())
         {
-            AppLog.Warn("读取计划任务失败：" + output.Trim());
-            return list;
-        }
-        try
-        {
-            var doc = XDocument.Parse(output);
-            string path = "";
-            // 每个 <Task> 前有一条注释写着任务路径，如 <!-- \Vendor\Updater -->。
-            foreach (var node in doc.Root?.Nodes() ?? Enumerable.Empty<XNode>())
+            foreach (var exec in SystemToolRunner.Child(task, "Actions")?.Elements().Where(e => e.Name.LocalName == "Exec") ?? Enumerable.Empty<XElement>())
             {
-                if (node is XComment c) { path = c.Value.Trim(); continue; }
-                if (node is not XElement task || task.Name.LocalName != "Task") continue;
-                if (Child(Child(task, "Settings"), "Enabled")?.Value.Trim() == "false") continue;
-                foreach (var exec in Child(task, "Actions")?.Elements().Where(e => e.Name.LocalName == "Exec") ?? Enumerable.Empty<XElement>())
-                {
-                    var cmd = ((Child(exec, "Command")?.Value.Trim() ?? "") + " " + (Child(exec, "Arguments")?.Value.Trim() ?? "")).Trim();
-                    if (!match(Environment.ExpandEnvironmentVariables(cmd))) continue;
-                    list.Add(new RevivalSource("task", path, "计划任务", cmd));
-                    break;
-                }
+                var cmd = ((SystemToolRunner.Child(exec, "Command")?.Value.Trim() ?? "") + " " + (SystemToolRunner.Child(exec, "Arguments")?.Value.Trim() ?? "")).Trim();
+                if (!match(Environment.ExpandEnvironmentVariables(cmd))) continue;
+                list.Add(new RevivalSource("task", path, "计划任务", cmd));
+                break;
             }
         }
-        catch (Exception ex) { AppLog.Warn("解析计划任务失败：" + ex.Message); }
         return list;
-
-        static XElement? Child(XElement? e, string n) => e?.Elements().FirstOrDefault(x => x.Name.LocalName == n);
     }
 
     private static IEnumerable<RevivalSource> FindRunValues(Func<string, bool> match)

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
+using System.Xml.Linq;
+using Agent.Security;
 
 namespace Agent.System;
 
@@ -39,6 +41,35 @@ internal static class SystemToolRunner
             return -1;
         }
     }
+
+    /// <summary>
+    /// 启用中的计划任务（schtasks /query /xml ONE）：任务路径与任务 XML。每个 &lt;Task&gt; 前有一条注释写着任务路径，
+    /// 如 &lt;!-- \Vendor\Updater --&gt;。读取或解析失败记日志并返回已读到的部分。
+    /// </summary>
+    public static List<(string Path, XElement Task)> EnabledTasks()
+    {
+        var list = new List<(string, XElement)>();
+        if (Run("schtasks.exe", new[] { "/query", "/xml", "ONE" }, out var output) != 0)
+        {
+            AppLog.Warn("读取计划任务失败：" + output.Trim());
+            return list;
+        }
+        try
+        {
+            string path = "";
+            foreach (var node in XDocument.Parse(output).Root?.Nodes() ?? Enumerable.Empty<XNode>())
+            {
+                if (node is XComment c) { path = c.Value.Trim(); continue; }
+                if (node is XElement task && task.Name.LocalName == "Task" && Child(Child(task, "Settings"), "Enabled")?.Value.Trim() != "false")
+                    list.Add((path, task));
+            }
+        }
+        catch (Exception ex) { AppLog.Warn("解析计划任务失败：" + ex.Message); }
+        return list;
+    }
+
+    /// <summary>按本地名取子元素（任务 XML 带命名空间）。</summary>
+    public static XElement? Child(XElement? e, string name) => e?.Elements().FirstOrDefault(x => x.Name.LocalName == name);
 
     private static Encoding PickEncoding()
     {
