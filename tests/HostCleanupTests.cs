@@ -28,6 +28,10 @@ public class HostCleanupTests
         var state = await h.Get("/api/license/state");
         Assert.Equal("Trial", state.S("state"));
         Assert.True(state.I("l2TrialDaysLeft") > 0);
+        await h.Post("/api/health/snapshot");
+        state = await h.Get("/api/license/state");
+        Assert.Equal(29, state.I("quotaLeft"));
+        Assert.Contains("全功能剩余 29 次", state.S("message"));
 
         var status = await h.Get("/api/license/status");
         Assert.Equal("Windows 11 Pro", status.S("productName"));

@@ -157,4 +157,15 @@ public class HostReportTests
         Assert.Equal(3, rows.Length);
         Assert.All(rows.Skip(1), x => Assert.EndsWith($",C:,8.00,256.00,{first.Score}", x));
     }
+
+    [Fact]
+    public void Report_mode_is_refused_once_the_trial_count_is_used_and_writes_nothing()
+    {
+        using var root = new StandinRoot();
+        Machine(root, 8, 40000);
+        for (var i = 0; i < 30; i++) SysOptimizer.Licensing.UsageCounter.Increment(SysOptimizer.Licensing.LicenseRuntime.MachineId);
+        var outDir = Path.Combine(root.Path, "out");
+        Assert.Equal(1, Agent.App.Program.Main(new[] { "--watch", "--report-out", Path.Combine(outDir, "report.html") }));
+        Assert.False(Directory.Exists(outDir));
+    }
 }

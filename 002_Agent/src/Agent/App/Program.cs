@@ -8,7 +8,7 @@ using SysOptimizer.Licensing;
 namespace Agent.App;
 
 /// <summary>
-/// 启动：解析命令行 →（--elevate 提权重启）→ 无人值守报告模式直接出报告退出 → 授权初始化 →
+/// 启动：解析命令行 →（--elevate 提权重启）→ 授权初始化 → 无人值守报告模式（过门闩后）出报告退出 →
 /// 本机 Web 宿主（http://127.0.0.1:8787）→ 托盘（Windows 版默认）或前台控制台（--console）。
 /// </summary>
 public sealed class Program
@@ -22,12 +22,19 @@ public sealed class Program
         if (opts.Elevate && OperatingSystem.IsWindows() && !AdminService.IsAdministrator() && RelaunchElevated(args))
             return 0;
 
+        LicenseRuntime.Initialize();
+        // 无人值守（--report-out / --alert-out / --watch）与 /api/report/watch 同一道门闩：不放行就什么也不写。
+        if (opts.Unattended && !LicenseRuntime.Allow("/api/report/watch", "GET"))
+        {
+            Console.Error.WriteLine(LicenseRuntime.Deny("/api/report/watch").message);
+            return 1;
+        }
+
         var services = new AppServices(opts);
         var composer = new HealthReportComposer(services.Orchestrator, services.Boot, services.Diag);
-        // 无人值守（--report-out / --alert-out / --watch）：写完报告与告警即退出，不起 Web、托盘与浏览器。
+        // 无人值守：写完报告与告警即退出，不起 Web、托盘与浏览器。
         if (opts.Unattended) return ReportCli.TryRun(opts, composer) ? 0 : 1;
 
-        LicenseRuntime.Initialize();
         var app = BuildHost(opts, services, composer);
         // 任务记录只在这里过期：每 10 分钟清掉完成超过 30 分钟的任务。
         using var expiry = new global::System.Threading.Timer(_ =>

@@ -165,7 +165,7 @@ public static class LicenseRuntime
                 UseBuiltinBucket("免费体验期已结束：基础清理永久免费；高级功能需导入厂商授权文件。");
                 // The remaining count is only known once the bucket has read the usage.
                 if (State == LicenseState.Trial)
-                    Message = $"企业款免费体验中：全功能剩余 {QuotaLeft} 次 / L2 体验 {L2TrialDaysLeft} 天，基础清理永久免费。";
+                    Message = TrialMessage();
                 return;
             }
 
@@ -225,6 +225,9 @@ public static class LicenseRuntime
 
     /// <summary>保留当前提示，落到免费层。</summary>
     private static void UseBuiltinQuotaOnly() => UseBuiltinBucket(Message);
+
+    private static string TrialMessage() =>
+        $"企业款免费体验中：全功能剩余 {QuotaLeft} 次 / L2 体验 {L2TrialDaysLeft} 天，基础清理永久免费。";
 
     /// <summary>安装面板选了别的授权文件后，下一次 Reload 看这个路径。</summary>
     public static void SetExistingLicensePath(string path) { ExistingLicensePath = path; }
@@ -399,6 +402,7 @@ public static class LicenseRuntime
                 var licensedBaseline = UsageCounter.EnsureBaseline(Serial, MachineId);
                 QuotaUsed = (int)Math.Min(int.MaxValue,
                                           Math.Max(0, UsageCounter.Total(MachineId) - licensedBaseline));
+                if (State == LicenseState.Trial) Message = TrialMessage();
                 // Switching state here makes the next Allow refuse without waiting for a Reload.
                 if (State == LicenseState.Licensed && QuotaTotal > 0 && QuotaUsed >= QuotaTotal)
                 {
