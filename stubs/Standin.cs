@@ -1,5 +1,5 @@
 // Stands in for Windows on this machine (net10.0 build only): the folder that every stand-in in
-// stubs/ keeps its state in, and the helpers they share. See ../shared/standins.md.
+// stubs/ keeps its state in, and the helpers they share. See the README, "The Windows stand-ins (stubs/)".
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -33,7 +33,7 @@ internal static class Standin
 
     /// <summary>.NET does not pass its environment changes on to native code, so the native
     /// stand-ins (stubs/native) ask this class for the root on every call.</summary>
-#pragma warning disable CA2255 // the agent is an application; it builds as a library only until its start compiles
+#pragma warning disable CA2255 // the agent is an application, so this runs once as it starts
     [ModuleInitializer]
 #pragma warning restore CA2255
     internal static void HandRootToNative()

@@ -160,6 +160,8 @@ public class BootServicesTests
         var startup = root.Dir("startup");
         File.WriteAllText(Path.Combine(startup, "Notes.lnk"), "");
         File.WriteAllText(Path.Combine(startup, "desktop.ini"), "");
+        File.WriteAllText(Path.Combine(startup, "Old.lnk"), "");                          // disabled in StartupApproved
+        Set(CU, @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\StartupFolder", "Old.lnk", "030000000000000000000000", "binary");
         Set(CU, @"Software\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders", "Startup", startup, "expand_sz");
         Set(CU, @"Software\Microsoft\Windows\CurrentVersion\RunOnce", "FinishSetup", @"C:\Users\u\AppData\Local\Temp\setup.exe /finish");
         BootEvents(("2026-12-10T08:00:00Z", "2026-12-10T08:02:00Z", new { BootTime = 95000, MainPathBootTime = 35000, BootPostBootTime = 60000, NumStartupApps = 4 }));

@@ -80,7 +80,7 @@ public sealed class AppCacheService
             items.Add(new AppCacheItem(dir, name, KindName(kind), label, size, staleBytes, fileCount, staleCount, newest));
         }
 
-        // Totals and RootCount below cover only these kept items, not everything found.
+        // Totals and ItemCount below cover only these kept items, not everything found.
         items = items.OrderByDescending(i => i.SizeBytes).Take(MaxItems).ToList();
 
         return new AppCacheScanResult(
@@ -213,7 +213,7 @@ public sealed class AppCacheService
         catch { return false; }
 
         var rs = roots ?? AllowedRoots();
-        // The trailing backslash stops a sibling folder from matching. For example,
+        // The separator after the root stops a sibling folder from matching. For example,
         // AppData\LocalLow does not count as inside AppData\Local.
         var inside = rs.Any(r => full.Equals(r.Path, StringComparison.OrdinalIgnoreCase) ||
                                  full.StartsWith(r.Path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));

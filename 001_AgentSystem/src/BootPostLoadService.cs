@@ -138,6 +138,8 @@ public sealed class BootPostLoadService
     private static IEnumerable<BootPostLoadItem> ReadStartupFolders()
     {
         var list = new List<BootPostLoadItem>();
+        // StartupApproved 里停用的文件登录时不运行：与 /api/boost/startup 同一份判读。
+        var disabled = new BoostService(null).ListStartupItems().Where(i => !i.IsEnabled).Select(i => i.Command).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var (hive, value) in new[] { (Registry.CurrentUser, "Startup"), (Registry.LocalMachine, "Common Startup") })
         {
             try
@@ -146,7 +148,7 @@ public sealed class BootPostLoadService
                 if (dir is null || !Directory.Exists(dir)) continue;
                 foreach (var f in Directory.EnumerateFiles(dir))
                 {
-                    if (Path.GetFileName(f).Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (Path.GetFileName(f).Equals("desktop.ini", StringComparison.OrdinalIgnoreCase) || disabled.Contains(f)) continue;
                     list.Add(Item(BootPostLoadSource.StartupFolder, Path.GetFileNameWithoutExtension(f), f, true));
                 }
             }

@@ -200,6 +200,8 @@ public sealed class BootTraceService
         // null, rather than KernelMs.
         var rec = new BootTraceRecord(DateTime.Now, kernelMs ?? 0, settleMs, usableMs, proximate);
         AppendHistory(rec);
+        if (kernelMs.HasValue) FeedbackService.Metric(FeedbackService.M.BootKernelMs, kernelMs.Value, "ms");
+        if (usableMs.HasValue) FeedbackService.Metric(FeedbackService.M.BootUsableMs, usableMs.Value, "ms");
         return rec;
     }
 

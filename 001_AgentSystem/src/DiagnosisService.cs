@@ -128,6 +128,7 @@ public sealed class DiagnosisService
         // The deductions can add up to 110 (25+20+15+20+10+20), which would push the score to -10.
         // The clamp keeps it at 0.
         score = Math.Clamp(score, 0, 100);
+        FeedbackService.Metric(FeedbackService.M.HealthScore, score, "分");
         string grade = score >= 90 ? "优" : score >= 75 ? "良" : score >= 60 ? "中" : "差";
         return new HealthReport(score, grade, items, crashes);
     }

@@ -536,7 +536,7 @@ public sealed class ReinstallService
         var drive = output.Trim();
         if (code != 0 || drive.Length == 0)
             return (false, new { ok = false, dryRun, mode, iso, commands, message = "启动安装程序失败：" + FirstLine(error, code) });
-        OperationLogService.Log("reinstall", $"以「{m.Text}」方式从 {iso}（{drive}:）启动 Windows 安装程序", reversible: false);
+        OperationLogService.Log("重装系统", $"以「{m.Text}」方式从 {iso}（{drive}:）启动 Windows 安装程序", reversible: false);
         return (true, new { ok = true, dryRun, mode, iso, drive = drive + ":", commands,
             message = $"已挂载到 {drive}: 并启动安装程序（{m.Text}），请按安装向导完成，期间电脑会重启数次。" });
     }

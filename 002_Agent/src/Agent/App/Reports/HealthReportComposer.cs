@@ -64,7 +64,7 @@ public sealed class HealthReportComposer
         var bootMs = Num(boot, "lastMs", "durationMs", "bootMs", "ms", "totalMs", "duration");
         var ram = Num(info, "ramGb", "RamGb", "ramGB", "totalRamGb");
 
-        // Memory is rounded to whole GB, so 15.9 becomes "16 GB". BootSeconds turns 23450 ms into
+        // Ram is rounded to whole GB, so 15.9 becomes "16 GB". BootSeconds turns 23450 ms into
         // 23.45. A zero or missing value gives "-" or null. Os keeps only the text before the
         // first '|'.
         return new ReportData(
