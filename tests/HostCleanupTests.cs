@@ -106,12 +106,23 @@ public class HostCleanupTests
             Assert.False(none.B("available"));
             Assert.Equal(Path.Combine(AppContext.BaseDirectory, "fleet", "fleet-summary.json"), none.S("path"));
 
-            var dir = h.Root.Dir("fleet");
-            File.WriteAllText(Path.Combine(dir, "fleet-summary.json"), """{"machines": 2, "worst": "PC-03"}""");
+            // The report mode for two machines into one folder, then tools/fleet-report.py into another.
+            var (reports, dir) = (h.Root.Dir("reports"), h.Root.Dir("fleet"));
+            foreach (var (m, free) in new[] { ("PC-01", 8.0), ("PC-02", 50.0) })
+            {
+                HostReportTests.Machine(h.Root, free);
+                Assert.Equal(0, Agent.App.Program.Main(new[] { "--report-out", Path.Combine(reports, $"HealthReport-{m}.html"), "--machine-name", m }));
+            }
+            using (var py = System.Diagnostics.Process.Start("python3", new[] { Path.Combine(StandinRoot.RepoRoot, "tools", "fleet-report.py"), reports, dir }))
+            {
+                py.WaitForExit();
+                Assert.Equal(0, py.ExitCode);
+            }
             Environment.SetEnvironmentVariable("SYSOPT_FLEET_DIR", dir);
-            var sum = await h.Get("/api/fleet/summary");
-            Assert.Equal(2, sum.I("machines"));
-            Assert.Equal("PC-03", sum.S("worst"));
+            var machines = (await h.Get("/api/fleet/summary")).GetProperty("machines").EnumerateArray()
+                .Select(m => (m.S("machine"), m.GetProperty("drives")[0].GetProperty("freeGb").GetDouble(),
+                              m.GetProperty("history").EnumerateArray().Single().GetProperty("freeGb").GetDouble())).ToArray();
+            Assert.Equal(new[] { ("PC-01", 8.0, 8.0), ("PC-02", 50.0, 50.0) }, machines);
         }
         finally { Environment.SetEnvironmentVariable("SYSOPT_FLEET_DIR", saved); }
     }

@@ -7,7 +7,7 @@ public class HostReportTests
     private static string AppDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysOptimizer");
 
     /// <summary>The C: disk and the memory that WMI reports, and boot-performance events of the given desktop-ready times (oldest first).</summary>
-    private static void Machine(StandinRoot root, double freeGb, params int[] bootMs)
+    internal static void Machine(StandinRoot root, double freeGb, params int[] bootMs)
     {
         var wmi = root.Dir("wmi/root/cimv2");
         File.WriteAllText(Path.Combine(wmi, "Win32_LogicalDisk.json"),
