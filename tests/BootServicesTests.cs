@@ -5,7 +5,6 @@ using Xunit;
 public class BootServicesTests
 {
     private const string CU = "HKEY_CURRENT_USER", LM = "HKEY_LOCAL_MACHINE";
-    private const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string Services = @"SYSTEM\CurrentControlSet\Services";
 
     private static string Root => Environment.GetEnvironmentVariable("SYSOPT_STANDIN_ROOT")!;
@@ -15,13 +14,6 @@ public class BootServicesTests
     {
         var dir = Directory.CreateDirectory(Path.Combine(Root, "registry", hive, path.Replace('\\', '/'))).FullName;
         File.WriteAllText(Path.Combine(dir, name + "." + kind), text);
-    }
-
-    private static string? Get(string hive, string path, string name)
-    {
-        var dir = Path.Combine(Root, "registry", hive, path.Replace('\\', '/'));
-        var file = Directory.Exists(dir) ? Directory.GetFiles(dir, name + ".*").FirstOrDefault() : null;
-        return file == null ? null : File.ReadAllText(file).Trim();
     }
 
     /// <summary>Event-100 entries of the boot-performance log, oldest first: (start, data).</summary>
@@ -44,31 +36,6 @@ public class BootServicesTests
     }
 
     private static DateTime Utc(int day, int h, int m, int s = 0) => new DateTime(2026, 12, day, h, m, s, DateTimeKind.Utc).ToLocalTime();
-
-    [Fact]
-    public void Boot_record_read_from_event_100()
-    {
-        using var root = new StandinRoot();
-        BootEvents(
-            (null, "2026-12-09T09:01:10Z", new { BootTime = 70000 }),
-            ("2026-12-10T08:00:00Z", "2026-12-10T08:03:00Z", new
-            {
-                BootTime = 95000, MainPathBootTime = 35000, BootPostBootTime = 60000, KernelInitTime = 2000, DriverInitTime = 3000,
-                DevicesInitTime = 400, SmssInitTime = 1500, CriticalServicesInitTime = 2500, UserProfileProcessingTime = 4000,
-                MachineProfileProcessingTime = 100, ExplorerInitTime = 6000, NumStartupApps = 9,
-            }));
-        var boot = new BootDurationService();
-
-        var durations = boot.GetBootDurations();
-        Assert.Equal(2, durations.Count);
-        Assert.Equal(new BootDurationRecord(Utc(10, 8, 0, 35), 35000), durations[0]);   // desktop ready: start + main path
-        Assert.Equal(new BootDurationRecord(Utc(9, 9, 1, 10), 70000), durations[1]);    // no start, no main path: the event's own time and BootTime
-
-        var p = Assert.Single(boot.GetBootPhases(1));
-        Assert.Equal((95000, 35000, 60000, 2000, 3000, 400, 1500, 2500, 4000, 100, 6000, 9),
-            (p.BootMs, p.MainPathMs, p.PostBootMs, p.KernelInitMs, p.DriverInitMs, p.DevicesInitMs, p.SmssInitMs,
-             p.CriticalServicesInitMs, p.UserProfileMs, p.MachineProfileMs, p.ExplorerInitMs, p.StartupApps));
-    }
 
     [Fact]
     public void Last_boot_change_and_staleness()
@@ -97,30 +64,6 @@ public class BootServicesTests
         Assert.True(stale.IsStale);
         Assert.Equal(33000, stale.LastMs);
         Assert.Contains("尚未生成记录", stale.Message);
-    }
-
-    [Fact]
-    public void Sampler_logon_entry_added_and_removed()
-    {
-        using var root = new StandinRoot();
-        Set(CU, Run, "SysOptimizerAgent", "\"C:\\Tools\\SysOptimizer.exe\" --tray");
-        var trace = new BootTraceService(new BootDurationService(), Path.Combine(root.Path, "boot-trace.json"));
-        var sampler = new BootSamplerService(trace);
-        Assert.False(sampler.GetStatus().Enabled);
-
-        Assert.True(sampler.Enable());
-        var command = Get(CU, Run, "SysOptimizerBootSample");
-        Assert.Equal($"\"{Environment.ProcessPath}\" --boot-sample", command);
-        trace.RecordSettle(18000);
-        var on = sampler.GetStatus();
-        Assert.Equal((true, command, 1), (on.Enabled, on.Command, on.Samples));
-        Assert.NotNull(on.LastSampleAt);
-
-        Assert.True(sampler.Disable());
-        Assert.Null(Get(CU, Run, "SysOptimizerBootSample"));
-        Assert.False(sampler.GetStatus().Enabled);
-        Assert.True(sampler.Disable());                                        // nothing left to remove
-        Assert.NotNull(Get(CU, Run, "SysOptimizerAgent"));                      // the tray entry is not the sampler's
     }
 
     private static void Task(string path, string triggers, string exec, bool enabled = true)

@@ -23,7 +23,8 @@ public class HostCleanupTests
         foreach (var (n, v) in new[] { ("ProductName", "Windows 10 Pro"), ("EditionID", "Professional"), ("CurrentBuildNumber", "22631") })
             File.WriteAllText(Path.Combine(cur, n + ".sz"), v);
         File.WriteAllText(Path.Combine(h.Root.Dir("wmi/root/cimv2"), "SoftwareLicensingProduct.json"),
-            """[{"ApplicationId": "55c92734-d682-4d71-983e-d6ec3f16059f", "LicenseIsAddon": false, "LicenseStatus": 1, "GracePeriodRemaining": 0, "PartialProductKey": "3V66T", "ProductKeyChannel": "Retail"}]""");
+            """[{"ApplicationId": "0ff1ce15-a989-479d-af46-f275c6370663", "LicenseStatus": 1, "ProductKeyChannel": "OEM:DM", "PartialProductKey": "OFFIC"},"""
+            + """{"ApplicationId": "55c92734-d682-4d71-983e-d6ec3f16059f", "LicenseIsAddon": false, "LicenseStatus": 1, "GracePeriodRemaining": 0, "PartialProductKey": "3V66T", "ProductKeyChannel": "Retail"}]""");
 
         var state = await h.Get("/api/license/state");
         Assert.Equal("Trial", state.S("state"));
@@ -36,9 +37,10 @@ public class HostCleanupTests
         Assert.True(status.B("activated"));
         Assert.Equal("*****-3V66T", status.S("keyTail"));
 
-        var import = await h.Post("/api/license/import", new { text = "not a licence file" });
+        var import = await h.Post("/api/license/import", new { text = "payload=SYSO2|X|20260101|20991231|PRO|ENTERPRISE|0|S1|x\nsig=AAAA" });
         Assert.False(import.B("ok"));
         Assert.Equal("INVALID", import.S("code"));
+        Assert.StartsWith("公钥未配置", import.S("message"));
         Assert.Equal("Trial", import.S("state"));
     }
 

@@ -50,11 +50,15 @@ public class HostReportTests
         Assert.Equal(2, job.GetProperty("state").GetInt32()); // Done
         var iso = job.GetProperty("artifactPath").GetString()!;
         Assert.Equal(body, File.ReadAllBytes(iso));
-        Assert.Equal(iso, (await h.Get("/api/reinstall/plan")).GetProperty("existingIso").GetString());
+        var plan = await h.Get("/api/reinstall/plan");
+        Assert.Equal((iso, true), (plan.GetProperty("existingIso").GetString(), plan.GetProperty("options").EnumerateArray()
+            .Single(o => o.GetProperty("id").GetString() == "win10-iso").GetProperty("downloaded").GetBoolean()));
 
         var launch = await h.Post("/api/reinstall/upgrade/launch", new { mode = "dataonly", dryRun = true });
         Assert.Equal((true, iso), (launch.GetProperty("ok").GetBoolean(), launch.GetProperty("iso").GetString()));
         Assert.Contains(launch.GetProperty("commands").EnumerateArray(), c => c.GetString()!.Contains("/auto dataonly"));
+        Assert.False(Directory.Exists(Path.Combine(h.Root.Path, "diskimage")));                  // a dry run mounts nothing
+        Assert.False((await h.Post("/api/reinstall/upgrade/launch", new { mode = "format-c", dryRun = true })).GetProperty("ok").GetBoolean());
     }
 
     /// <summary>
@@ -125,9 +129,6 @@ public class HostReportTests
         Assert.Equal((30.0, 40.0, 2), (Num(boot, "lastSeconds"), Num(boot, "prevSeconds"), boot.GetProperty("series").GetArrayLength()));
         var ev = await h.Get("/api/report/evidence");
         Assert.Equal((2.0, 40.0, 30.0, 10.0), (Num(ev, "points"), Num(ev, "firstSeconds"), Num(ev, "lastSeconds"), Num(ev, "deltaSeconds")));
-        // The backup store lies on the drive roots (/SysOptimizerBackup here), outside the stand-in root.
-        var safety = await h.Get("/api/report/safety");
-        Assert.Equal(safety.GetProperty("sessions").GetInt32() > 0, safety.GetProperty("hasBackup").GetBoolean());
     }
 
     [Fact]

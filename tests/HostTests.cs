@@ -91,7 +91,10 @@ public class HostTests
         using var h = new AgentHost();
         Assert.Equal("ok", (await h.Get("/api/health")).GetProperty("status").GetString());
         Assert.False((await h.Get("/api/session")).GetProperty("reportOnly").GetBoolean());
-        Assert.True((await h.Get("/api/info")).ValueKind == JsonValueKind.Object);
+        File.WriteAllText(Path.Combine(h.Root.Dir("wmi/root/cimv2"), "Win32_OperatingSystem.json"),
+            """[{"Caption": "Microsoft Windows 11 Pro", "Version": "10.0.22631", "TotalVisibleMemorySize": 16777216}]""");
+        var info = await h.Get("/api/info");
+        Assert.Equal("Microsoft Windows 11 Pro | 10.0.22631|16", info.GetProperty("os") + "|" + info.GetProperty("ramGb"));
         var page = await h.Client.GetAsync("/");
         Assert.Equal("/index.html", page.Headers.Location?.ToString());
     }

@@ -61,33 +61,6 @@ public class ReinstallServiceTests
     }
 
     [Fact]
-    public void Download_from_the_configured_source_runs_to_done_and_the_plan_then_counts_it_downloaded()
-    {
-        using var root = new StandinRoot();
-        Disk(root, 100);
-        var body = new byte[3 << 20];
-        new Random(7).NextBytes(body);
-        var (server, url) = Serve(body);
-        using var _ = server;
-        Source(url);
-        var s = new ReinstallService(new SystemInfoService());
-
-        var (ok, result) = s.StartDownload("win10-iso");
-        Assert.True(ok);
-        var job = WaitFor(s, JobId(result), j => j.FinishedAt is not null);
-
-        Assert.Equal(SpaceJobState.Done, job.State);
-        Assert.Equal(100, job.Percent);
-        Assert.Equal("download", job.Kind);
-        Assert.Equal(body, File.ReadAllBytes(job.ArtifactPath));
-        var plan = s.GetPlan();
-        var opt = plan.Options.Single(o => o.Id == "win10-iso");
-        Assert.True(opt.Downloaded);
-        Assert.Equal(url + "/Win10_22H2_x64.iso", opt.Url);
-        Assert.Equal(job.ArtifactPath, plan.ExistingIso);
-    }
-
-    [Fact]
     public void Plan_from_the_work_folder_marks_what_is_downloaded_and_says_when_space_is_short()
     {
         using var root = new StandinRoot();
@@ -155,23 +128,5 @@ public class ReinstallServiceTests
         Assert.Equal(Path.Combine(WorkDir, "Win11_x64_setup.iso"), job.ArtifactPath);
         Assert.True(new FileInfo(job.ArtifactPath).Length > 0);
         Assert.False(Directory.Exists(Path.Combine(WorkDir, "media")));
-    }
-
-    [Fact]
-    public void Dry_run_launch_says_what_it_would_run_and_mounts_nothing()
-    {
-        using var root = new StandinRoot();
-        var iso = Path.Combine(WorkDir, "Win11_x64.iso");
-        File.WriteAllText(iso, "iso");
-        var s = new ReinstallService(new SystemInfoService());
-
-        var (ok, result) = s.LaunchUpgrade("dataonly", dryRun: true);
-
-        Assert.True(ok);
-        var commands = (string[])result.GetType().GetProperty("commands")!.GetValue(result)!;
-        Assert.Contains(commands, c => c.Contains(iso));
-        Assert.Contains(commands, c => c.Contains("setup.exe") && c.Contains("/auto dataonly"));
-        Assert.False(Directory.Exists(Path.Combine(root.Path, "diskimage")));
-        Assert.False(s.LaunchUpgrade("format-c", dryRun: true).ok);
     }
 }

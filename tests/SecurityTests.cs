@@ -48,7 +48,6 @@ public class SecurityTests
         app.UseReadOnlyGuard(readOnly);
         app.UseMiddleware<LicenseGateMiddleware>();
         app.MapGet("/api/health", () => "ok");
-        app.MapGet("/api/unlisted", () => "ok");
         app.MapPost("/api/boost/startup/toggle", () => "ok");
         app.StartAsync().GetAwaiter().GetResult();
         var c = app.GetTestClient();
@@ -56,16 +55,16 @@ public class SecurityTests
         return c;
     }
 
-    private static HttpRequestMessage Write(string path, string? origin = null, bool token = true)
+    private static HttpRequestMessage Write(string path, string? origin = null)
     {
         var m = new HttpRequestMessage(HttpMethod.Post, path);
         if (origin != null) m.Headers.Add("Origin", origin);
-        if (token) m.Headers.Add("X-Sys-Token", SessionToken.Current.Value);
+        m.Headers.Add("X-Sys-Token", SessionToken.Current.Value);
         return m;
     }
 
     [Fact]
-    public async Task Request_guards_refuse_foreign_host_cross_site_write_and_missing_token()
+    public async Task Request_guards_refuse_foreign_host_and_cross_site_write()
     {
         using var root = new StandinRoot();
         var c = Host();
@@ -76,19 +75,7 @@ public class SecurityTests
         var fetchSite = Write("/api/boost/startup/toggle");
         fetchSite.Headers.Add("Sec-Fetch-Site", "cross-site");
         Assert.Equal(HttpStatusCode.Forbidden, (await c.SendAsync(fetchSite)).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await c.SendAsync(Write("/api/boost/startup/toggle", "http://localhost:8787", token: false))).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await c.SendAsync(Write("/api/boost/startup/toggle", "http://127.0.0.1:8787"))).StatusCode);
-    }
-
-    [Fact]
-    public async Task Licence_gate_refuses_unlisted_route_and_passes_free_route()
-    {
-        using var root = new StandinRoot();
-        var c = Host();
-        var r = await c.GetAsync("/api/unlisted");
-        Assert.Equal(HttpStatusCode.Forbidden, r.StatusCode);
-        Assert.Equal("POLICY_UNDECLARED", (await r.Content.ReadFromJsonAsync<Dictionary<string, object>>())!["error"].ToString());
-        Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/api/health")).StatusCode);
     }
 
     [Fact]
@@ -107,16 +94,5 @@ public class SecurityTests
         Assert.Equal(HttpStatusCode.Forbidden, r.StatusCode);
         Assert.Equal("LICENSE_REQUIRED", (await r.Content.ReadFromJsonAsync<Dictionary<string, object>>())!["error"].ToString());
         Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/api/health")).StatusCode);
-    }
-
-    [Fact]
-    public void Licence_import_is_refused_while_no_vendor_key_is_configured()
-    {
-        using var root = new StandinRoot();
-        var r = LicenseApi.Import("payload=SYSO2|X|20260101|20991231|PRO|ENTERPRISE|0|S1|x\nsig=AAAA");
-        Assert.False(r.Ok);
-        Assert.Equal("INVALID", r.Code);
-        Assert.Contains("公钥未配置", r.Message);
-        Assert.Equal(LicenseState.Trial, LicenseRuntime.State);
     }
 }

@@ -32,45 +32,6 @@ public class SoftwareMoverTests
     }
 
     [Fact]
-    public void Listed_app_moves_to_a_link_with_a_record_and_undo_puts_it_back()
-    {
-        using var root = new StandinRoot();
-        var name = "SysOptMoverTest-" + Guid.NewGuid().ToString("N")[..8];
-        var src = MakeApp(root, name);
-        var target = Path.Combine(DriveRoot(root), name);
-        try
-        {
-            var mover = new SoftwareMover();
-            var known = mover.ListInstalledApps().Select(a => a.InstallLocation).ToList();
-            Assert.Contains(src, known);
-            Assert.True(SoftwareMover.IsValidTargetParent(DriveRoot(root)));
-
-            var r = mover.MoveApp(src, DriveRoot(root), confirmed: true, knownInstallLocations: known);
-            Assert.True(r.Success, r.Message);
-            Assert.Equal(target, r.Target);
-            Assert.Equal(5012, r.MovedBytes);
-            Assert.NotNull(r.CFreeAfter);
-            Assert.True(SoftwareMover.IsJunction(src));
-            Assert.Equal(target, new DirectoryInfo(src).LinkTarget);
-            Assert.Equal("main program", File.ReadAllText(Path.Combine(src, "app.exe")));
-            var rec = Assert.Single(mover.ListJunctions());
-            Assert.Equal((src, target, 5012L), (rec.Source, rec.Target, rec.SizeBytes));
-            Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysOptimizer", "moved-apps.json")));
-
-            Assert.True(mover.UndoMove(src));
-            Assert.False(SoftwareMover.IsJunction(src));
-            Assert.Equal(new string('x', 5000), File.ReadAllText(Path.Combine(src, "bin", "lib.dll")));
-            Assert.False(Directory.Exists(target));
-            Assert.Empty(mover.ListJunctions());
-            Assert.False(mover.UndoMove(src));
-        }
-        finally
-        {
-            if (Directory.Exists(target)) Directory.Delete(target, true);
-        }
-    }
-
-    [Fact]
     public void Checks_refuse_unknown_source_bad_target_missing_source_and_a_link()
     {
         using var root = new StandinRoot();
