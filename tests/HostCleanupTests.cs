@@ -29,7 +29,7 @@ public class HostCleanupTests
         var state = await h.Get("/api/license/state");
         Assert.Equal("Trial", state.S("state"));
         Assert.True(state.I("l2TrialDaysLeft") > 0);
-        await h.Post("/api/health/snapshot");
+        await h.Send(HttpMethod.Post, "/api/boost/startup/toggle", new { name = "none", source = "HKCU Run", enabled = false });   // a metered write
         state = await h.Get("/api/license/state");
         Assert.Equal(29, state.I("quotaLeft"));
         Assert.Contains("全功能剩余 29 次", state.S("message"));
