@@ -161,6 +161,7 @@ public class HostCleanupTests
         Assert.False(File.Exists(file));
         var sid = r.S("sessionId")!;
         Assert.NotNull(Find((await h.Get("/api/oneclean/history")).GetProperty("sessions"), "id", sid));
+        Assert.True((await h.Get("/api/report/safety")).B("hasBackup"));
 
         Assert.Equal(HttpStatusCode.BadRequest, (await h.Send(HttpMethod.Post, "/api/oneclean/rollback/start", new { sessionId = Guid.Empty })).status);
         var back = (await h.RunJob("/api/oneclean/rollback/start", new { sessionId = sid })).GetProperty("rollback");
