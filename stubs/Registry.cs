@@ -180,23 +180,13 @@ public sealed class RegistryKey : IDisposable
 
     public void DeleteSubKey(string subkey) => DeleteSubKey(subkey, true);
 
-    public void DeleteSubKey(string subkey, bool throwOnMissingSubKey)
-    {
-        EnsureWritable();
-        var dir = Standin.FindDir(HiveDir(_hive), Child(subkey));
-        if (dir is null)
-        {
-            if (throwOnMissingSubKey) throw new ArgumentException("Cannot delete a subkey tree because the subkey does not exist.", nameof(subkey));
-            return;
-        }
-        if (Directory.EnumerateDirectories(dir).Any())
-            throw new InvalidOperationException("Registry key has subkeys and recursive removes are not supported by this method.");
-        Directory.Delete(dir, true);
-    }
+    public void DeleteSubKey(string subkey, bool throwOnMissingSubKey) => DeleteKey(subkey, throwOnMissingSubKey, tree: false);
 
     public void DeleteSubKeyTree(string subkey) => DeleteSubKeyTree(subkey, true);
 
-    public void DeleteSubKeyTree(string subkey, bool throwOnMissingSubKey)
+    public void DeleteSubKeyTree(string subkey, bool throwOnMissingSubKey) => DeleteKey(subkey, throwOnMissingSubKey, tree: true);
+
+    private void DeleteKey(string subkey, bool throwOnMissingSubKey, bool tree)
     {
         EnsureWritable();
         var dir = Standin.FindDir(HiveDir(_hive), Child(subkey));
@@ -205,6 +195,8 @@ public sealed class RegistryKey : IDisposable
             if (throwOnMissingSubKey) throw new ArgumentException("Cannot delete a subkey tree because the subkey does not exist.", nameof(subkey));
             return;
         }
+        if (!tree && Directory.EnumerateDirectories(dir).Any())
+            throw new InvalidOperationException("Registry key has subkeys and recursive removes are not supported by this method.");
         Directory.Delete(dir, true);
     }
 
