@@ -148,6 +148,13 @@ public class HostCleanupTests
         Assert.Equal(8000, clean.L("freedBytes"));
         Assert.Empty(Directory.EnumerateFileSystemEntries(temp));
         Assert.Equal(2, Directory.GetFileSystemEntries(Path.Combine(h.Root.Path, "$Recycle.Bin"), "$R*").Length);
+
+        // Within the scan's 60 s: the bin is measured afresh, with what this clean recycles, and emptied.
+        Write(Path.Combine(temp, "c.tmp"), 1000);
+        clean = (await h.RunJob("/api/cleanup/run/start", new { includeRecycleBin = true, recycleToBin = true })).GetProperty("clean");
+        Assert.Equal(9000, clean.L("recycleBinBytes"));
+        Assert.True(clean.B("recycleBinCleared"));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(Path.Combine(h.Root.Path, "$Recycle.Bin")));
     }
 
     [Fact]
@@ -162,6 +169,8 @@ public class HostCleanupTests
         var sid = r.S("sessionId")!;
         Assert.NotNull(Find((await h.Get("/api/oneclean/history")).GetProperty("sessions"), "id", sid));
         Assert.True((await h.Get("/api/report/safety")).B("hasBackup"));
+        Assert.Throws<OperationCanceledException>(() => h.Services.OneClean.Rollback(Guid.Parse(sid), null, new CancellationToken(true)));
+        Assert.False(File.Exists(file));   // a cancelled rollback restores nothing
 
         Assert.Equal(HttpStatusCode.BadRequest, (await h.Send(HttpMethod.Post, "/api/oneclean/rollback/start", new { sessionId = Guid.Empty })).status);
         var back = (await h.RunJob("/api/oneclean/rollback/start", new { sessionId = sid })).GetProperty("rollback");

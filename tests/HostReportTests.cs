@@ -95,14 +95,16 @@ public class HostReportTests
         Assert.Equal("need_two_snapshots", (await h.Get("/api/space/compare")).GetProperty("error").GetString());
 
         var programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs");
-        foreach (var name in new[] { "OldTool", "Kept" })
-            using (var f = File.Create(Path.Combine(Directory.CreateDirectory(Path.Combine(programs, name)).FullName, "app.bin"))) f.SetLength(31L << 20);
+        var extras = Enumerable.Range(1, 8).Select(i => "Old" + i).ToArray();   // 30 MB each: with OldTool, one more than the 8 shown
+        foreach (var name in new[] { "OldTool", "Kept" }.Concat(extras))
+            using (var f = File.Create(Path.Combine(Directory.CreateDirectory(Path.Combine(programs, name)).FullName, "app.bin"))) f.SetLength(name.Length == 4 ? 30L << 20 : 31L << 20);
         File.WriteAllText(Path.Combine(h.Root.Dir("registry/HKEY_CURRENT_USER/SOFTWARE/Microsoft/Windows/CurrentVersion/Uninstall/Kept"), "InstallLocation.sz"),
             Path.Combine(programs, "Kept"));
         var run = await h.Post("/api/space/run", new { key = "orphan" });
         Assert.True(run.GetProperty("success").GetBoolean(), run.ToString());
-        Assert.Equal(0.03, Num(run, "freedGb"));
+        Assert.Equal(0.24, Num(run, "freedGb"));   // the 8 largest: OldTool and 7 of the others
         Assert.False(Directory.Exists(Path.Combine(programs, "OldTool")));
+        Assert.Single(extras, x => Directory.Exists(Path.Combine(programs, x)));
         Assert.True(Directory.Exists(Path.Combine(programs, "Kept")));
     }
 
@@ -145,6 +147,7 @@ public class HostReportTests
         var a1 = JsonDocument.Parse(File.ReadAllText(alert)).RootElement;
         Assert.Equal("disk_low", a1.GetProperty("reasons")[0].GetProperty("code").GetString());
         Assert.Equal(JsonValueKind.Null, a1.GetProperty("previousState").ValueKind);
+        Assert.Null(Agent.System.HealthWatchService.LoadPrevious(""));
 
         Machine(root, 8, 40000, 60000);
         Assert.Equal(0, Agent.App.Program.Main(args));

@@ -269,6 +269,7 @@ namespace Agent.System
             }
             catch (IOException) { return null; }
             catch (UnauthorizedAccessException) { return null; }
+            catch (ArgumentException) { return null; }   // 空或非法路径
         }
 
         // ------------------------------------------------------------------

@@ -231,8 +231,8 @@ public sealed class BackupStore
         {
             // 清单校验：原始路径不在本次会话声明的 allowedRoots 白名单内（被篡改）则跳过不恢复，千不可把备份内容 Move 到清单外的任意位置。
             if (!IsAllowedOriginal(m, e.OriginalPath)) { skipped++; continue; }
-            // 备份内容已不在则跳过。
-            if (!File.Exists(e.BackupPath) && !Directory.Exists(e.BackupPath)) { skipped++; continue; }
+            // 备份内容已不在则跳过；原位置已有（上次回退已还原）的计为已在原位。
+            if (!File.Exists(e.BackupPath) && !Directory.Exists(e.BackupPath)) { if (StillExists(e.OriginalPath)) alreadyPresent++; else skipped++; continue; }
             try
             {
                 // A path that already exists is never overwritten; it is counted as already
@@ -293,12 +293,13 @@ public sealed class BackupStore
              m.Entries.Sum(e => e.SizeBytes), m.RolledBack, back));
                 }
             }
-            return list.OrderByDescending(s => s.CreatedAt).ToList();
+            // A session with items on several drives is listed once.
+            return list.DistinctBy(s => s.Id).OrderByDescending(s => s.CreatedAt).ToList();
         }
     }
 
-    /// <summary>备份区总占用，跨 <see cref="SessionRoots"/>。</summary>
-    public long TotalUsage() { lock (_sync) { return ListSessionsNoLock().Sum(s => s.BackupBytes); } }
+    /// <summary>备份区总占用，跨 <see cref="SessionRoots"/>；多盘会话只计一次。</summary>
+    public long TotalUsage() { lock (_sync) { return ListSessionsNoLock().DistinctBy(s => s.Id).Sum(s => s.BackupBytes); } }
 
     /// <summary>删除一个备份会话（显式操作）：删除目录即失去可回退性。</summary>
     public long Purge(Guid sessionId) => PurgeWithProgress(sessionId, false).FreedBytes;
@@ -497,9 +498,11 @@ public sealed class BackupStore
             // Holds every committed, validly signed session, so the orphan pass below only sees
             // directories without such a manifest.
             var keep = all.Select(s => s.Id).ToHashSet();
-            // keepLast counts committed sessions across all drives, newest first; with 8 sessions
-            // and keepLast 5, only the 3 oldest can go, and only if created before the cutoff.
-            foreach (var s in all.Skip(keepLast).Where(s => s.CreatedAt < cut))
+            // keepLast counts distinct committed sessions across all drives, newest first; with 8
+            // sessions and keepLast 5, only the 3 oldest can go, and only if created before the
+            // cutoff.
+            var recent = all.Select(s => s.Id).Distinct().Take(keepLast).ToHashSet();
+            foreach (var s in all.Where(s => !recent.Contains(s.Id) && s.CreatedAt < cut))
             {
                 var dir = Path.Combine(s.DriveRoot, s.Id.ToString("N")); // 按 DriveRoot 取会话目录
                 if (Directory.Exists(dir)) toPurge.Add(dir);

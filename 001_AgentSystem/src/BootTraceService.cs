@@ -102,7 +102,7 @@ public sealed class BootTraceService
             try
             {
                 long settle = await MeasureSettleAsync();
-                RecordSettle(settle);
+                if (settle >= 0) RecordSettle(settle);
             }
             finally { Interlocked.Exchange(ref _measuring, 0); }
         });
@@ -118,7 +118,7 @@ public sealed class BootTraceService
             try
             {
                 long settle = await MeasureSettleAsync();
-                RecordSettle(settle);
+                if (settle >= 0) RecordSettle(settle);
             }
             finally { Interlocked.Exchange(ref _measuring, 0); }
         });
@@ -126,7 +126,7 @@ public sealed class BootTraceService
 
     /// <summary>
     /// 短命 settle 观测（读 CPU 与磁盘队列性能计数器，结束即止，不常驻）。
-    /// 返回从开始到判闲或超时所经过的毫秒数。
+    /// 返回从开始到判闲或超时所经过的毫秒数；计数器不可用时返回 -1。
     /// </summary>
     public async Task<long> MeasureSettleAsync()
     {
@@ -162,9 +162,8 @@ public sealed class BootTraceService
         }
         catch
         {
-            // On counter failure the elapsed time so far is still returned and later recorded as a
-            // settle value.
-            return (long)(DateTime.Now - start).TotalMilliseconds;
+            // On counter failure -1 is returned, and the callers record nothing.
+            return -1;
         }
         finally
         {

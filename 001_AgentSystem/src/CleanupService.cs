@@ -94,9 +94,10 @@ public class CleanupService
         {
             ct.ThrowIfCancellationRequested();    // 停止应在清空回收站前生效
             progress?.Report((95, "正在清空回收站…"));
+            // The cache is cleared before each measure: files this clean just recycled, or the
+            // clear below, would otherwise be hidden by the 60 s cache.
+            InvalidateRecycleBinCache();
             binBefore = MeasureRecycleBin(ct, progress, 95, 5);
-            // The cache is cleared before re-measuring; otherwise the 60 s cache would return the
-            // pre-clear size and cleared would always be false.
             if (binBefore > 0) { TryClearRecycleBin(); InvalidateRecycleBinCache(); cleared = MeasureRecycleBin(ct, progress, 95, 5) < binBefore; }
         }
         progress?.Report((100, "完成"));

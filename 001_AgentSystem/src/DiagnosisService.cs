@@ -163,7 +163,7 @@ public sealed class DiagnosisService
                             Level: e.EntryType.ToString(),
                             Time: e.TimeGenerated,
                             Message: Truncate(e.Message, 200),
-                            IsNoise: IsKnownNoise(e.Source, e.Message)));
+                            IsNoise: IsKnownNoise(e.Source, e.Message, e.InstanceId & 0x3FFFFFFF)));
                     }
                 }
             }
@@ -176,7 +176,7 @@ public sealed class DiagnosisService
     /// 已知的误报型错误源。
     /// 保守匹配：只匹配事件源 + 描述关键词同时命中的情况，避免误杀真问题。
     /// </summary>
-    public static bool IsKnownNoise(string? source, string? message)
+    public static bool IsKnownNoise(string? source, string? message, long eventId = 0)
     {
         string src = source ?? "";
         string msg = message ?? "";
@@ -198,8 +198,8 @@ public sealed class DiagnosisService
         // DCOM 10010：系统噪声，不影响实际软件健康。
         if (src.Contains("DCOM", StringComparison.OrdinalIgnoreCase))
         {
-            // "10010" is matched anywhere in a DCOM message text.
-            if (msg.Contains("10010")) return true;
+            // The event id, or "10010" anywhere in a DCOM message text.
+            if (eventId == 10010 || msg.Contains("10010")) return true;
         }
 
         return false;

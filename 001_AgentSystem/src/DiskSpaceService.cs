@@ -194,8 +194,7 @@ public sealed class DiskSpaceService
 
         // 回收站
         ReportProgress(55, "测量回收站");
-        // The recycle bin of the analysed drive is measured, but ClearRecycleBin works on the
-        // system drive.
+        // The recycle bin of the analysed drive is measured; Run("recyclebin", drive) empties it.
         double recycleGb = RoundGb(MeasureSize(root + "$RECYCLE.BIN"));
         if (recycleGb >= 0.1)
             items.Add(new SpaceItem("recyclebin", "回收站", SpaceCategory.Confirm, recycleGb, "recyclebin",
@@ -317,7 +316,7 @@ public sealed class DiskSpaceService
     }
 
     /// <summary>执行一个安全清理动作，返回结果（释放量尽量测量真实落地结果）。</summary>
-    public SpaceRunResult Run(string key)
+    public SpaceRunResult Run(string key, string? drive = null)
     {
         // The cache is cleared before dispatch, even for unknown keys, so the next Analyze always
         // rescans.
@@ -325,11 +324,13 @@ public sealed class DiskSpaceService
         return key switch
         {
             "clean" => CleanSafe(),
-            "recyclebin" => ClearRecycleBin(),
+            // The analysed drive's bin (the system drive's when no drive is given).
+            "recyclebin" => ClearRecycleBin(NormalizeDrive(drive) ?? GetSystemDrive()),
             "drvpath" => CleanDrvPath(),
             "orphan" => CleanOrphans(),
             "windowsold" => CleanWindowsOld("windowsold", "Windows.old"),
-            "winbt" => CleanWindowsOld("winbt", "$windows.~bt"),
+            // Analyze lists $windows.~bt and $windows.~ws under this key: the one still there goes.
+            "winbt" => CleanWindowsOld("winbt", Directory.Exists(GetSystemDrive() + "\\$windows.~bt") ? "$windows.~bt" : "$windows.~ws"),
             _ => new SpaceRunResult(key, false, "未知操作", 0, null)
         };
     }
@@ -368,16 +369,20 @@ public sealed class DiskSpaceService
         var cfgDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysOptimizer");
         Directory.CreateDirectory(cfgDir);
         // The original value is backed up before the registry is written, so UndoPagefile and the
-        // script can restore it even if the write below fails.
-        AtomicFile.WriteAllLines(Path.Combine(cfgDir, "pagefile_backup.txt"), orig, global::System.Text.Encoding.UTF8);
-        // 回滚脚本以带 BOM 的 UTF-8 写入（记事本双击可读，含中文路径不乱码）
-        AtomicFile.WriteAllText(Path.Combine(cfgDir, "rollback_pagefile.ps1"), BuildRollbackScript(orig), new global::System.Text.UTF8Encoding(true));
+        // script can restore it even if the write below fails. A backup from an earlier move that
+        // was not undone holds the original and is kept.
+        if (!File.Exists(Path.Combine(cfgDir, "pagefile_backup.txt")))
+        {
+            AtomicFile.WriteAllLines(Path.Combine(cfgDir, "pagefile_backup.txt"), orig, global::System.Text.Encoding.UTF8);
+            // 回滚脚本以带 BOM 的 UTF-8 写入（记事本双击可读，含中文路径不乱码）
+            AtomicFile.WriteAllText(Path.Combine(cfgDir, "rollback_pagefile.ps1"), BuildRollbackScript(orig), new global::System.Text.UTF8Encoding(true));
+        }
 
         // 写入新值：<盘>:\pagefile.sys 0 0（用 MULTI_SZ 列表，配合注册表编辑器兼容格式）
         k!.SetValue("PagingFiles", new[] { targetRoot + "pagefile.sys 0 0" }, RegistryValueKind.MultiString);
         // 大小交由系统管理，这里只迁移路径。
         return new SpaceRunResult("pagefile", true, "虚拟内存已迁移到 " + drive + ":（重启后生效；原设置已备份，可在前端一键撤销或运行回滚脚本）",
-            RoundGb(FindPagefile().gb), null, NeedsRestart: true);
+            FindPagefile().gb, null, NeedsRestart: true);
     }
 
     /// <summary>恢复原先的虚拟内存设置（来自备份文件）。</summary>
@@ -394,6 +399,7 @@ public sealed class DiskSpaceService
         using var k = Registry.LocalMachine.OpenSubKey(key, true);
         if (k == null) return new SpaceRunResult("pagefile", false, "无法写入注册表（需要管理员权限）", 0, null);
         k.SetValue("PagingFiles", vals, RegistryValueKind.MultiString);
+        File.Delete(bak);   // the next move backs up the setting it replaces
         return new SpaceRunResult("pagefile", true, "已恢复原虚拟内存设置（重启后生效）", 0, null, NeedsRestart: true);
     }
 
@@ -420,15 +426,15 @@ public sealed class DiskSpaceService
         }
     }
 
-    private SpaceRunResult ClearRecycleBin()
+    private SpaceRunResult ClearRecycleBin(string drive)
     {
         // 用 PowerShell 走系统 API 清空回收站（避免残留）
-        string systemRoot = GetSystemDrive() + "\\";
-        long measured = MeasureSize(systemRoot + "$RECYCLE.BIN");
+        string driveRoot = drive + "\\";
+        long measured = MeasureSize(driveRoot + "$RECYCLE.BIN");
         // An empty or missing bin counts as success with nothing freed.
         if (measured <= 0) return new SpaceRunResult("recyclebin", true, "回收站已空", 0, null);
-        RunPowerShell($"Clear-RecycleBin -DriveLetter {GetSystemDrive()} -Force -ErrorAction SilentlyContinue");
-        long now = MeasureSize(systemRoot + "$RECYCLE.BIN");
+        RunPowerShell($"Clear-RecycleBin -DriveLetter {drive} -Force -ErrorAction SilentlyContinue");
+        long now = MeasureSize(driveRoot + "$RECYCLE.BIN");
         // Freed space is measured, not assumed. Success requires the bin to shrink, and more than
         // 1 MB left afterwards triggers the manual-cleanup hint.
         long freed = measured - now;
@@ -514,7 +520,7 @@ public sealed class DiskSpaceService
     private static (long bytes, int count, string detail) FindOrphans()
     {
         // Only candidates of at least 30 MB are kept, and the largest 8 are shown. CleanOrphans
-        // recomputes candidates with the same 30 MB floor but without the cap of 8.
+        // recomputes candidates with the same 30 MB floor and the same cap of 8.
         var cands = FindOrphanCandidates()
             .Select(d => (Path: d, Size: MeasureSize(d)))
             .Where(x => x.Size >= 30L * 1024 * 1024)
@@ -639,7 +645,11 @@ public sealed class DiskSpaceService
     private SpaceRunResult CleanOrphans()
     {
         var cands = FindOrphanCandidates()
-            .Where(d => MeasureSize(d) >= 30L * 1024 * 1024)
+            .Select(d => (Path: d, Size: MeasureSize(d)))
+            .Where(x => x.Size >= 30L * 1024 * 1024)
+            .OrderByDescending(x => x.Size)
+            .Take(8)
+            .Select(x => x.Path)
             .ToList();
         if (cands.Count == 0) return new SpaceRunResult("orphan", true, "未发现卸载残留", 0, null);
         long freedTotal = 0;

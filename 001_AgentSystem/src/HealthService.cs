@@ -161,24 +161,29 @@ public sealed class HealthService
     private static (double avgTransferMs, int queueLen) ReadDiskPerf()
         => StorageHealthService.ReadDiskPerf();
 
-    /// <summary>读 Win32_ShadowCopy 的 AllocatedSpace 之和，返回 GB。无权限/不可用返回 -1。</summary>
+    /// <summary>读 C: 卷的 Win32_ShadowStorage.AllocatedSpace 之和，返回 GB。无权限/不可用返回 -1。</summary>
     private static double ReadVssUsedGb()
     {
         try
         {
-            using var s = new ManagementObjectSearcher(@"root\cimv2", "SELECT AllocatedSpace, VolumeName FROM Win32_ShadowCopy");
+            // The shadow storage names its volume by reference to Win32_Volume.DeviceID
+            // (\\?\Volume{…}\), so C:'s volume id is read first.
+            string cVolume = "C:";
+            using (var v = new ManagementObjectSearcher(@"root\cimv2", "SELECT DeviceID FROM Win32_Volume WHERE DriveLetter = 'C:'"))
+                foreach (ManagementObject o in v.Get()) cVolume = o["DeviceID"]?.ToString()?.Trim('\\', '?') ?? cVolume;
+            using var s = new ManagementObjectSearcher(@"root\cimv2", "SELECT AllocatedSpace, Volume FROM Win32_ShadowStorage");
             double total = 0;
             foreach (ManagementObject o in s.Get())
             {
-                var vol = o["VolumeName"]?.ToString() ?? "";
-                // Only entries whose VolumeName contains "C:" are summed.
-                if (!vol.Contains("C:", StringComparison.OrdinalIgnoreCase)) continue;
+                var vol = o["Volume"]?.ToString() ?? "";
+                // Only the storage of C:'s volume is summed.
+                if (!vol.Contains(cVolume, StringComparison.OrdinalIgnoreCase)) continue;
                 // AllocatedSpace is added only when it comes back as ulong. Other types are
                 // skipped.
                 if (o["AllocatedSpace"] is ulong bytes)
                     total += bytes;
             }
-            // Bytes to GB, for example 16106127360 bytes gives 15.0. No matching copies gives 0,
+            // Bytes to GB, for example 16106127360 bytes gives 15.0. No matching storage gives 0,
             // which means available but empty, while -1 is kept for query failure.
             return total > 0 ? Math.Round(total / (1024.0 * 1024 * 1024), 1) : 0;
         }

@@ -148,7 +148,8 @@ public sealed class LicenseService
         {
             using var searcher = new ManagementObjectSearcher(
                 "SELECT ApplicationId, LicenseIsAddon, LicenseStatus, GracePeriodRemaining, PartialProductKey, ProductKeyChannel FROM SoftwareLicensingProduct");
-            foreach (ManagementObject row in searcher.Get())
+            using var rows = searcher.Get();
+            foreach (ManagementObject row in rows)
             {
                 try
                 {
@@ -287,9 +288,10 @@ public sealed class LicenseService
             new("微软官方 Windows 11 获取页", "https://www.microsoft.com/zh-cn/windows/get-windows-11", "web"),
         };
 
-        if (activated)
+        if (!activated)
         {
-            // Index 1 places the troubleshooter right after the settings link. Both use the same
+            // Only a machine that is not activated gets the troubleshooter that recovers the
+            // licence. Index 1 places it right after the settings link. Both use the same
             // URI and differ only in their kind tag.
             actions.Insert(1, new("激活疑难解答（换主板/重装后找回许可）", "ms-settings:activation", "troubleshoot"));
         }

@@ -40,16 +40,20 @@ public static class MinidumpReader
     /// <summary>内核转储内 64 位 DUMP 头签名。</summary>
     private const uint Du64Signature = 0x34365544;
 
-    /// <summary>内核转储内 32 位 DUMP 头签名。</summary>
-    private const uint Du32Signature = 0x33325544;
+    /// <summary>内核转储内 32 位 DUMP 头签名（"DUMP"）。</summary>
+    private const uint Du32Signature = 0x504D5544;
 
-    // 内核转储 DUMP 头的字段偏移。
+    // 内核转储 DUMP 头的字段偏移（64 位头）。
     private const int KdMajorOffset = 8;
     private const int KdMinorOffset = 12;
     private const int KdBugCheckOffset = 56;
     private const int KdParamsOffset = 64;
     /// <summary>DumpType 字段。</summary>
     private const int KdDumpTypeOffset = 3992;
+    // 32 位头：BugCheck 码与四个 4 字节参数紧随 10 个 ULONG 之后，DumpType 在 3976。
+    private const int Kd32BugCheckOffset = 40;
+    private const int Kd32ParamsOffset = 44;
+    private const int Kd32DumpTypeOffset = 3976;
 
     private const int HeaderSize = 32;
     private const int DirectoryEntrySize = 12;
@@ -138,20 +142,22 @@ public static class MinidumpReader
         // as KdMajorOffset and KdMinorOffset.
         var major = br.ReadUInt32();
         var minor = br.ReadUInt32();
+        var is32 = sub == Du32Signature;
 
-        s.Position = KdBugCheckOffset;
+        s.Position = is32 ? Kd32BugCheckOffset : KdBugCheckOffset;
         var code = br.ReadUInt32();
 
-        s.Position = KdParamsOffset;
+        s.Position = is32 ? Kd32ParamsOffset : KdParamsOffset;
         var parameters = new List<ulong>(4);
-        for (var i = 0; i < 4; i++) { parameters.Add(br.ReadUInt64()); }
+        for (var i = 0; i < 4; i++) { parameters.Add(is32 ? br.ReadUInt32() : br.ReadUInt64()); }
 
         string? dumpType = null;
-        // DumpType needs at least 3996 bytes. A shorter file keeps null, and the summary then
-        // shows 类型未知.
-        if (length >= KdDumpTypeOffset + 4)
+        var dumpTypeOffset = is32 ? Kd32DumpTypeOffset : KdDumpTypeOffset;
+        // DumpType needs at least 3996 bytes (3980 in a 32-bit header). A shorter file keeps
+        // null, and the summary then shows 类型未知.
+        if (length >= dumpTypeOffset + 4)
         {
-            s.Position = KdDumpTypeOffset;
+            s.Position = dumpTypeOffset;
             dumpType = DescribeDumpType(br.ReadUInt32());
         }
 

@@ -194,12 +194,12 @@ public sealed class OneCleanService
     /// <summary>对指定会话执行回退（可查会话列表再选）。进度 (百分比, 项目)。</summary>
     public RollbackResult Rollback(Guid sessionId, IProgress<(int Percent, string Item)>? progress = null, CancellationToken ct = default)
     {
+        // Cancellation is checked before the store rollback starts; once it has run, its result is
+        // returned, so a caller never loses what was restored.
+        ct.ThrowIfCancellationRequested();
         progress?.Report((10, "读取回退清单…"));
         var r = _store.Rollback(sessionId);
         progress?.Report((100, r.Failed > 0 || r.ConflictSkipped > 0 ? "回退完成（部分条目跳过）" : "回退完成"));
-        // Cancellation is checked only after the store rollback has finished, so a cancelled token
-        // throws even though the rollback already ran.
-        ct.ThrowIfCancellationRequested();
         return r;
     }
 

@@ -370,6 +370,6 @@ public sealed class SnapshotService
             string json = JsonSerializer.Serialize(all, JsonOpts);
             AtomicFile.WriteAllText(_file, json, null);
         }
-        catch (Exception ex) { AppLog.Error("写入空间快照失败", ex); }
+        catch (Exception ex) { AppLog.Error("写入空间快照失败", ex); throw; }   // callers report the failure
     }
 }

@@ -7,7 +7,7 @@ public record StartupToggleRequest(string Name, string Source, bool Enabled);
 public record BoostUndoRequest(string Kind);
 public record OptimizeRequest(bool DryRun);
 public record BackupRunRequest(string Source, string TargetRoot);
-public record SpaceRunRequest(string Key);
+public record SpaceRunRequest(string Key, string? Drive = null);
 public record SpacePagefileMoveRequest(string Drive);
 /// <summary>
 /// Omitting Guard from the request body leaves it false.

@@ -23,9 +23,8 @@ public static class BoostEndpoints
         app.MapPost("/api/boost/startup/recommended", () =>
         {
             var (disabled, errors) = s.Boost.ApplyRecommended();
-            // changed is true when the sum of disabled items and errors is above zero, so errors
-            // alone also set it.
-            return Results.Ok(new { changed = disabled + errors.Count > 0, disabled, errors });
+            // changed is true only when an item was disabled; errors alone change nothing.
+            return Results.Ok(new { changed = disabled > 0, disabled, errors });
         });
 
         // 电源 / 视觉效果

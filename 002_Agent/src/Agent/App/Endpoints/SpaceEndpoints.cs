@@ -51,7 +51,7 @@ public static class SpaceEndpoints
         // 安全清理
         app.MapPost("/api/space/run", async (SpaceRunRequest req) =>
         {
-            var res = await Task.Run(() => s.Space.Run(req.Key));
+            var res = await Task.Run(() => s.Space.Run(req.Key, req.Drive));
             // FreedGb is converted to bytes, e.g. 1.5 GB gives 1,610,612,736. Emptying the recycle
             // bin is logged but left out of history.
             OperationLogService.Log("磁盘空间", $"空间操作[{req.Key}]：{res.Message}", (long)(res.FreedGb * 1024 * 1024 * 1024), recordHistory: req.Key != "recyclebin");
