@@ -275,31 +275,14 @@ public sealed class BackupStore
 
     // ---- 列表 / 用量 / 删除 ----
 
-    /// <summary>所有已提交会话，跨 <see cref="SessionRoots"/>（按 CreatedAt 倒序）。</summary>
+    /// <summary>所有已提交会话，跨 <see cref="SessionRoots"/>（按 CreatedAt 倒序）；多盘会话只列一次。</summary>
     public IReadOnlyList<BackupSessionSummary> ListSessions()
     {
-        lock (_sync)
-        {
-            var list = new List<BackupSessionSummary>();
-            foreach (var back in SessionRoots())
-            {
-                if (!Directory.Exists(back)) continue;
-                foreach (var sd in SafeDirs(back))
-                {
-                    if (!Guid.TryParse(Path.GetFileName(sd), out var sid)) continue;
-                    var m = LoadManifest(sid);
-                    if (m is null || !m.Committed) continue; // 未提交的清单不可回退不可算清理记录（防外部伪造清单）
-                    list.Add(new BackupSessionSummary(m.Id, m.Tier, m.CreatedAt, m.Entries.Count,
-             m.Entries.Sum(e => e.SizeBytes), m.RolledBack, back));
-                }
-            }
-            // A session with items on several drives is listed once.
-            return list.DistinctBy(s => s.Id).OrderByDescending(s => s.CreatedAt).ToList();
-        }
+        lock (_sync) { return ListSessionsNoLock().DistinctBy(s => s.Id).ToList(); }
     }
 
     /// <summary>备份区总占用，跨 <see cref="SessionRoots"/>；多盘会话只计一次。</summary>
-    public long TotalUsage() { lock (_sync) { return ListSessionsNoLock().DistinctBy(s => s.Id).Sum(s => s.BackupBytes); } }
+    public long TotalUsage() => ListSessions().Sum(s => s.BackupBytes);
 
     /// <summary>删除一个备份会话（显式操作）：删除目录即失去可回退性。</summary>
     public long Purge(Guid sessionId) => PurgeWithProgress(sessionId, false).FreedBytes;
@@ -545,7 +528,7 @@ public sealed class BackupStore
         return roots;
     }
 
-    /// <summary>与 ListSessions 同，调用方须已持 <see cref="_sync"/>。</summary>
+    /// <summary>与 ListSessions 同，但多盘会话每盘一行；调用方须已持 <see cref="_sync"/>。</summary>
     private IReadOnlyList<BackupSessionSummary> ListSessionsNoLock()
     {
         var list = new List<BackupSessionSummary>();

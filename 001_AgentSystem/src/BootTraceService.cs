@@ -110,19 +110,7 @@ public sealed class BootTraceService
     }
 
     /// <summary>自动触发一次量算；若已在量测则直接返回。</summary>
-    public void AutoMeasureOnce()
-    {
-        if (Interlocked.Exchange(ref _measuring, 1) == 1) return;
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                long settle = await MeasureSettleAsync();
-                if (settle >= 0) RecordSettle(settle);
-            }
-            finally { Interlocked.Exchange(ref _measuring, 0); }
-        });
-    }
+    public void AutoMeasureOnce() => TriggerMeasure();
 
     /// <summary>
     /// 短命 settle 观测（读 CPU 与磁盘队列性能计数器，结束即止，不常驻）。

@@ -371,9 +371,10 @@ public sealed class DiskSpaceService
         // The original value is backed up before the registry is written, so UndoPagefile and the
         // script can restore it even if the write below fails. A backup from an earlier move that
         // was not undone holds the original and is kept.
-        if (!File.Exists(Path.Combine(cfgDir, "pagefile_backup.txt")))
+        var bak = Path.Combine(cfgDir, "pagefile_backup.txt");
+        if (!File.Exists(bak))
         {
-            AtomicFile.WriteAllLines(Path.Combine(cfgDir, "pagefile_backup.txt"), orig, global::System.Text.Encoding.UTF8);
+            AtomicFile.WriteAllLines(bak, orig, global::System.Text.Encoding.UTF8);
             // 回滚脚本以带 BOM 的 UTF-8 写入（记事本双击可读，含中文路径不乱码）
             AtomicFile.WriteAllText(Path.Combine(cfgDir, "rollback_pagefile.ps1"), BuildRollbackScript(orig), new global::System.Text.UTF8Encoding(true));
         }
