@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace Agent.System;
 
 /// <summary>
-/// P21 deep: フィードバックイベント（種類・名前・値・単位・成否・メッセージ）。
+/// フィードバックイベント（種類・名前・値・単位・成否・メッセージ）。
 /// </summary>
 public sealed record FeedbackEvent(
     DateTime At,
@@ -17,7 +17,7 @@ public sealed record FeedbackEvent(
     string? Message = null);
 
 /// <summary>
-/// P21 deep: 機能の使用・失敗・応答時間。
+/// 機能の使用・失敗・応答時間。
 /// </summary>
 public sealed record FeatureStat(
     string Name,
@@ -28,7 +28,7 @@ public sealed record FeatureStat(
     double RecentAvgMs);
 
 /// <summary>
-/// P21 deep: 数値キーの時系列トレンド。
+/// 数値キーの時系列トレンド。
 /// </summary>
 public sealed record MetricTrend(
     string Name,
@@ -43,6 +43,6 @@ public sealed record MetricTrend(
     int Samples);
 
 /// <summary>
-/// P21 deep: エラーパターン。
+/// エラーパターン。
 /// </summary>
 public sealed record ErrorStat(string Name, string Message, int Count, DateTime LastAt);

@@ -8,7 +8,7 @@ using Agent.Security;
 
 namespace Agent.System;
 
-/// <summary>系统健康度（P8）：C 盘空间 / 磁盘响应 / 磁盘队列 / 可用内存 / 开机耗时 / 卷影占用 / SSD 预测 七项 + 趋势。</summary>
+/// <summary>系统健康度：C 盘空间 / 磁盘响应 / 磁盘队列 / 可用内存 / 开机耗时 / 卷影占用 / SSD 预测 七项 + 趋势。</summary>
 public sealed class HealthService
 {
     private readonly SystemInfoService _info;
@@ -22,7 +22,7 @@ public sealed class HealthService
         // shown as unknown.
         var disk = info.Disks.FirstOrDefault(d => d.Name.StartsWith("C", StringComparison.OrdinalIgnoreCase));
 
-        // --- 第一阶段：磁盘容量 ---
+        // --- 磁盘容量 ---
         double cFreePct = -1;
         if (disk != null && disk.UsedGb + disk.FreeGb > 0)
         {
@@ -30,16 +30,16 @@ public sealed class HealthService
             cFreePct = Math.Round(disk.FreeGb / (disk.UsedGb + disk.FreeGb) * 100, 1);
         }
 
-        // --- 第一阶段：内存负载 ---
+        // --- 内存负载 ---
         int memPct = _info.GetMemoryLoadPercent();
         // A negative load means it could not be read. Otherwise free is 100 minus load, so 56
         // gives 44. Status is judged on the load, not on this value.
         double memFreePct = memPct >= 0 ? Math.Round((double)(100 - memPct), 1) : -1;
 
-        // --- 第一阶段：开机耗时 ---
+        // --- 开机耗时 ---
         int? boot = _boot.GetLastBoot(2).LastMs;
 
-        // --- 第二阶段：存储健康 ---
+        // --- 存储健康 ---
         var (diskRespMs, diskQueueLen) = ReadDiskPerf();
         double vssGb = ReadVssUsedGb();
         int ssdLifePct = ReadSsdHealth();
@@ -127,7 +127,7 @@ public sealed class HealthService
     /// <summary>SSD 寿命剩余百分比（0=将失效, 100=正常, 中间值=磨损度推算剩余）。</summary>
     public static string SsdLifeStatus(int pct) => pct < 0 ? "unknown" : pct < 10 ? "crit" : pct < 20 ? "warn" : "ok";
 
-    /// <summary>按各项状态扣分打分（P8-1）。基准 100 分，每个 crit -34 / warn -12 / unknown 及其他未识别状态 -4。</summary>
+    /// <summary>按各项状态扣分打分。基准 100 分，每个 crit -34 / warn -12 / unknown 及其他未识别状态 -4。</summary>
     public static int ScoreFromStatuses(IEnumerable<string> statuses)
     {
         var s = 100;

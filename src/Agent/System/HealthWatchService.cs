@@ -9,7 +9,7 @@ namespace Agent.System
 {
     /// <summary>
     /// <para>
-    /// 「体检预警」业务类（验收规范：柔性编程 / 空值保护 / 异常退避 / 资源释放）。
+    /// 「体检预警」业务类。
     /// </para>
     /// <para>
     /// 每次体检会生成一份 HTML 设备体检报告，报告页里内嵌了一份 JSON（<c>fleet-data</c> 脚本块），
