@@ -67,7 +67,7 @@ public sealed class BootTraceService
         {
             BootSummary last = _boot.GetLastBoot(2);
             if (!last.IsStale && last.LastMs.HasValue)
-                kernelMs = (long)last.LastMs.Value;
+                kernelMs = last.LastMs.Value;
         }
         catch { }
 
@@ -170,25 +170,25 @@ public sealed class BootTraceService
             BootSummary last = _boot.GetLastBoot(2);
             if (!last.IsStale && last.LastMs.HasValue && last.LastTime.HasValue)
             {
-                kernelMs = (long)last.LastMs.Value;
+                kernelMs = last.LastMs.Value;
                 // LastTime is treated as the end of the kernel phase, so subtracting LastMs gives
                 // boot start; e.g. LastTime 08:00:30 with LastMs 30000 gives 08:00:00.
                 DateTime bootStart = last.LastTime.Value.AddMilliseconds(-last.LastMs.Value);
-                DateTime proc = DateTime.Now;
+                DateTime now = DateTime.Now;
                 // A clock reading earlier than boot start counts as not proximate rather than as a
                 // negative gap.
-                proximate = proc >= bootStart && (proc - bootStart) <= BootProximity;
+                proximate = now >= bootStart && (now - bootStart) <= BootProximity;
             }
         }
         catch { }
 
-        long? usableMs = proximate && kernelMs.HasValue ? (long?)(kernelMs.Value + settleMs) : null;
+        long? usableMs = proximate && kernelMs.HasValue ? kernelMs.Value + settleMs : null;
         // An unknown kernel time is stored as 0, so readers should trust UsableMs, which stays
         // null, rather than KernelMs.
         var rec = new BootTraceRecord(DateTime.Now, kernelMs ?? 0, settleMs, usableMs, proximate);
         AppendHistory(rec);
-        if (kernelMs.HasValue) FeedbackService.Metric(FeedbackService.M.BootKernelMs, kernelMs.Value, "ms");
-        if (usableMs.HasValue) FeedbackService.Metric(FeedbackService.M.BootUsableMs, usableMs.Value, "ms");
+        if (kernelMs.HasValue) FeedbackService.Metric(FeedbackService.MetricNames.BootKernelMs, kernelMs.Value, "ms");
+        if (usableMs.HasValue) FeedbackService.Metric(FeedbackService.MetricNames.BootUsableMs, usableMs.Value, "ms");
         return rec;
     }
 

@@ -8,7 +8,7 @@ using Agent.Security;
 namespace Agent.System;
 
 /// <summary>
-/// 瘦身异步任务队列（AGENT-027 / FR-020）。
+/// 瘦身异步任务队列。
 /// 清理可能很久，放到后台任务里执行，支持进度与取消。
 /// 任意时刻只允许一个任务运行（简单串行 = 避免资源争抢）。
 /// </summary>

@@ -103,7 +103,7 @@ public sealed class DiagnosisService
         int retries = storage.FirstOrDefault(e => e.Key == "retry")?.Count ?? 0;
         DateTime? lastReset = storage.FirstOrDefault(e => e.Key == "reset")?.LastAt;
 
-        if (resets >= 3)
+        if (resets >= StorageHealthService.ResetCritThreshold)
         {
             // Without this reduction, a disk fault that also caused blue screens would cost 20 for
             // crashes plus 20 here. With it, that case costs 28.
@@ -128,7 +128,7 @@ public sealed class DiagnosisService
         // The deductions can add up to 110 (25+20+15+20+10+20), which would push the score to -10.
         // The clamp keeps it at 0.
         score = Math.Clamp(score, 0, 100);
-        FeedbackService.Metric(FeedbackService.M.HealthScore, score, "分");
+        FeedbackService.Metric(FeedbackService.MetricNames.HealthScore, score, "分");
         string grade = score >= 90 ? "优" : score >= 75 ? "良" : score >= 60 ? "中" : "差";
         return new HealthReport(score, grade, items, crashes);
     }
@@ -264,7 +264,7 @@ public sealed class DiagnosisService
                         DumpPresent: hasDump,
                         Parameters: md?.Parameters is { Count: > 0 } ? md.Parameters.Select(p => "0x" + p.ToString("X")).ToList() : null,
                         FaultModule: md?.FaultModule,
-                        FaultOffset: md != null && md.FaultModule != null ? md.FaultModuleOffset : (ulong?)null,
+                        FaultOffset: md != null && md.FaultModule != null ? md.FaultModuleOffset : null,
                         ModuleCount: md?.ModuleCount,
                         DumpHint: md?.Hint,
                         StorageDrivers: md?.StorageModules is { Count: > 0 } ? string.Join("、", md.StorageModules.Select(s => s.Name).Distinct().Take(6)) : null,
@@ -296,19 +296,19 @@ public sealed class DiagnosisService
     public static (string? Code, string? DumpPath)? ParseBugCheckMessage(string message)
     {
         if (string.IsNullOrWhiteSpace(message)) return null;
-        var m5 = BugCheckCodeRe.Match(message);
-        if (!m5.Success)
+        var codeMatch = BugCheckCodeRe.Match(message);
+        if (!codeMatch.Success)
         {
-            m5 = BugCheckCodeLooseRe.Match(message);
-            if (!m5.Success) return null;
+            codeMatch = BugCheckCodeLooseRe.Match(message);
+            if (!codeMatch.Success) return null;
         }
         const string hexPrefix = "0x";
         // Substring(2) drops the "0x" or "0X" that the pattern matched, and the digits are
         // uppercased behind a lowercase prefix. For example, "0X0000007a" becomes "0x0000007A".
         // DescribeBugCheck uppercases again, so either form finds its entry.
-        string code = hexPrefix + m5.Groups[1].Value.ToUpperInvariant().Substring(2);
-        var m6 = DumpPathRe.Match(message);
-        string? dump = m6.Success ? m6.Groups[1].Value : null;
+        string code = hexPrefix + codeMatch.Groups[1].Value.ToUpperInvariant().Substring(2);
+        var dumpMatch = DumpPathRe.Match(message);
+        string? dump = dumpMatch.Success ? dumpMatch.Groups[1].Value : null;
         return (code, dump);
     }
 

@@ -91,7 +91,7 @@ public sealed class DiskSpaceService
     public SpaceAnalyzeResult Analyze(string? drive = null, CancellationToken ct = default,
         IProgress<(int percent, string phase)>? progress = null)
     {
-        var drive0 = NormalizeDrive(drive) ?? GetSystemDrive();
+        var normalizedDrive = NormalizeDrive(drive) ?? GetSystemDrive();
         // The lock is held for the whole analysis, so concurrent calls run one after another. That
         // matters because progress state and the subscriber are static and shared by all
         // instances.
@@ -100,7 +100,7 @@ public sealed class DiskSpaceService
             // Results are cached per drive letter, case-insensitively, for CacheMinutes. A cache
             // hit returns immediately with progress set to 100. Run clears the cache before any
             // action.
-            if (_analyzeCache.TryGetValue(drive0, out var cached) &&
+            if (_analyzeCache.TryGetValue(normalizedDrive, out var cached) &&
                 (DateTime.Now - cached.stamp).TotalMinutes < CacheMinutes)
             {
                 ReportProgress(100, $"命中缓存（{cached.stamp:HH:mm:ss} 分析结果），如需刷新请先执行一次清理动作或稍后再试");
@@ -112,8 +112,8 @@ public sealed class DiskSpaceService
                 // only. The finally block detaches them even when the analysis is cancelled or
                 // throws.
                 AttachProgress(progress, ct);
-                var res = AnalyzeCore(drive0);
-                _analyzeCache[drive0] = (res, DateTime.Now);
+                var res = AnalyzeCore(normalizedDrive);
+                _analyzeCache[normalizedDrive] = (res, DateTime.Now);
                 return res;
             }
             finally
@@ -136,10 +136,10 @@ public sealed class DiskSpaceService
         new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>真正的分析体（每次会重新计算当时的可用空间与全部占用项）。</summary>
-    private SpaceAnalyzeResult AnalyzeCore(string drive0)
+    private SpaceAnalyzeResult AnalyzeCore(string normalizedDrive)
     {
-        var isSystem = string.Equals(drive0, GetSystemDrive(), StringComparison.OrdinalIgnoreCase);
-        var root = drive0 + "\\";
+        var isSystem = string.Equals(normalizedDrive, GetSystemDrive(), StringComparison.OrdinalIgnoreCase);
+        var root = normalizedDrive + "\\";
 
         var di = DriveInfo.GetDrives().FirstOrDefault(d =>
             d.Name.Equals(root, StringComparison.OrdinalIgnoreCase) && d.IsReady);
@@ -159,7 +159,7 @@ public sealed class DiskSpaceService
             // 顶层目录整体占 5–50% 进度区间，按目录平均分配。
             int pctFrom = 5 + ti * 45 / tops.Length;
             int pctTo = 5 + (ti + 1) * 45 / tops.Length;
-            double sz = RoundGb(MeasureWithProgress(path, pctFrom, pctTo, $"扫描 {drive0} 顶层目录 {(ti + 1)}/{tops.Length}（{name}）"));
+            double sz = RoundGb(MeasureWithProgress(path, pctFrom, pctTo, $"扫描 {normalizedDrive} 顶层目录 {(ti + 1)}/{tops.Length}（{name}）"));
             if (sz >= 0.1) folders.Add(new TopFolder(name, path, sz));
         }
         // 顶层的系统文件（pagefile/hiberfil），单独列出（不属于任何 dirname）
@@ -205,7 +205,7 @@ public sealed class DiskSpaceService
         var (pagefileDrive, pagefileGb) = FindPagefile();
         // The item appears when analysing the system drive, wherever the page file lives, or when
         // analysing the drive that holds it. Both sides are in "D:" form.
-        if (pagefileGb >= 0.1 && (isSystem || string.Equals(pagefileDrive, drive0.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)))
+        if (pagefileGb >= 0.1 && (isSystem || string.Equals(pagefileDrive, normalizedDrive.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)))
             items.Add(new SpaceItem("pagefile", "虚拟内存 pagefile.sys", SpaceCategory.Confirm, pagefileGb, "pagefile",
                 Detail: $"位于 {pagefileDrive}。可迁移到空间充足的盘（自动备份+可回滚，重启后生效）"));
 
@@ -293,7 +293,7 @@ public sealed class DiskSpaceService
             .Select(d => (d.Name.TrimEnd('\\'), RoundGb(d.AvailableFreeSpace))).ToList(), GetSystemDrive());
 
         ReportProgress(100, "完成");
-        return new SpaceAnalyzeResult(drive0, totalGb, usedGb, freeGb, folders, items, scan.TotalBytes, pagefileDrive, pagefileGb, suggest, AdminService.IsAdministrator());
+        return new SpaceAnalyzeResult(normalizedDrive, totalGb, usedGb, freeGb, folders, items, scan.TotalBytes, pagefileDrive, pagefileGb, suggest, AdminService.IsAdministrator());
     }
 
     /// <summary>全部本地固定盘的分析（按进度分阶段推送）。</summary>
@@ -351,9 +351,9 @@ public sealed class DiskSpaceService
 
         var di = DriveInfo.GetDrives().FirstOrDefault(x => x.IsReady && x.Name.Equals(targetRoot, StringComparison.OrdinalIgnoreCase));
         if (di == null) return new SpaceRunResult("pagefile", false, "目标盘 " + drive + ": 不可读", 0, null);
-        double tgt = RoundGb(di.AvailableFreeSpace);
+        double targetFreeGb = RoundGb(di.AvailableFreeSpace);
         // This 2 GB floor is the same minimum used by SuggestPagefileTarget.
-        if (tgt < 2) return new SpaceRunResult("pagefile", false, "目标盘 " + drive + ": 剩余空间不足 2GB", 0, null);
+        if (targetFreeGb < 2) return new SpaceRunResult("pagefile", false, "目标盘 " + drive + ": 剩余空间不足 2GB", 0, null);
         // GetSystemDrive returns "C:", so the colon is trimmed before comparing with the bare
         // letter.
         if (drive.Equals(GetSystemDrive().TrimEnd(':'), StringComparison.OrdinalIgnoreCase))
@@ -415,15 +415,15 @@ public sealed class DiskSpaceService
             var scan = _cleanup.Scan();
             r = _cleanup.Clean(false, true);
             long binAfter = MeasureSize(systemRoot + "$RECYCLE.BIN");
-            string? d1 = null;
+            string? detail = null;
             // If the scan found data but nothing was freed, the deletion is treated as blocked.
             // Otherwise, a recycle bin that grew by more than 1 MB means the files were moved
             // there, not freed.
             if (scan.TotalBytes > 0 && r.FreedBytes <= 0)
-                d1 = "删除未生效，可能被安全软件拦截。若文件仍在，请在火绒中放行或应用内清理后重试。";
+                detail = "删除未生效，可能被安全软件拦截。若文件仍在，请在火绒中放行或应用内清理后重试。";
             else if (binAfter > binBefore + 1024 * 1024)
-                d1 = "内容已移入回收站（可恢复），清空回收站后才真正释放空间。";
-            return new SpaceRunResult("clean", true, $"已清理 {RoundGb(r.FreedBytes):0.##} GB；回收站 {RoundGb(binBefore):0.##} → {RoundGb(binAfter):0.##} GB", RoundGb(r.FreedBytes), d1);
+                detail = "内容已移入回收站（可恢复），清空回收站后才真正释放空间。";
+            return new SpaceRunResult("clean", true, $"已清理 {RoundGb(r.FreedBytes):0.##} GB；回收站 {RoundGb(binBefore):0.##} → {RoundGb(binAfter):0.##} GB", RoundGb(r.FreedBytes), detail);
         }
     }
 
@@ -544,7 +544,7 @@ public sealed class DiskSpaceService
             @"C:\Program Files (x86)",
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs")
         };
-        var checks = new List<string>();
+        var candidates = new List<string>();
         foreach (var root in roots)
         {
             if (!Directory.Exists(root)) continue;
@@ -553,12 +553,12 @@ public sealed class DiskSpaceService
                 foreach (var dir in Directory.EnumerateDirectories(root))
                 {
                     if (IsOrphanCandidate(dir, installed))
-                        checks.Add(dir);
+                        candidates.Add(dir);
                 }
             }
             catch { }
         }
-        return checks;
+        return candidates;
     }
 
     // 系统组件、公共运行库与安全软件等目录，永不视为卸载残留。

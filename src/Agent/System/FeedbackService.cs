@@ -55,7 +55,7 @@ namespace Agent.System
 
         // ——— 关键行为常量（埋点 / 指标 / 效果校验须用同一字符串，写一套真值）———
         /// <summary>功能使用（usage 事件的 Name）。「session」不在此列——它是上报元数据，不是用户功能。</summary>
-        public static class F
+        public static class FeatureNames
         {
             public const string Session = "session";
             public const string CleanupRun = "/api/cleanup/run";
@@ -69,7 +69,7 @@ namespace Agent.System
         }
 
         /// <summary>metric 事件名。洞察按 name 过滤，名字对不上就永远查不到也不报错。</summary>
-        public static class M
+        public static class MetricNames
         {
             public const string FreedBytes = "freed.bytes";
             public const string BootUsableMs = "boot.usable";
@@ -365,7 +365,7 @@ namespace Agent.System
 
             return new FeedbackReport(
                 VersionString(), InstallIdShort(), DateTime.Now,
-                all.Count > 0 ? all.Min(e => e.At) : (DateTime?)null,
+                all.Count > 0 ? all.Min(e => e.At) : null,
                 all.Count, features, trends, errorStats, feedbacks, insights);
         }
 
@@ -403,7 +403,7 @@ namespace Agent.System
 
             // 目标导向：当前最重要的两个数。这是整个反馈闭环的起点——
             // 没有「开机可用时间」和「可释放空间」，开机优化 / 深度清理就都是想象。
-            var boot = trends.FirstOrDefault(t => t.Name == M.BootUsableMs);
+            var boot = trends.FirstOrDefault(t => t.Name == MetricNames.BootUsableMs);
             // With exactly one boot sample, no boot insight is added at all.
             if (boot == null)
                 insights.Add("【待补基线】尚未采集到「可用时刻」：请开启开机自启采样器并重启一次，否则开机优化的效果无法被验证。");
@@ -414,7 +414,7 @@ namespace Agent.System
                 var tip = d < 0 ? $"缩短 {Math.Abs(d / 1000):0.0} 秒" : d > 0 ? $"反而变长 {d / 1000:0.0} 秒" : "持平";
                 insights.Add($"【效果验证】可用时刻最近一次 {boot.Latest / 1000:0.0} 秒，较上一次{tip}（共 {boot.Samples} 次采样）。");
             }
-            var freed = trends.FirstOrDefault(t => t.Name == M.FreedBytes);
+            var freed = trends.FirstOrDefault(t => t.Name == MetricNames.FreedBytes);
             // The sum is in bytes. For example, 3,221,225,472 bytes shows as 3.00 GB.
             if (freed != null)
                 insights.Add($"【累计效果】已记录 {freed.Samples} 次清理，累计释放约 {freed.Sum / 1024.0 / 1024.0 / 1024.0:0.00} GB（单次最大 {freed.Max / 1024.0 / 1024.0:0} MB）。");

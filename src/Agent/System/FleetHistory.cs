@@ -49,8 +49,8 @@ public static class FleetHistory
             var sb = new StringBuilder();
             // The header is written only when the file is missing or zero-length, so every later
             // run adds data rows only.
-            bool gone = !File.Exists(file) || new FileInfo(file).Length == 0;
-            if (gone)
+            bool needsHeader = !File.Exists(file) || new FileInfo(file).Length == 0;
+            if (needsHeader)
                 sb.Append("time,machine,drive,freeGb,totalGb,score\n");
 
             string ts = now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);

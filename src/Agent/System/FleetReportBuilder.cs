@@ -61,7 +61,7 @@ public static class FleetReportBuilder
           .Append("　匿名编号 ").Append(Esc(d.InstallId)).Append("</div>");
 
         // 结论
-        string cls = d.Score >= 85 ? "ok" : d.Score >= 70 ? "warn" : "bad";
+        string cls = d.Score >= 85 ? "ok" : d.Score >= HealthWatchService.ScoreFloor ? "warn" : "bad";
         // Scores of 85 and up get the ok colour, 70 to 84 get warn, and anything lower gets bad.
         sb.Append("<div class=\"card ").Append(cls).Append("\"><table>")
           .Append("<tr><th style=\"width:170px\">健康评分</th><th>结论</th></tr><tr>")

@@ -48,7 +48,7 @@ public sealed class HealthService
         var metrics = new List<HealthMetric>
         {
             Mk("cFree", "C盘剩余空间",
-                cFreePct < 0 ? "—" : $"{cFreePct}%"!,
+                cFreePct < 0 ? "—" : $"{cFreePct}%",
                 DiskFreeStatus(cFreePct),
                 cFreePct < 0 ? "未能读取 C 盘容量"
                 : cFreePct < 10 ? "空间严重不足，尽快清理（SSD 还需余量做磨损均衡）"
@@ -59,15 +59,15 @@ public sealed class HealthService
                 diskRespMs < 0 ? "—" : $"{diskRespMs:F1} ms",
                 DiskResponseStatus(diskRespMs),
                 diskRespMs < 0 ? "性能计数器不可用"
-                : diskRespMs > 50 ? "磁盘明显瓶颈（多为 HDD 或满载）"
-                : diskRespMs > 20 ? "磁盘偏慢，可能影响程序启动"
+                : diskRespMs > StorageHealthService.RespWarnMs ? "磁盘明显瓶颈（多为 HDD 或满载）"
+                : diskRespMs > StorageHealthService.RespOkMs ? "磁盘偏慢，可能影响程序启动"
                 : "响应正常"),
 
             Mk("diskQueue", "磁盘队列长度",
                 diskQueueLen < 0 ? "—" : $"{diskQueueLen}",
                 DiskQueueStatus(diskQueueLen),
                 diskQueueLen < 0 ? "性能计数器不可用"
-                : diskQueueLen > 5 ? "磁盘 I/O 拥堵，常伴随卡顿"
+                : diskQueueLen > StorageHealthService.QueueWarn ? "磁盘 I/O 拥堵，常伴随卡顿"
                 : "队列正常"),
 
             Mk("memFree", "可用内存",
@@ -91,7 +91,7 @@ public sealed class HealthService
                 : "占用正常"),
 
             Mk("ssd", "SSD 健康预测",
-                ssdLifePct < 0 ? "—"! : ssdLifePct == 0 ? "将失效" : "正常",
+                ssdLifePct < 0 ? "—" : ssdLifePct == 0 ? "将失效" : "正常",
                 SsdLifeStatus(ssdLifePct),
                 ssdLifePct < 0 ? "SMART 不可用（需管理员或硬盘不支持）"
                 : ssdLifePct == 0 ? "检测到失效预测，请立即备份数据"
@@ -110,10 +110,10 @@ public sealed class HealthService
     public static string DiskFreeStatus(double p) => p < 0 ? "unknown" : p < 10 ? "crit" : p < 15 ? "warn" : "ok";
 
     /// <summary>磁盘平均响应（Avg. Disk sec/Transfer，ms）：&gt;50 危 / &gt;20 警 / 否则 ok。HDD 正常也可能达到 20-30ms。</summary>
-    public static string DiskResponseStatus(double ms) => ms < 0 ? "unknown" : ms > 50 ? "crit" : ms > 20 ? "warn" : "ok";
+    public static string DiskResponseStatus(double ms) => ms < 0 ? "unknown" : ms > StorageHealthService.RespWarnMs ? "crit" : ms > StorageHealthService.RespOkMs ? "warn" : "ok";
 
     /// <summary>磁盘队列长度：&gt;5 危 / &gt;=2 警 / 否则 ok。表示等待 I/O 的请求数。</summary>
-    public static string DiskQueueStatus(int q) => q < 0 ? "unknown" : q > 5 ? "crit" : q >= 2 ? "warn" : "ok";
+    public static string DiskQueueStatus(int q) => q < 0 ? "unknown" : q > StorageHealthService.QueueWarn ? "crit" : q >= StorageHealthService.QueueOk ? "warn" : "ok";
 
     /// <summary>内存占用百分比：&gt;90 危 / &gt;80 警 / 否则 ok。</summary>
     public static string MemoryLoadStatus(int pctInUse) => pctInUse < 0 ? "unknown" : pctInUse > 90 ? "crit" : pctInUse > 80 ? "warn" : "ok";
@@ -248,7 +248,7 @@ public sealed class HealthService
             double Pct(string v) => double.TryParse(v.Replace("%", ""), out var d) ? d : -1;
             // Boot time was shown with one decimal, so precision drops to 100 ms: 3842 ms shows as
             // "3.8 s" and is stored as 3800.
-            int? Ms(string v) => double.TryParse(v.Replace(" s", ""), out var d) ? (int)(d * 1000) : (int?)null;
+            int? Ms(string v) => double.TryParse(v.Replace(" s", ""), out var d) ? (int)(d * 1000) : null;
             int Q(string v) => int.TryParse(v, out var d) ? d : -1;
             double Gb(string v) => double.TryParse(v.Replace(" GB", ""), out var d) ? d : -1;
         }

@@ -88,10 +88,9 @@ namespace Agent.System
             // 定位 fleet-data 所在的开头标签
             int fleetIdx = html.IndexOf("fleet-data", StringComparison.OrdinalIgnoreCase);
             if (fleetIdx < 0) return null;
-            int tagOpen = fleetIdx;
             // Only the first "fleet-data" occurrence counts. The first '>' after it is taken as
             // the end of that opening tag.
-            int tagClose = html.IndexOf('>', tagOpen);
+            int tagClose = html.IndexOf('>', fleetIdx);
             if (tagClose < 0) return null;
 
             // 再从开头标签往后找 </script>（大小写不敏感）
@@ -185,7 +184,7 @@ namespace Agent.System
                         {
                             freeGb = fg;
                             // totalGb 不是必填：缺省或不为正就算不出百分比，完全靠 freeGb 判断
-                            freePct = (tg is > 0) ? (fg.Value / tg.Value) * 100d : (double?)null;
+                            freePct = (tg is > 0) ? (fg.Value / tg.Value) * 100d : null;
                             break;
                         }
                     }
@@ -245,8 +244,8 @@ namespace Agent.System
             {
                 // If reportPath itself parses, that snapshot is returned, and the directory scan
                 // runs only when it does not.
-                Snapshot? again = TryLoad(reportPath);
-                if (again is not null) return again;
+                Snapshot? direct = TryLoad(reportPath);
+                if (direct is not null) return direct;
 
                 // The full path is compared in the filter below, so a relative and an absolute
                 // spelling of the same file are treated as one file.

@@ -137,8 +137,8 @@ public sealed class InstallerPackageService
         items.Sort((a, b) => b.SizeBytes.CompareTo(a.SizeBytes));
         // TotalBytes and ItemCount cover every counted file, while Items keeps only the 200
         // largest.
-        var limit = items.Take(200).ToList();
-        return new InstallerPackageScanResult(total, count, limit, roots);
+        var largest = items.Take(200).ToList();
+        return new InstallerPackageScanResult(total, count, largest, roots);
     }
 
     /// <summary>
@@ -167,7 +167,7 @@ public sealed class InstallerPackageService
         }
 
         long freed = 0;
-        int deleted = 0;
+        int skipped = 0;
         var deletedPaths = new List<string>();
         int processed = 0;
         long totalBytes = 0;
@@ -180,7 +180,7 @@ public sealed class InstallerPackageService
             ct.ThrowIfCancellationRequested();
             processed++;
             progress?.Report(new TransferProgress(freed, totalBytes, processed, allowed.Count,
-                deleted, $"删除安装包（{processed}/{allowed.Count}）…", null));
+                skipped, $"删除安装包（{processed}/{allowed.Count}）…", null));
             // Clearing read-only lets File.Delete succeed on such files.
             try { File.SetAttributes(path, FileAttributes.Normal); } catch { }
 
@@ -191,13 +191,13 @@ public sealed class InstallerPackageService
                 freed += size;
                 deletedPaths.Add(path);
             }
-            else deleted++;
+            else skipped++;
         }
 
         string? warn = paths.Count > 0 && allowed.Count < paths.Count
             ? "部分路径未通过安全校验已被跳过（只允许清理下载目录与安装包缓存里的安装包文件）。"
             : null;
-        return new InstallerPackageCleanResult(freed, deletedPaths.Count, deletedPaths, deleted, warn);
+        return new InstallerPackageCleanResult(freed, deletedPaths.Count, deletedPaths, skipped, warn);
     }
 
     private static bool TryRemove(string path, bool recycleToBin)

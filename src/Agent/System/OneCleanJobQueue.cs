@@ -3,7 +3,7 @@ using Agent.Security;
 namespace Agent.System;
 
 /// <summary>
-/// 异步任务队列（spec §10 异步任务 / §15 最小接口）。
+/// 异步任务队列。
 /// 对齐前端 OneCleanIpcClient 的轮询协议：
 ///   start → 立即返回 Guid → ui-event → getProgress(taskId) 轮询 → 终态。
 /// 串行化：全局一把锁，确保同一时刻只有一个 OneCleanService.Run/Rollback 在跑

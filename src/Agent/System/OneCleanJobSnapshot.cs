@@ -1,6 +1,6 @@
 namespace Agent.System;
 
-/// <summary>一键清理异步任务的状态（spec §10 异步任务）。</summary>
+/// <summary>一键清理异步任务的状态。</summary>
 public enum OneCleanJobState { Pending, Running, Done, Failed, Canceled }
 
 /// <summary>任务快照——供前端 UI 轮询展示进度。</summary>

@@ -145,7 +145,7 @@ public sealed class OneCleanService
             progress?.Report((88, tier == CleanTier.Simple ? "清理过期软件缓存…" : "清理软件缓存…"));
             // Cancellation is not forwarded here, so once started this step runs to completion.
             // Only the Simple tier restricts it to stale files; the 30-day age applies at every tier.
-            appResult = _appCache.Clean(paths: Array.Empty<string>(), onlyStale: tier == CleanTier.Simple, staleDays: 30,
+            appResult = _appCache.Clean(paths: Array.Empty<string>(), onlyStale: tier == CleanTier.Simple, staleDays: AppCacheService.DefaultStaleDays,
                 backup: session, ct: default);
             freed += appResult.FreedBytes;
             skipped += appResult.Skipped;
@@ -169,7 +169,7 @@ public sealed class OneCleanService
         long purgedBytes = 0;
         // Only BackupBusyException is caught; any other purge failure propagates, although the
         // session is already committed.
-        try { purgedBytes = _store.PurgeExpired(7, 5); }
+        try { purgedBytes = _store.PurgeExpired(BackupStore.RetentionDays, BackupStore.KeepLastSessions); }
         catch (BackupBusyException ex)
         {
             // This replaces any warning returned by the app-cache step.

@@ -43,7 +43,7 @@ public static class SafeDelete
     /// </summary>
     public static int MoveToRecycleBin(IEnumerable<string> paths)
     {
-        int ok = 0;
+        int moved = 0;
         foreach (var chunk in ChunkPaths(paths))
         {
             // 单一分片一次事务
@@ -59,7 +59,7 @@ public static class SafeDelete
                 };
                 int r = SHFileOperation(ref file_op);
                 if (r == 0)
-                    ok += chunk.Count;
+                    moved += chunk.Count;
             }
             catch
             {
@@ -67,7 +67,7 @@ public static class SafeDelete
                 continue;
             }
         }
-        return ok;
+        return moved;
     }
 
     /// <summary>
@@ -79,10 +79,9 @@ public static class SafeDelete
         var chunks = new List<List<string>>();
         List<string>? current = null;
         int chars = 0;
-        foreach (var raw in paths)
+        foreach (var p in paths)
         {
-            if (string.IsNullOrWhiteSpace(raw)) continue;
-            var p = raw;
+            if (string.IsNullOrWhiteSpace(p)) continue;
             // Over-length paths are dropped without notice, so they are neither moved nor counted
             // in the result.
             if (p.Length > MaxPathLength) continue;

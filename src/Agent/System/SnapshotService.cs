@@ -4,7 +4,7 @@ using Agent.Security;
 namespace Agent.System;
 
 /// <summary>
-/// 空间记录与「静默增长分析」（内核 §8.1、§1.3 静默增长分析）。
+/// 空间记录与「静默增长分析」。
 /// 采集逻辑与空间分析单例一致；对比/判断为纯函数，便于单元测试。
 /// 注意：这里存的是磁盘容量历史，与「基线」(AppState) 的系统启动指标基线是两回事。
 /// </summary>
@@ -163,7 +163,7 @@ public sealed class SnapshotService
     }
 
     /// <summary>
-    /// 静默增长对比（纯函数，内核 §1.3）。消耗速度 = (基线余量 − 现余量) / 间隔天；
+    /// 静默增长对比（纯函数）。消耗速度 = (基线余量 − 现余量) / 间隔天；
     /// 间隔为 0 时速度按 0 处理。
     /// </summary>
     public static SpaceComparison? Compare(SpaceSnapshot now, SpaceSnapshot? baseline, string? drive = null)
@@ -253,15 +253,15 @@ public sealed class SnapshotService
         var reasons = new List<string>();
         // At 1 day or more the label is in days, at 1 hour or more in hours (0.25 days → "6 小时前"),
         // otherwise "刚才".
-        string son = days >= 1 ? $"{days:0.#} 天前" : days * 24 >= 1 ? $"{days * 24:0.#} 小时前" : "刚才";
+        string since = days >= 1 ? $"{days:0.#} 天前" : days * 24 >= 1 ? $"{days * 24:0.#} 小时前" : "刚才";
 
         // 趋势摘要（直列可用空间前后）。
         string trendCn = freeAfterGb - freeBeforeGb >= 0 ? "增加" : "减少";
         double deltaAbs = Math.Abs(Math.Round(freeAfterGb - freeBeforeGb, 2));
         // A change under 0.05 GB is shown as unchanged.
         string trend = deltaAbs < 0.05
-            ? $"相比 {son}：可用空间基本没变（{freeAfterGb:0.#} GB）"
-            : $"相比 {son}：可用空间{trendCn} {deltaAbs:0.##} GB（{freeBeforeGb:0.#} → {freeAfterGb:0.#} GB）";
+            ? $"相比 {since}：可用空间基本没变（{freeAfterGb:0.#} GB）"
+            : $"相比 {since}：可用空间{trendCn} {deltaAbs:0.##} GB（{freeBeforeGb:0.#} → {freeAfterGb:0.#} GB）";
 
         // 优先级 1/2：变化主因（增长最大的目录）。
         var top = deltas.FirstOrDefault(d => d.DeltaGb > 0.05);
@@ -297,14 +297,14 @@ public sealed class SnapshotService
         }
 
         // 可安全清理 + 判断档位（现在空间不足 → 建议行动；消耗偏快 → 观察；稳定 → 暂无必要）。
-        double usedPct = totalGb > 0 ? freeAfterGb / totalGb : 1;
+        double freeRatio = totalGb > 0 ? freeAfterGb / totalGb : 1;
         string verdict;
-        // usedPct holds free space as a fraction of total. A 500 GB disk with 35 GB free (7%)
+        // freeRatio holds free space as a fraction of total. A 500 GB disk with 35 GB free (7%)
         // gives "action". A zero total yields 1, leaving only the 10 GB rule.
-        if (freeAfterGb < 10 || usedPct < 0.08)
+        if (freeAfterGb < 10 || freeRatio < 0.08)
         {
             verdict = "action";
-            reasons.Add($"剩余空间偏紧（{freeAfterGb:0.#} GB，占容量 {usedPct * 100:0.#}%），建议现在就清理。");
+            reasons.Add($"剩余空间偏紧（{freeAfterGb:0.#} GB，占容量 {freeRatio * 100:0.#}%），建议现在就清理。");
         }
         else if (vGbPerDay > 0.15 || (vGbPerDay > 0.02 && freeAfterGb / vGbPerDay < 60))
         {

@@ -1,7 +1,7 @@
 namespace Agent.System;
 
 /// <summary>
-/// 两条空间快照的对比结果（内核 §8.1「多时间空间记录与对比」、§1.3 静默增长分析）。
+/// 两条空间快照的对比结果。
 /// 前端拿到一份就能在「结论卡」直接展示：判断档位、趋势、变化主因、诊断建议。
 /// </summary>
 public sealed record SpaceComparison(

@@ -69,7 +69,7 @@ public sealed class StorageHealthService
     {
         if (q < 0) return "unknown";
         // A queue of 0 or 1 is ok, 2 to 5 is warn, and 6 or more is crit.
-        return q < 2 ? "ok" : q <= 5 ? "warn" : "crit";
+        return q < QueueOk ? "ok" : q <= QueueWarn ? "warn" : "crit";
     }
 
     /// <summary>判级：129 反复出现 → crit；否则 warn 表示"已出现异常但未成灾"；都正常才 ok。</summary>
@@ -84,7 +84,7 @@ public sealed class StorageHealthService
 
         // Event checks run before speed checks, so any reset, retry or bugcheck sets the level
         // even on a slow disk. Three or more resets in 7 days is crit whatever the speed.
-        if (resets7d >= 3)
+        if (resets7d >= ResetCritThreshold)
         {
             string bugCheck = bugCheck30d > 0 ? $"同期有 {bugCheck30d} 次蓝屏记录。" : "";
             return ("crit", $"{resetDesc}：存储控制器多次判定磁盘掉线并复位。{msDesc}、{qDesc}。{bugCheck}这类故障是间歇的，平时指标正常不代表没问题——先备份数据，再查数据线/接口与供电。");
