@@ -86,9 +86,9 @@ public sealed class AppServices
             sw.Stop(); FeedbackService.Metric("cleanup.scan.ms", sw.ElapsedMilliseconds, "ms");
             return r;
         }
-        var sw2 = Stopwatch.StartNew();
+        var cleanSw = Stopwatch.StartNew();
         var result = Cleanup.Clean(includeRb, toBin, progress, ct);
-        sw2.Stop(); FeedbackService.Metric("cleanup.run.ms", sw2.ElapsedMilliseconds, "ms");
+        cleanSw.Stop(); FeedbackService.Metric("cleanup.run.ms", cleanSw.ElapsedMilliseconds, "ms");
         // Sizes are divided by 1024 × 1024, so 5,242,880 freed bytes prints as "5.0 MB".
         OperationLogService.Log("清理", $"系统盘瘦身：释放 {result.FreedBytes / (1024.0 * 1024):N1} MB（{(toBin ? "移入回收站，可恢复" : "彻底删除")}），清空回收站={result.RecycleBinCleared}" + (result.Skipped > 0 ? $"，跳过 {result.Skipped} 项（被占用/无权限）" : ""), result.FreedBytes, toBin);
         AppLog.Info($"清理完成：释放 {result.FreedBytes / (1024.0 * 1024):N1} MB，跳过 {result.Skipped} 项");
@@ -115,14 +115,14 @@ public sealed class AppServices
             else FeedbackService.Error("/api/oneclean/start", "一键清理移出 0 字节（可能系统很干净或目标全部被占用）");
             return r;
         }
-        var swr = Stopwatch.StartNew();
+        var rollbackSw = Stopwatch.StartNew();
         // A missing sessionId throws before any rollback work. In that case no metric or log entry
         // is written.
-        var rr = OneClean.Rollback(sessionId ?? throw new ArgumentException("缺少 sessionId"), progress, ct);
-        swr.Stop(); FeedbackService.Metric("oneclean.rollback.ms", swr.ElapsedMilliseconds, "ms"); FeedbackService.Metric("oneclean.rollback.count", 1, "次");
-        OperationLogService.Log("清理", $"一键回退（会话 {sessionId:N}）：还原 {rr.RestoredEntries} 项 / {rr.RestoredBytes / (1024.0 * 1024):N1} MB" + (rr.ConflictSkipped > 0 ? $"，{rr.ConflictSkipped} 项因原位置已有新文件跳过（不覆盖新数据）" : "") + (rr.Failed > 0 ? $"，{rr.Failed} 项失败" : ""), rr.RestoredBytes, true);
-        AppLog.Info($"一键回退完成：还原 {rr.RestoredEntries} 项，冲突跳过 {rr.ConflictSkipped}，失败 {rr.Failed}");
-        return rr;
+        var rollbackResult = OneClean.Rollback(sessionId ?? throw new ArgumentException("缺少 sessionId"), progress, ct);
+        rollbackSw.Stop(); FeedbackService.Metric("oneclean.rollback.ms", rollbackSw.ElapsedMilliseconds, "ms"); FeedbackService.Metric("oneclean.rollback.count", 1, "次");
+        OperationLogService.Log("清理", $"一键回退（会话 {sessionId:N}）：还原 {rollbackResult.RestoredEntries} 项 / {rollbackResult.RestoredBytes / (1024.0 * 1024):N1} MB" + (rollbackResult.ConflictSkipped > 0 ? $"，{rollbackResult.ConflictSkipped} 项因原位置已有新文件跳过（不覆盖新数据）" : "") + (rollbackResult.Failed > 0 ? $"，{rollbackResult.Failed} 项失败" : ""), rollbackResult.RestoredBytes, true);
+        AppLog.Info($"一键回退完成：还原 {rollbackResult.RestoredEntries} 项，冲突跳过 {rollbackResult.ConflictSkipped}，失败 {rollbackResult.Failed}");
+        return rollbackResult;
     }
 }
 

@@ -1,6 +1,7 @@
 #nullable enable
 
 using System.Collections.Generic;
+using Agent.System;
 
 namespace Agent.App.Contracts
 {
@@ -10,7 +11,7 @@ namespace Agent.App.Contracts
     public record AppCacheCleanRequest(
         IReadOnlyList<string>? Paths = null,   // null => usa seeds seguros por padrão
         bool OnlyStale = true,                 // remover apenas itens antigos
-        int StaleDays = 30,                    // o que é "antigo"
+        int StaleDays = AppCacheService.DefaultStaleDays, // o que é "antigo"
         bool ToBin = true                      // mandar arquivos à Lixeira (senão exclusão permanente)
     );
 }

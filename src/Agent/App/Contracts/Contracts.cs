@@ -10,6 +10,6 @@ public record OneCleanRequest(string? Tier);
 public record RollbackRequest(Guid? SessionId);
 public record PurgeRequest(Guid? SessionId = null, bool All = false);
 
-// 告别C盘3.0 · 移动
+// 移动
 public record MoveRunRequest(string Source, string TargetParent);
 public record MoveUndoRequest(string Source);

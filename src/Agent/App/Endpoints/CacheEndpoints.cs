@@ -13,7 +13,7 @@ public static class CacheEndpoints
     public static void MapCacheEndpoints(this WebApplication app, AppServices s)
     {
         // 软件缓存
-        app.MapGet("/api/cache/scan", async (int days = 30) => await Task.Run(() => s.AppCache.Scan(days)));
+        app.MapGet("/api/cache/scan", async (int days = AppCacheService.DefaultStaleDays) => await Task.Run(() => s.AppCache.Scan(days)));
         // Runs as a background job. The caller gets 202 with the job URL to poll.
         app.MapPost("/api/cache/clean/start", (AppCacheCleanRequest req) =>
         {

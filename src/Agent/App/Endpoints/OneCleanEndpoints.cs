@@ -57,8 +57,8 @@ public static class OneCleanEndpoints
             {
                 sessions = s.BackupStore.ListSessions(),
                 totalUsage = s.BackupStore.TotalUsage(),
-                retentionDays = 7,
-                maxSessions = 5,
+                retentionDays = BackupStore.RetentionDays,
+                maxSessions = BackupStore.KeepLastSessions,
             });
         });
 
@@ -110,7 +110,7 @@ public static class OneCleanEndpoints
             var jobId = s.TransferJobs.Enqueue(TransferKind.Preview, (ct, progress) =>
             {
                 progress?.Report(new TransferProgress(0, 0, 0, 0, 0, "正在扫描软件缓存…", 10));
-                var appScan = new AppCacheService().Scan(30);
+                var appScan = new AppCacheService().Scan(AppCacheService.DefaultStaleDays);
                 progress?.Report(new TransferProgress(0, 0, 0, 0, 0, "正在扫描系统可清理项…", 45));
                 // One Deep-target scan covers every tier, because the tiers are nested.
                 var scan = new CleanupService(OneCleanService.TargetsForTier(CleanTier.Deep)).Scan(null, ct);

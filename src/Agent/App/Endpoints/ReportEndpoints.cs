@@ -80,15 +80,15 @@ public static class ReportEndpoints
         app.MapGet("/api/report/safety", () =>
         {
             var sessions = s.BackupStore.ListSessions();
-            var asRestore = sessions.Where(x => !x.RolledBack).ToList();
-            var latest = asRestore.OrderByDescending(x => x.CreatedAt).FirstOrDefault();
-            var totalBytes = asRestore.Sum(x => x.BackupBytes);
+            var restorable = sessions.Where(x => !x.RolledBack).ToList();
+            var latest = restorable.OrderByDescending(x => x.CreatedAt).FirstOrDefault();
+            var totalBytes = restorable.Sum(x => x.BackupBytes);
             return Results.Ok(new
             {
                 ok = true,
                 safeMode = true,
-                hasBackup = asRestore.Count > 0,
-                sessions = asRestore.Count,
+                hasBackup = restorable.Count > 0,
+                sessions = restorable.Count,
                 backupBytes = totalBytes,
                 latestAt = latest?.CreatedAt.ToString("yyyy-MM-dd HH:mm"),
                 latestTier = latest?.Tier,
@@ -141,7 +141,7 @@ public static class ReportEndpoints
                 disk = new { ms = r.DiskMs, status = r.DiskStatus, queue = r.Queue, queueStatus = r.QueueStatus },
                 events,
                 lastResetAt = r.LastResetAt?.ToString("yyyy-MM-dd HH:mm:ss"),
-                thresholds = new { diskWarnMs = 20.0, diskCritMs = 50.0, queueWarn = 2, queueCrit = 5 },
+                thresholds = new { diskWarnMs = StorageHealthService.RespOkMs, diskCritMs = StorageHealthService.RespWarnMs, queueWarn = StorageHealthService.QueueOk, queueCrit = StorageHealthService.QueueWarn },
                 freeNote = "磁盘响应、队列长度与存储异常计数自 v1.0.35 起对免费用户开放（只读、不计次）。",
                 fullEditionItems = new[] { "流畅度历史趋势对比", "系统还原/卷影占用明细", "SSD 失效预测" },
                 disclaimer = r.Disclaimer,

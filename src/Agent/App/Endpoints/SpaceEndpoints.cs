@@ -13,7 +13,7 @@ public static class SpaceEndpoints
 {
     public static void MapSpaceEndpoints(this WebApplication app, AppServices s)
     {
-        // 磁盘空间（告别 C 盘 3.0）：分析可能要扫很多目录 → 后台执行 + 轮询进度
+        // 磁盘空间：分析可能要扫很多目录 → 后台执行 + 轮询进度
         app.MapPost("/api/space/analyze/start", (SpaceAnalyzeRequest? req) =>
         {
             // A missing body or an absent All flag falls back to analyzing a single drive, with
@@ -35,8 +35,7 @@ public static class SpaceEndpoints
         {
             // Task.Run keeps the long scan off the request thread; with CancellationToken.None it
             // keeps running if the client disconnects.
-            var arr = await Task.Run(() => s.Space.AnalyzeAll(CancellationToken.None));
-            return arr;
+            return await Task.Run(() => s.Space.AnalyzeAll(CancellationToken.None));
         });
 
         // 分析进度（轮询）：完成百分比与当前项
@@ -73,7 +72,7 @@ public static class SpaceEndpoints
             return Results.Ok(res);
         });
 
-        // 告别C盘3.0 · 历史记忆：空间快照
+        // 历史记忆：空间快照
         app.MapGet("/api/space/snapshots", () =>
             Results.Ok(new { items = s.Snapshots.List() }));
 

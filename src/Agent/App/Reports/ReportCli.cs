@@ -75,16 +75,16 @@ public static class ReportCli
                 else
                 {
                     var verdict = HealthWatchService.Evaluate(snap, previous);
-                    var na = alertOut.Replace('/', Path.DirectorySeparatorChar);
-                    var nFull = Path.GetFullPath(Path.IsPathRooted(na) ? na : Path.Combine(opts.StartDirectory, na));
-                    var nDir = Path.GetDirectoryName(nFull);
-                    if (!string.IsNullOrEmpty(nDir)) Directory.CreateDirectory(nDir);
-                    File.WriteAllText(nFull, HealthWatchService.BuildAlertJson(verdict), new UTF8Encoding(false));
+                    var alertNorm = alertOut.Replace('/', Path.DirectorySeparatorChar);
+                    var alertFull = Path.GetFullPath(Path.IsPathRooted(alertNorm) ? alertNorm : Path.Combine(opts.StartDirectory, alertNorm));
+                    var alertDir = Path.GetDirectoryName(alertFull);
+                    if (!string.IsNullOrEmpty(alertDir)) Directory.CreateDirectory(alertDir);
+                    File.WriteAllText(alertFull, HealthWatchService.BuildAlertJson(verdict), new UTF8Encoding(false));
 
                     var msg = verdict.NeedAlert ? $"健康巡检：需要提醒 —— {verdict.Headline}" : "健康巡检：状况良好，无需提醒";
                     AppLog.Info(msg + (previous == null ? "（首次巡检，暂无历史基线）" : ""));
                     Console.WriteLine(msg);
-                    Console.WriteLine($"告警已生成：{nFull}");
+                    Console.WriteLine($"告警已生成：{alertFull}");
                 }
             }
         }
