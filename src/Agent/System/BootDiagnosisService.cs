@@ -133,7 +133,7 @@ public sealed class BootDiagnosisService
     /// <summary>把最近一次开机的桌面就绪耗时拆到事件 100 给出的各阶段。</summary>
     private static BootAttribution? Attribute(BootPhaseRecord p)
     {
-        int totalMs = p.MainPathMs > 0 ? p.MainPathMs : p.BootMs;
+        int totalMs = BootDurationService.DurationOf(p);
         if (totalMs <= 0) return null;
         var raw = new (string Name, int Ms, string Field)[]
         {
@@ -183,7 +183,7 @@ public sealed class BootDiagnosisService
         if (cFree >= 0 && cFree < LowCFreePercent)
             list.Add(new ChecklistItem("disk", "清理系统盘", $"C 盘剩余 {cFree:F1}%，低于 15% 会明显变慢", "去清理"));
 
-        if (!_boot.GetLastBoot(2).LastMs.HasValue)
+        if (_boot.GetBootPhases(1).Count == 0)
             list.Add(new ChecklistItem("bootlog", "恢复开机跟踪", "暂无开机耗时记录，恢复后重启一次即可诊断开机", "恢复"));
 
         var services = new ServiceManagerService().ListAutoServices()

@@ -98,7 +98,7 @@ public sealed class BootDurationService
     }
 
     /// <summary>桌面就绪耗时：MainPathBootTime，缺时取 BootTime。</summary>
-    private static int DurationOf(BootPhaseRecord p) => p.MainPathMs > 0 ? p.MainPathMs : p.BootMs;
+    internal static int DurationOf(BootPhaseRecord p) => p.MainPathMs > 0 ? p.MainPathMs : p.BootMs;
 
     private static BootPhaseRecord? Parse(EventRecord ev)
     {

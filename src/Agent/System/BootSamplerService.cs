@@ -26,7 +26,7 @@ public sealed class BootSamplerService
         }
         catch (Exception ex) { AppLog.Warn("读取开机采样启动项失败：" + ex.Message); }
 
-        var history = _trace.GetTrace().History;
+        var history = _trace.ReadHistory();
         DateTime? lastAt = history.Count > 0 ? history[0].At : null;
         bool enabled = command is not null;
         string msg = (enabled ? "已开启：每次登录后自动量测开机耗时" : "未开启：开机耗时只能在打开本工具时量测")

@@ -221,7 +221,7 @@ public sealed class BootTraceService
         catch { return 0f; }
     }
 
-    private IReadOnlyList<BootTraceRecord> ReadHistory()
+    internal IReadOnlyList<BootTraceRecord> ReadHistory()
     {
         try
         {

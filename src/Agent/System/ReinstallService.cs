@@ -62,9 +62,10 @@ public sealed class ReinstallService
 
     // —— 就绪检查 ——
 
-    public ReloadReadiness GetReadiness()
+    public ReloadReadiness GetReadiness() => GetReadiness(_sys.Get());
+
+    private static ReloadReadiness GetReadiness(SystemInfo info)
     {
-        var info = _sys.Get();
         var checks = new List<ReloadCheck>
         {
             Environment.Is64BitOperatingSystem
@@ -189,13 +190,14 @@ public sealed class ReinstallService
 
     public ReinstallPlan GetPlan()
     {
-        var readiness = GetReadiness();
+        var info = _sys.Get();
+        var readiness = GetReadiness(info);
         var source = ReadSource();
         var options = Media.Select(m => ToOption(m, source)).ToList();
         var iso = FindExistingIso();
 
         // 工作目录在系统盘上；要留出升级所需的余量，再加上还没下载的最大一份介质。
-        var disk = SystemDisk(_sys.Get());
+        var disk = SystemDisk(info);
         double freeGb = disk?.FreeGb ?? 0;
         double needGb = UpgradeReserveGb + options.Where(o => !o.Downloaded).Select(o => o.ApproxMb / 1024.0).DefaultIfEmpty(0).Max();
         bool spaceOk = freeGb >= needGb;

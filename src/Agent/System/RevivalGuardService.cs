@@ -339,27 +339,21 @@ public sealed class RevivalGuardService
     /// FailureActions 为 SERVICE_FAILURE_ACTIONS 的注册表形式：5 个 DWORD（重置周期、两个占位、动作数、占位），
     /// 其后每个动作 2 个 DWORD（类型、延迟）。类型 1 = 重启服务，3 = 运行程序。
     /// </summary>
-    private static IEnumerable<int> RevivingActions(byte[] b)
+    private static IEnumerable<int> RevivingActions(byte[] b) => RevivingActionOffsets(b).Select(o => BitConverter.ToInt32(b, o));
+
+    /// <summary>类型为 1 或 3 的动作，其类型 DWORD 的偏移。</summary>
+    private static IEnumerable<int> RevivingActionOffsets(byte[] b)
     {
-        if (b.Length < 20) yield break;
-        int n = BitConverter.ToInt32(b, 12);
+        int n = b.Length >= 20 ? BitConverter.ToInt32(b, 12) : 0;
         for (int i = 0; i < n && 20 + i * 8 + 4 <= b.Length; i++)
-        {
-            int type = BitConverter.ToInt32(b, 20 + i * 8);
-            if (type is 1 or 3) yield return type;
-        }
+            if (BitConverter.ToInt32(b, 20 + i * 8) is 1 or 3) yield return 20 + i * 8;
     }
 
     /// <summary>把重启服务与运行程序两类动作改为「无操作」（0），其余字节不变。</summary>
     private static byte[] WithoutRevivingActions(byte[] old)
     {
         var b = (byte[])old.Clone();
-        int n = b.Length >= 20 ? BitConverter.ToInt32(b, 12) : 0;
-        for (int i = 0; i < n && 20 + i * 8 + 4 <= b.Length; i++)
-        {
-            int type = BitConverter.ToInt32(b, 20 + i * 8);
-            if (type is 1 or 3) BitConverter.GetBytes(0).CopyTo(b, 20 + i * 8);
-        }
+        foreach (var o in RevivingActionOffsets(old)) BitConverter.GetBytes(0).CopyTo(b, o);
         return b;
     }
 

@@ -113,14 +113,19 @@ public sealed class SoftwareMover
         if (string.IsNullOrWhiteSpace(targetParent)) return false;
         try
         {
-            var t = targetParent.Trim();
-            if (t.Length == 2 && t[1] == ':') t += "\\";
-            var full = Path.GetFullPath(t);
+            var full = TargetRoot(targetParent);
             if (!Directory.Exists(full) || !SamePath(Path.GetPathRoot(full) ?? "", full)) return false;
             var d = new DriveInfo(full);
             return d.IsReady && d.DriveType == DriveType.Fixed;
         }
         catch { return false; }
+    }
+
+    /// <summary>目标盘根的完整路径；"D:" 按 "D:\\" 理解。</summary>
+    private static string TargetRoot(string targetParent)
+    {
+        var t = targetParent.Trim();
+        return Path.GetFullPath(t.Length == 2 && t[1] == ':' ? t + "\\" : t);
     }
 
     /// <summary>路径本身是否为目录联接/符号链接。</summary>
@@ -157,9 +162,7 @@ public sealed class SoftwareMover
         var advice = Advise(src, false, ReadServices());
         if (advice.Class == MoveClass.TooRisky) return Fail("该目录不宜搬移：" + advice.Warn);
 
-        var parent = targetParent.Trim();
-        if (parent.Length == 2 && parent[1] == ':') parent += "\\";
-        target = Path.Combine(Path.GetFullPath(parent), Path.GetFileName(src));
+        target = Path.Combine(TargetRoot(targetParent), Path.GetFileName(src));
         if (Directory.Exists(target) || File.Exists(target)) return Fail("目标位置已存在同名目录：" + target);
         string old = src + ".sysopt-moving";
         if (Directory.Exists(old)) return Fail("上次搬家的残留目录仍在，请先处理：" + old);
