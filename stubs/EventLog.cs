@@ -26,9 +26,9 @@ namespace SysOptimizer.Stubs
             Standin.Find(Path.Combine(Standin.Root, "eventlog"), logName + ".jsonl", directory: false);
 
         /// <summary>Reads a log file; null when the log does not exist.</summary>
-        public static List<StoredEvent>? ReadLog(string logName, string? file = null)
+        public static List<StoredEvent>? ReadLog(string logName)
         {
-            file ??= FileOf(logName);
+            var file = FileOf(logName);
             if (file is null || !File.Exists(file)) return null;
             var list = new List<StoredEvent>();
             int n = 0;
@@ -98,8 +98,7 @@ namespace SysOptimizer.Stubs
 
         /// <summary>
         /// The events of a log that the query selects: "*" or empty for all, an XPath such as
-        /// *[System[Provider[@Name='x'] and (EventID=1 or Level=2)]], timediff(@SystemTime) included,
-        /// or a QueryList of Select/Suppress elements.
+        /// *[System[Provider[@Name='x'] and (EventID=1 or Level=2)]], timediff(@SystemTime) included.
         /// </summary>
         public static List<StoredEvent> Select(List<StoredEvent> events, string? query)
         {
@@ -120,14 +119,7 @@ namespace SysOptimizer.Stubs
                 }
                 catch (XPathException ex) { throw new System.Diagnostics.Eventing.Reader.EventLogException("The specified query is invalid: " + ex.Message); }
             }
-            HashSet<int> chosen;
-            if (query.TrimStart().StartsWith('<'))
-            {
-                var list = XElement.Parse(query);
-                chosen = list.Descendants("Select").SelectMany(s => Match(s.Value)).ToHashSet();
-                chosen.ExceptWith(list.Descendants("Suppress").SelectMany(s => Match(s.Value)));
-            }
-            else chosen = Match(query).ToHashSet();
+            var chosen = Match(query).ToHashSet();
             return events.Where((_, i) => chosen.Contains(i)).ToList();
         }
     }
@@ -156,8 +148,6 @@ namespace System.Diagnostics
                 return new EventLogEntryCollection(events.Select((e, i) => new EventLogEntry(e, i)).ToList());
             }
         }
-
-        public static bool Exists(string logName) => StoredEvent.FileOf(logName) is not null;
 
         public void Close() { }
         public void Dispose() { GC.SuppressFinalize(this); }
@@ -233,7 +223,6 @@ namespace System.Diagnostics.Eventing.Reader
         internal PathType Type { get; }
         internal string? Query { get; }
         public bool ReverseDirection { get; set; }
-        public bool TolerateQueryErrors { get; set; }
     }
 
     public class EventLogReader : IDisposable
@@ -241,24 +230,15 @@ namespace System.Diagnostics.Eventing.Reader
         private readonly List<StoredEvent> _events;
         private int _next;
 
-        public EventLogReader(string path) : this(new EventLogQuery(path, PathType.LogName)) { }
-        public EventLogReader(string path, PathType pathType) : this(new EventLogQuery(path, pathType)) { }
-
         public EventLogReader(EventLogQuery eventQuery)
         {
-            var events = eventQuery.Type == PathType.FilePath
-                ? StoredEvent.ReadLog(global::System.IO.Path.GetFileNameWithoutExtension(eventQuery.Path), eventQuery.Path)
-                : StoredEvent.ReadLog(eventQuery.Path);
+            var events = StoredEvent.ReadLog(eventQuery.Path);
             if (events is null) throw new EventLogNotFoundException("The specified channel could not be found.");
             _events = StoredEvent.Select(events, eventQuery.Query);
             if (eventQuery.ReverseDirection) _events.Reverse();
         }
 
-        public int BatchSize { get; set; } = 64;
-
         public EventRecord? ReadEvent() => _next < _events.Count ? new EventLogRecord(_events[_next++]) : null;
-
-        public EventRecord? ReadEvent(TimeSpan timeout) => ReadEvent();
 
         public void Dispose() { GC.SuppressFinalize(this); }
     }

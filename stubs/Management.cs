@@ -17,20 +17,6 @@ public class ManagementException : SystemException
     public ManagementException(string message) : base(message) { }
 }
 
-public class ManagementScope
-{
-    public ManagementScope() : this(@"root\cimv2") { }
-    public ManagementScope(string path) => Path = path;
-    internal string Path { get; }
-}
-
-public class ObjectQuery
-{
-    public ObjectQuery() { }
-    public ObjectQuery(string query) => QueryString = query;
-    public string QueryString { get; set; } = "";
-}
-
 public class ManagementObjectSearcher : IDisposable
 {
     private readonly string _scope;
@@ -38,8 +24,6 @@ public class ManagementObjectSearcher : IDisposable
 
     public ManagementObjectSearcher(string queryString) : this(@"root\cimv2", queryString) { }
     public ManagementObjectSearcher(string scope, string queryString) { _scope = scope; _query = queryString; }
-    public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query) : this(scope.Path, query.QueryString) { }
-    public ManagementObjectSearcher(ObjectQuery query) : this(@"root\cimv2", query.QueryString) { }
 
     public ManagementObjectCollection Get()
     {
@@ -85,19 +69,9 @@ public class ManagementBaseObject : IDisposable
     internal ManagementBaseObject(List<(string Name, object? Value)> props) => _props = props;
 
     /// <summary>A property the result does not carry is "Not found", as WMI says.</summary>
-    public object? this[string propertyName]
-    {
-        get => GetPropertyValue(propertyName);
-        set
-        {
-            int i = IndexOf(propertyName);
-            _props[i] = (_props[i].Name, value);
-        }
-    }
+    public object? this[string propertyName] => GetPropertyValue(propertyName);
 
     public object? GetPropertyValue(string propertyName) => _props[IndexOf(propertyName)].Value;
-
-    public PropertyDataCollection Properties => new(_props.Select(p => new PropertyData(p.Name, p.Value)).ToList());
 
     private int IndexOf(string name)
     {
@@ -112,27 +86,6 @@ public class ManagementBaseObject : IDisposable
 public class ManagementObject : ManagementBaseObject
 {
     internal ManagementObject(List<(string Name, object? Value)> props) : base(props) { }
-}
-
-public class PropertyDataCollection : ICollection
-{
-    private readonly List<PropertyData> _items;
-    internal PropertyDataCollection(List<PropertyData> items) => _items = items;
-    public PropertyData this[string propertyName] =>
-        _items.FirstOrDefault(p => p.Name.Equals(propertyName, StringComparison.OrdinalIgnoreCase))
-        ?? throw new ManagementException("Not found ");
-    public int Count => _items.Count;
-    public bool IsSynchronized => false;
-    public object SyncRoot => this;
-    public void CopyTo(Array array, int index) => ((ICollection)_items).CopyTo(array, index);
-    public IEnumerator GetEnumerator() => _items.GetEnumerator();
-}
-
-public class PropertyData
-{
-    internal PropertyData(string name, object? value) { Name = name; Value = value; }
-    public string Name { get; }
-    public object? Value { get; set; }
 }
 
 /// <summary>The WQL SELECT subset: SELECT props|* FROM Class [WHERE condition].</summary>

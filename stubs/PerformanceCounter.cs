@@ -78,15 +78,4 @@ public sealed class PerformanceCounterCategory
             .Select(f => Standin.Unescape(Path.GetFileName(f)))
             .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
     }
-
-    public static bool Exists(string categoryName) => Dir(categoryName) is not null;
-
-    public static bool CounterExists(string counterName, string categoryName)
-    {
-        var cat = Dir(categoryName) ?? throw new InvalidOperationException("Category does not exist.");
-        return Standin.Find(cat, counterName, true) is not null || Standin.Find(cat, counterName, false) is not null;
-    }
-
-    public static bool InstanceExists(string instanceName, string categoryName) =>
-        new PerformanceCounterCategory(categoryName).GetInstanceNames().Contains(instanceName, StringComparer.OrdinalIgnoreCase);
 }

@@ -32,43 +32,6 @@ public static class Registry
 {
     public static readonly RegistryKey CurrentUser = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
     public static readonly RegistryKey LocalMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-    public static readonly RegistryKey ClassesRoot = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Default);
-    public static readonly RegistryKey Users = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Default);
-    public static readonly RegistryKey CurrentConfig = RegistryKey.OpenBaseKey(RegistryHive.CurrentConfig, RegistryView.Default);
-
-    /// <summary>keyName is "HKEY_...\sub\key"; null when the key is missing.</summary>
-    public static object? GetValue(string keyName, string? valueName, object? defaultValue)
-    {
-        var (root, sub) = Split(keyName);
-        using var k = root.OpenSubKey(sub);
-        return k?.GetValue(valueName, defaultValue);
-    }
-
-    public static void SetValue(string keyName, string? valueName, object value) =>
-        SetValue(keyName, valueName, value, RegistryValueKind.Unknown);
-
-    public static void SetValue(string keyName, string? valueName, object value, RegistryValueKind valueKind)
-    {
-        var (root, sub) = Split(keyName);
-        using var k = root.CreateSubKey(sub);
-        k.SetValue(valueName, value, valueKind);
-    }
-
-    private static (RegistryKey, string) Split(string keyName)
-    {
-        int i = keyName.IndexOf('\\');
-        var head = i < 0 ? keyName : keyName[..i];
-        var root = head.ToUpperInvariant() switch
-        {
-            "HKEY_CURRENT_USER" => CurrentUser,
-            "HKEY_LOCAL_MACHINE" => LocalMachine,
-            "HKEY_CLASSES_ROOT" => ClassesRoot,
-            "HKEY_USERS" => Users,
-            "HKEY_CURRENT_CONFIG" => CurrentConfig,
-            _ => throw new ArgumentException("Registry key name must start with a valid base key name.", nameof(keyName)),
-        };
-        return (root, i < 0 ? "" : keyName[(i + 1)..]);
-    }
 }
 
 public sealed class RegistryKey : IDisposable
@@ -76,7 +39,7 @@ public sealed class RegistryKey : IDisposable
     private static readonly string[] Kinds = { "sz", "expand_sz", "multi_sz", "dword", "qword", "binary" };
 
     private readonly RegistryHive _hive;
-    /// <summary>Names below the hive, as the folders are named (after the 32-bit view's redirect).</summary>
+    /// <summary>Names below the hive, as the folders are named.</summary>
     private readonly string[] _path;
     private readonly bool _writable;
     private readonly bool _isBase;
@@ -89,8 +52,6 @@ public sealed class RegistryKey : IDisposable
 
     public string Name { get; }
     public RegistryView View { get; }
-    public int SubKeyCount => GetSubKeyNames().Length;
-    public int ValueCount => GetValueNames().Length;
 
     public static RegistryKey OpenBaseKey(RegistryHive hKey, RegistryView view)
     {
@@ -117,13 +78,7 @@ public sealed class RegistryKey : IDisposable
     private string[] Child(string name)
     {
         ArgumentNullException.ThrowIfNull(name);
-        var parts = _path.Concat(name.Split('\\', StringSplitOptions.RemoveEmptyEntries)).ToArray();
-        // The 32-bit view of HKLM\SOFTWARE is SOFTWARE\WOW6432Node, as on 64-bit Windows.
-        if (View == RegistryView.Registry32 && _hive == RegistryHive.LocalMachine && parts.Length > 0
-            && parts[0].Equals("SOFTWARE", StringComparison.OrdinalIgnoreCase)
-            && !(parts.Length > 1 && parts[1].Equals("WOW6432Node", StringComparison.OrdinalIgnoreCase)))
-            parts = parts.Take(1).Append("WOW6432Node").Concat(parts.Skip(1)).ToArray();
-        return parts;
+        return _path.Concat(name.Split('\\', StringSplitOptions.RemoveEmptyEntries)).ToArray();
     }
 
     private string ChildName(string name)
@@ -176,28 +131,6 @@ public sealed class RegistryKey : IDisposable
             dir = next;
         }
         return new RegistryKey(_hive, View, path, ChildName(subkey), writable, isBase: false);
-    }
-
-    public void DeleteSubKey(string subkey) => DeleteSubKey(subkey, true);
-
-    public void DeleteSubKey(string subkey, bool throwOnMissingSubKey) => DeleteKey(subkey, throwOnMissingSubKey, tree: false);
-
-    public void DeleteSubKeyTree(string subkey) => DeleteSubKeyTree(subkey, true);
-
-    public void DeleteSubKeyTree(string subkey, bool throwOnMissingSubKey) => DeleteKey(subkey, throwOnMissingSubKey, tree: true);
-
-    private void DeleteKey(string subkey, bool throwOnMissingSubKey, bool tree)
-    {
-        EnsureWritable();
-        var dir = Standin.FindDir(HiveDir(_hive), Child(subkey));
-        if (dir is null)
-        {
-            if (throwOnMissingSubKey) throw new ArgumentException("Cannot delete a subkey tree because the subkey does not exist.", nameof(subkey));
-            return;
-        }
-        if (!tree && Directory.EnumerateDirectories(dir).Any())
-            throw new InvalidOperationException("Registry key has subkeys and recursive removes are not supported by this method.");
-        Directory.Delete(dir, true);
     }
 
     public string[] GetSubKeyNames()
@@ -339,7 +272,7 @@ public sealed class RegistryKey : IDisposable
             stem = old.Name;     // Windows keeps the name as first written
             File.Delete(old.File);
         }
-        Standin.WriteAtomic(Path.Combine(dir, Standin.Escape(stem.Length == 0 ? "@" : stem) + "." + kind), text);
+        Agent.Security.AtomicFile.WriteAllText(Path.Combine(dir, Standin.Escape(stem.Length == 0 ? "@" : stem) + "." + kind), text);
     }
 
     public void DeleteValue(string name) => DeleteValue(name, true);
@@ -350,10 +283,6 @@ public sealed class RegistryKey : IDisposable
         if (Find(name) is { } v) File.Delete(v.File);
         else if (throwOnMissingValue) throw new ArgumentException("No value exists with that name.", nameof(name));
     }
-
-    public void Flush() => EnsureOpen();
-
-    public void Close() => Dispose();
 
     public void Dispose()
     {

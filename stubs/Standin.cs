@@ -87,15 +87,6 @@ internal static class Standin
         return Directory.Exists(cur) ? cur : null;
     }
 
-    /// <summary>Writes beside the file, then moves it over, so a reader never sees half a file.</summary>
-    public static void WriteAtomic(string path, string text)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var tmp = path + ".tmp-" + Guid.NewGuid().ToString("N");
-        File.WriteAllText(tmp, text, new UTF8Encoding(false));
-        File.Move(tmp, path, overwrite: true);
-    }
-
     /// <summary>
     /// A stored JSON value as the .NET value Windows hands out. A plain number is a uint when it
     /// fits, else a ulong (or an int / long when negative, a double when it has a fraction);
