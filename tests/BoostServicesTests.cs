@@ -1,4 +1,5 @@
 using Agent.System;
+using static StandinRoot;
 using Xunit;
 
 public class BoostServicesTests
@@ -8,14 +9,6 @@ public class BoostServicesTests
     private const string Balanced = "381b4222-f694-41f0-9685-ff5bb260df2e";
 
     private const string CU = "HKEY_CURRENT_USER", LM = "HKEY_LOCAL_MACHINE";
-
-    /// <summary>A value in the stand-in registry store: a file &lt;name&gt;.&lt;kind&gt; in the key's folder.</summary>
-    private static void Set(string hive, string path, string name, string text, string kind = "sz")
-    {
-        var dir = Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("SYSOPT_STANDIN_ROOT")!,
-            "registry", hive, path.Replace('\\', '/'))).FullName;
-        File.WriteAllText(Path.Combine(dir, name + "." + kind), text);
-    }
 
     private static void Scheme(string guid, string name) =>
         Set(LM, Schemes + "\\" + guid, "FriendlyName", name);

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Agent.System;
 using Xunit;
+using static StandinRoot;
 
 public class BootServicesTests
 {
@@ -8,13 +9,6 @@ public class BootServicesTests
     private const string Services = @"SYSTEM\CurrentControlSet\Services";
 
     private static string Root => Environment.GetEnvironmentVariable("SYSOPT_STANDIN_ROOT")!;
-
-    /// <summary>A value in the stand-in registry store: a file &lt;name&gt;.&lt;kind&gt; in the key's folder.</summary>
-    private static void Set(string hive, string path, string name, string text, string kind = "sz")
-    {
-        var dir = Directory.CreateDirectory(Path.Combine(Root, "registry", hive, path.Replace('\\', '/'))).FullName;
-        File.WriteAllText(Path.Combine(dir, name + "." + kind), text);
-    }
 
     /// <summary>Event-100 entries of the boot-performance log, oldest first: (start, data).</summary>
     private static void BootEvents(params (string? start, string logged, object data)[] boots)

@@ -4,15 +4,11 @@ using Xunit;
 /// <summary>Issue 8: one host test a job: reinstall, space and snapshots, reports, and the report mode's files.</summary>
 public class HostReportTests
 {
-    private static string AppDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysOptimizer");
-
     /// <summary>The C: disk and the memory that WMI reports, and boot-performance events of the given desktop-ready times (oldest first).</summary>
     internal static void Machine(StandinRoot root, double freeGb, params int[] bootMs)
     {
-        var wmi = root.Dir("wmi/root/cimv2");
-        File.WriteAllText(Path.Combine(wmi, "Win32_LogicalDisk.json"),
-            $"[{{\"DeviceID\":\"C:\",\"DriveType\":3,\"Size\":{256L << 30},\"FreeSpace\":{(long)(freeGb * (1L << 30))}}}]");
-        File.WriteAllText(Path.Combine(wmi, "Win32_OperatingSystem.json"),
+        ReinstallServiceTests.Disk(root, freeGb);
+        File.WriteAllText(Path.Combine(root.Dir("wmi/root/cimv2"), "Win32_OperatingSystem.json"),
             "[{\"Caption\":\"Microsoft Windows 11 Pro\",\"Version\":\"10.0.22631\",\"TotalVisibleMemorySize\":16777216,\"FreePhysicalMemory\":8388608}]");
         var end = new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc);
         File.WriteAllLines(Path.Combine(root.Dir("eventlog"), "Microsoft-Windows-Diagnostics-Performance%4Operational.jsonl"),
@@ -32,7 +28,7 @@ public class HostReportTests
         new Random(3).NextBytes(body);
         var (server, url) = ReinstallServiceTests.Serve(body);
         using var _ = server;
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(AppDir).FullName, "reinstall.json"), JsonSerializer.Serialize(new { Source = url }));
+        ReinstallServiceTests.Source(url);
 
         var ready = await h.Get("/api/reinstall/readiness");
         Assert.Equal("Microsoft Windows 11 Pro | 10.0.22631", ready.GetProperty("currentOs").GetString());
@@ -74,7 +70,7 @@ public class HostReportTests
         var disk = DriveInfo.GetDrives().First(d => d.IsReady && d.DriveType == DriveType.Fixed);
         var total = Math.Round(disk.TotalSize / 1073741824d, 2);
         var drive = new { Drive = disk.Name.TrimEnd('\\'), TotalGb = total, UsedGb = 0.0, FreeGb = total, Folders = Array.Empty<object>() };
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(AppDir).FullName, "space-snapshots.json"),
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(ReinstallServiceTests.AppDir).FullName, "space-snapshots.json"),
             JsonSerializer.Serialize(new[] { new { Id = "base", At = DateTime.Now.AddDays(-2), Drives = new[] { drive }, CleanableBytes = 0L } }));
 
         var item = (await h.Post("/api/space/snapshot", new { full = false })).GetProperty("item");

@@ -7,14 +7,14 @@ using Xunit;
 /// <summary>Issue 7: the reinstall plan, media download and ISO jobs, and the upgrade launch.</summary>
 public class ReinstallServiceTests
 {
-    private static string AppDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysOptimizer");
+    internal static string AppDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysOptimizer");
     private static string WorkDir => Directory.CreateDirectory(Path.Combine(AppDir, "reinstall")).FullName;
 
-    private static void Disk(StandinRoot root, double freeGb) =>
+    internal static void Disk(StandinRoot root, double freeGb) =>
         File.WriteAllText(Path.Combine(root.Dir("wmi/root/cimv2"), "Win32_LogicalDisk.json"),
             $"[{{\"DeviceID\":\"C:\",\"DriveType\":3,\"Size\":{256L << 30},\"FreeSpace\":{(long)(freeGb * (1L << 30))}}}]");
 
-    private static void Source(string url) =>
+    internal static void Source(string url) =>
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(AppDir).FullName, "reinstall.json"), JsonSerializer.Serialize(new { Source = url }));
 
     private static Guid JobId(object result) => (Guid)result.GetType().GetProperty("jobId")!.GetValue(result)!;

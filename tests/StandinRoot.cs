@@ -44,6 +44,14 @@ public sealed class StandinRoot : IDisposable
         return d?.FullName ?? throw new InvalidOperationException("repository root not found");
     }
 
+    /// <summary>A value in the stand-in registry store of the current root: a file &lt;name&gt;.&lt;kind&gt; in the key's folder.</summary>
+    public static void Set(string hive, string path, string name, string text, string kind = "sz")
+    {
+        var dir = Directory.CreateDirectory(System.IO.Path.Combine(Environment.GetEnvironmentVariable("SYSOPT_STANDIN_ROOT")!,
+            "registry", hive, path.Replace('\\', '/'))).FullName;
+        File.WriteAllText(System.IO.Path.Combine(dir, name + "." + kind), text);
+    }
+
     /// <summary>A folder under the root, created.</summary>
     public string Dir(string relative) => Directory.CreateDirectory(System.IO.Path.Combine(Path, relative)).FullName;
 
