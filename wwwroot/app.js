@@ -73,13 +73,6 @@ async function refreshLicense() {
   }
 }
 
-function jobUrl(res, data) {
-  const loc = res.headers.get('Location');
-  if (loc) return loc;
-  if (data && typeof data === 'object' && typeof data.jobUrl === 'string') return data.jobUrl;
-  return null;
-}
-
 async function poll(url) {
   for (;;) {
     const { res, data } = await call('GET', url);
@@ -102,12 +95,12 @@ async function run() {
   const raw = $('body').value.trim();
   $('denied').textContent = '';
   show($('status'), `${method} ${url} …`);
-  const { res, data } = await call(method, url, method === 'GET' || !raw ? (method === 'GET' ? undefined : '{}') : raw);
+  const { res, data } = await call(method, url, method === 'GET' ? undefined : raw || '{}');
   show($('status'), `${method} ${url} → HTTP ${res.status}`);
   show($('result'), data);
   if (res.status === 403 && data && data.error) $('denied').textContent = `授权拒绝（${data.error}）：${data.riskHint}`;
   else if (res.status === 403 || res.status === 401) $('denied').textContent = (data && data.message) || `HTTP ${res.status}`;
-  let u = res.status === 202 ? jobUrl(res, data) : null;
+  let u = res.status === 202 ? res.headers.get('Location') : null;
   // 重装系统的下载与生成 ISO 以 200 返回 jobId，轮询 /api/reinstall/job/{id}。
   if (!u && data && data.jobId && url.startsWith('/api/reinstall/')) u = '/api/reinstall/job/' + data.jobId;
   if (u) await poll(u);
